@@ -1,0 +1,52 @@
+using System;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.Windows;
+
+namespace SelteRio.Boq;
+
+/// <summary>
+/// Hosts the modeless BOQ dialog in a docked AutoCAD palette.
+/// Created lazily on first show.
+/// </summary>
+static class BoqPaletteHost
+{
+    private static PaletteSet? _ps;
+    private static BoqPaletteView? _view;
+    private static bool _created;
+
+    public static bool Created => _created;
+
+    public static void Show()
+    {
+        if (_ps == null)
+        {
+            _view = new BoqPaletteView();
+            BoqPaletteView.RunCommand =
+                code => Core.Application.DocumentManager.MdiActiveDocument?
+                    .SendStringToExecute("\x03\x03" + code + "\n", true, false, true);
+            _view.ItemChanged += code => BoqSession.CurrentCode = code;
+
+            _ps = new PaletteSet("ELTAVEX - כתב כמויות",
+                new Guid("6E0C9A41-3B7D-4C2E-9B1F-1F7A4D13294B"))
+            {
+                Style = PaletteSetStyles.ShowAutoHideButton |
+                        PaletteSetStyles.ShowCloseButton |
+                        PaletteSetStyles.ShowPropertiesMenu,
+                MinimumSize = new System.Drawing.Size(460, 600),
+            };
+            _ps.AddVisual("BOQ", _view);
+            _created = true;
+        }
+        Refresh();
+        _ps.Visible = true;
+    }
+
+    public static void Refresh()
+    {
+        if (_view == null) return;
+        var tmpl = BoqSession.EnsureTemplate();
+        _view.SetItems(tmpl.Items, BoqSession.CurrentCode);
+        _view.SetResults(BoqSession.Results, BoqSession.Template.Currency);
+    }
+}
