@@ -19,7 +19,7 @@ namespace SelteRio {
         public int DaysToExpiry = -1;
 
         /// <summary>
-        /// Only Licensed and Trial allow use. Expired, TrialOver and ClockRolledBack do not.
+        /// Only Licensed and Trial allow use. LicenseExpired, TrialExpired and ClockRolledBack do not.
         /// </summary>
         public bool Allowed => State == LicState.Licensed || State == LicState.Trial;
 
@@ -267,8 +267,8 @@ namespace SelteRio {
             info.State = rolledBack
                     ? LicState.ClockRolledBack
                     : (info.Expiry != null
-                        ? (nowUtc < info.Expiry.Value) ? LicState.Licensed : LicState.Expired
-                        : info.TrialDaysLeft > 0 ? LicState.Trial : LicState.TrialOver);
+                        ? (nowUtc < info.Expiry.Value) ? LicState.Licensed : LicState.LicenseExpired
+                        : info.TrialDaysLeft > 0 ? LicState.Trial : LicState.TrialExpired);
             return info;
         }
 

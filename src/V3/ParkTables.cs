@@ -68,7 +68,7 @@ public static class ParkTables
     }
 
     // ת"י 1918-2 טבלה 1
-    public static (int n, int van, string src) AccessibleRequired(int n)
+    public static (int acc, int van, string note) AccessibleRequired(int n)
     {
         // The result is (bays, van bays, source). For example, n=120 falls in the ≤150 band,
         // giving 5 bays and ceil(5/8)=1 van.
