@@ -148,7 +148,7 @@ namespace SelteRio
                     int n = 0;
                     foreach (var m in g)
                     {
-                        string formula; string measure;
+                        string formula; double measure;
                         double q = SelteRio.V3.BoqMeasure.Qty(row.Kind, m.Len, m.Area, m.A.Factor, m.A.Thick, m.A.Dens, out formula, out measure);
                         n++;
                         string sec = m.A.Sec ?? "";

@@ -30,7 +30,7 @@ namespace SelteRio
                 pko.Keywords.Default = "2Way";
                 // Any result other than OK, including cancel, ends the command before a
                 // transaction is opened.
-                PromptResult pkr = Px.Kw(ed, pko);
+                var pkr = Px.Kw(ed, pko);
                 if (pkr.Status != PromptStatus.OK) return;
 
                 PromptPointResult ppr = Px.Pt(ed, Lang.T("\nבחר נקודה להנחת חתך הרוחב: ", "\nInsertion point for the cross section: "));

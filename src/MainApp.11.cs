@@ -390,4 +390,41 @@ public partial class MainApp : IExtensionApplication
             ed.WriteMessage(Lang.T("\n[!] שגיאה מערכתית: " + ex.Message, "\n[!] Error: " + ex.Message));
         }
     }
+
+    /// <summary>A design vehicle of DDP_SWEPT: its display name and the V3 library vehicle behind it.</summary>
+    public sealed class VehicleConfig
+    {
+        public string Name;
+        public SelteRio.V3.Vehicle Vehicle;
+    }
+
+    /// <summary>
+    /// DDP_SWEPT's swept path: the V3 swept engine (SweptEngine) runs the library vehicle along the
+    /// sampled path; the envelope loops come back as closed polylines. A path the vehicle follows
+    /// only at steering lock is too tight for it, and gives no geometry.
+    /// </summary>
+    public static class KinematicsEngine
+    {
+        static VehicleConfig Of(string code)
+        {
+            var v = SelteRio.V3.VehicleLib.Get(code);
+            return new VehicleConfig { Name = Lang.T(v.NameHe, v.Code), Vehicle = v };
+        }
+        public static VehicleConfig PrivateCar => Of("P");
+        public static VehicleConfig HeavyTruck => Of("SU-9");
+
+        public static List<Entity> GenerateSweptPath(Autodesk.AutoCAD.DatabaseServices.Curve path, VehicleConfig vehicle)
+        {
+            var res = SelteRio.V3.SweptEngine.Run(vehicle.Vehicle, SampleCurve(path, 0.25), new SelteRio.V3.SweptOptions(), null);
+            var geoms = new List<Entity>();
+            if (res.Steps.Count == 0 || res.StepsAtLock > 0) return geoms;
+            foreach (var loop in res.Envelope.Where(l => l.Count >= 3))
+            {
+                var pl = new Polyline { Closed = true };
+                for (int i = 0; i < loop.Count; i++) pl.AddVertexAt(i, new Point2d(loop[i].X, loop[i].Y), 0, 0, 0);
+                geoms.Add(pl);
+            }
+            return geoms;
+        }
+    }
 }

@@ -166,6 +166,9 @@ namespace SelteRio
                        "\nUse is subject to the license agreement (EULA). Support: support@parkingsuite.example") + "\n");
         }
 
+        /// <summary>{command, Hebrew text, English text} of every catalog command.</summary>
+        internal static string[][] HelpCommands => UiCatalog.Commands.Select(c => new[] { c[0], c[2], c[3] }).ToArray();
+
         [CommandMethod("DDP_HELP", CommandFlags.Modal)]
         public void ShowHelpWindow()
         {

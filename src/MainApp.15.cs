@@ -5,18 +5,21 @@ using SelteRio.V3;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Layout = Autodesk.AutoCAD.DatabaseServices.Layout;
 
 namespace SelteRio;
 
 public partial class MainApp
 {
-    public const string LyrView = "0-VIEW";
 
     private static readonly SheetSpec _sh = new();
     private static readonly List<Tuple<string, ObjectId>> _shVps = new();   // layout name -> new viewport (to switch on)
+    // HR3_SHEETS answers kept for the next run of the session
+    private static string _shMode = "Window", _shOrient = "Along", _shLayouts = "Yes", _shIndex = "Yes";
+    private static double _shRotDeg = 0, _shStartOff = 0, _shSnap = 0;
 
     // Sample a curve every ~step units along its length.
-    private static Tuple<List<V2>, int> SampleCurve(Curve c, double step, out List<double> st)
+    private static (List<V2> Pts, int N) SampleCurve(Curve c, double step, out List<double> st)
     {
         var P = new List<V2>(); st = new List<double>();
         double len = c.GetDistanceAtParameter(c.EndParam) - c.GetDistanceAtParameter(c.StartParam);
@@ -35,7 +38,7 @@ public partial class MainApp
             try { p = c.GetPointAtDist(s0 + s); } catch (Autodesk.AutoCAD.Runtime.Exception) { p = i == n ? c.EndPoint : c.StartPoint; }
             P.Add(new V2(p.X, p.Y)); st.Add(s);
         }
-        return Tuple.Create(P, n);
+        return (P, n);
     }
 
     // "0-SIMPLEX" style if available, else "Standard"; else the current style.

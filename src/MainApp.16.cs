@@ -36,6 +36,8 @@ public partial class MainApp : IExtensionApplication
         return System.IO.Path.GetDirectoryName(asm.Location) ?? "";
     }
 
+    private static readonly string[] SignLibFiles = { "ELTAVEX_Signs.dwg" };
+
     // Bundled library files shipped with the plugin (next to the dll, in a Resources\Blocks folder above it, or .\Blocks).
     // The dwg path is probed only - bundled libraries are read in place and never copied beside the dll.
     private static IEnumerable<string> BundledSignLibs()

@@ -235,6 +235,9 @@ public partial class MainApp : IExtensionApplication
     }
 
     // ------------------------------------------------------------ HR3_BOQHL
+    /// <summary>The transient highlight clones HR3_BOQHL shows, kept so the next run can erase them.</summary>
+    static readonly List<Entity> _hl = new();
+
     [CommandMethod("HR3_BOQHL")]
     public void Hr3BoqHighlight()
     {

@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Windows;
 using Microsoft.Win32;
-using ElraliaParkingForAutoCAD.DataBase;
 
 namespace SelteRio
 {

@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using SelteRio.V3;
+using Layout = Autodesk.AutoCAD.DatabaseServices.Layout;
 
 namespace SelteRio
 {
@@ -28,6 +29,64 @@ namespace SelteRio
             public double TitleTop;
             public double[] Cols;
             public double Mid;
+        }
+
+        // ---- sketch-sheet drawing helpers: sheet millimetres, on the sheet's layers, in ctx.Tr ----
+        private static void SkLine(BlockTableRecord btr, double x1, double y1, double x2, double y2, SketchCtx ctx)
+        {
+            var l = new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0)) { LayerId = ctx.FrameLayer };
+            Add(btr, ctx.Tr, l);
+        }
+
+        private static void SkRect(BlockTableRecord btr, double x1, double y1, double x2, double y2, SketchCtx ctx)
+        {
+            var pl = new Polyline { Closed = true, LayerId = ctx.FrameLayer };
+            pl.AddVertexAt(0, new Point2d(x1, y1), 0, 0, 0);
+            pl.AddVertexAt(1, new Point2d(x2, y1), 0, 0, 0);
+            pl.AddVertexAt(2, new Point2d(x2, y2), 0, 0, 0);
+            pl.AddVertexAt(3, new Point2d(x1, y2), 0, 0, 0);
+            Add(btr, ctx.Tr, pl);
+        }
+
+        /// <summary>Text in visual order (CAD text has no BiDi); with a width it wraps at words to that width.</summary>
+        private static void SkText(BlockTableRecord btr, string text, double x, double y, double height, AttachmentPoint at, double width, SketchCtx ctx)
+        {
+            string s = width > 0 ? VisWrap(text ?? "", (int)(width / (height * 0.75))) : VisLine(text ?? "");
+            var mt = new MText { Contents = s, Location = new Point3d(x, y, 0), TextHeight = height, Attachment = at, Width = width, LayerId = ctx.TitleLayer, TextStyleId = ctx.TextStyle };
+            Add(btr, ctx.Tr, mt);
+        }
+
+        /// <summary>The logo block scaled to the width, its top-right corner at (right, top); nothing without a logo.</summary>
+        private static void SkLogo(BlockTableRecord btr, double right, double top, double width, SketchCtx ctx)
+        {
+            if (ctx.LogoId.IsNull) return;
+            var def = (BlockTableRecord)ctx.Tr.GetObject(ctx.LogoId, OpenMode.ForRead);
+            var ext = new Extents3d(); bool any = false;
+            foreach (ObjectId id in def)
+            {
+                try { var e = ((Entity)ctx.Tr.GetObject(id, OpenMode.ForRead)).GeometricExtents; if (any) ext.AddExtents(e); else ext = e; any = true; }
+                catch (System.Exception) { }
+            }
+            if (!any) return;
+            double w = ext.MaxPoint.X - ext.MinPoint.X;
+            if (w <= 0) return;
+            double f = width / w;
+            var br = new BlockReference(new Point3d(right - ext.MaxPoint.X * f, top - ext.MaxPoint.Y * f, 0), ctx.LogoId)
+            { ScaleFactors = new Scale3d(f), LayerId = ctx.TitleLayer };
+            Add(btr, ctx.Tr, br);
+        }
+
+        /// <summary>
+        /// A title-block cell of the sketch sheet: column col runs from ctx.Cols[col] leftwards to
+        /// ctx.Cols[col+1]; the upper row lies between TitleTop and Mid, the lower one below Mid.
+        /// The label is small in the cell's top-right corner, the value centred under it.
+        /// </summary>
+        private static void SkCell(int col, bool upper, string label, string value, SketchCtx ctx)
+        {
+            double right = ctx.Cols[col], left = ctx.Cols[col + 1];
+            double top = upper ? ctx.TitleTop : ctx.Mid, bottom = upper ? ctx.Mid : 12;
+            SkText(ctx.Sheet, label, right - 1.5, top - 1.2, 1.8, AttachmentPoint.TopRight, 0, ctx);
+            SkText(ctx.Sheet, value ?? "", (left + right) / 2, (top + bottom) / 2 - 1, 2.5, AttachmentPoint.MiddleCenter, right - left - 3, ctx);
         }
 
         private static void SketchDwg0(Database src, List<ObjectId> ids, CalcHeader h, CalcItem it, string path)

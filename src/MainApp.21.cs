@@ -145,18 +145,18 @@ namespace SelteRio
                 // Any action other than Check or Await records Prepared, so Prepare never moves
                 // the status past that step.
                 GateStatus want = act == "Prepare" ? GateStatus.Prepared
-                    : act == "Check" ? GateStatus.QcPassed
-                    : act == "Await" ? GateStatus.AwaitingRenrorel : GateStatus.Prepared;
+                    : act == "Check" ? GateStatus.Checked
+                    : act == "Await" ? GateStatus.AwaitingMohammed : GateStatus.Prepared;
                 // Check and Await are refused while any line of SOP_QC_REPORT.txt starts with
                 // ERROR; the status then falls back to Prepared instead of failing the command.
                 // With no report file there are no blockers.
-                if (want >= GateStatus.QcPassed && blockers.Count > 0)
+                if (want >= GateStatus.Checked && blockers.Count > 0)
                 {
                     ed.WriteMessage("\n[HR3_BOQGATE] Cannot advance while ERROR findings remain (" +
                                     blockers.Count + "). Status stays Prepared.");
                     want = GateStatus.Prepared;
                 }
-                if (want == GateStatus.AwaitingRenrorel)
+                if (want == GateStatus.AwaitingMohammed)
                     ed.WriteMessage("\n[HR3_BOQGATE] Awaiting Renrorel written approval. No email/upload will be sent by the plugin.");
                 // The gate file is written on every non-read action, even when the requested
                 // status was downgraded.
@@ -170,19 +170,7 @@ namespace SelteRio
         /// A saved drawing's folder is preferred; an untitled drawing has no real file path, so
         /// DWGTITLED is checked first.
         /// </summary>
-        static string SopDefaultDir()
-        {
-            try
-            {
-                Database db = Core.Application.DocumentManager.MdiActiveDocument?.Database;
-                if (db != null && Convert.ToInt32(
-                        Core.Application.GetSystemVariable("DWGTITLED")) == 1
-                    && !string.IsNullOrEmpty(db.Filename))
-                    return Path.GetDirectoryName(db.Filename);
-            }
-            catch { }
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ELTAVEX");
-        }
+        static string SopDefaultDir() => DwgInfo.BaseDir(Core.Application.DocumentManager.MdiActiveDocument?.Database);
 
         [CommandMethod("HR3_DAILY")]
         public void Hr3Daily()
@@ -311,6 +299,11 @@ namespace SelteRio
         static string D(double v, string f = "0.00") { return v.ToString(f, IC); }
 
         // ---------------------------------------------------------------- interactive pieces
+
+        // HR3_SWEPT / HR3_DRIVE answers kept for the session: clearance (m), snapshot spacing (m, as
+        // SweptOptions' own default) and the vehicle code.
+        static double V3Clear = 0, V3Snap = 5;
+        static string V3Veh = "P";
 
         static SelteRio.V3.Vehicle PickVehicle(Autodesk.AutoCAD.EditorInput.Editor ed)
         {

@@ -36,6 +36,29 @@ namespace SelteRio
         public static Boq3State B3;
         private const string XV3 = "V3";
 
+        // Settings (registry, LoadSettings/SaveSettings) and session state shared by the commands.
+        public static double AisleWidth = 6.0;
+        public static int LevelOfService = 1;
+        public static double GlobalScale = 2.0;
+        public static double LastTextHeight = 1.0;
+        public static string BlockFilePath = "";
+        /// <summary>Placement angle of the last stall, radians.</summary>
+        public static double LastAngle = 0.0;
+        /// <summary>Number the next stall gets.</summary>
+        public static int LastNumber = 1;
+
+        /// <summary>XData application name of every object the drawing commands mark (MarkData).</summary>
+        public const string AppName = "ELRALIA_DDP";
+        internal static readonly System.Globalization.CultureInfo IC = System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly System.Collections.Generic.HashSet<string> _importTried = new System.Collections.Generic.HashSet<string>();
+        // The icon cache holds WPF images, so it lives in its own class and MainApp loads without WPF.
+        private static System.Collections.Generic.Dictionary<string, System.Windows.Media.ImageSource> _iconCache => IconCache.Map;
+        private static class IconCache
+        {
+            internal static readonly System.Collections.Generic.Dictionary<string, System.Windows.Media.ImageSource> Map =
+                new System.Collections.Generic.Dictionary<string, System.Windows.Media.ImageSource>();
+        }
+
         private static ObjectId TxBlock(Transaction tr, Database db, string name)
         {
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
@@ -104,6 +127,68 @@ namespace SelteRio
                     tr.AddNewlyCreatedDBObject(ar, true);
                 }
             }
+        }
+
+        /// <summary>
+        /// Draws every part of an accessible-parking marking on Elralia_Accessible: outline, bays,
+        /// aisles, 45° stripes, dividing lines, texts, the "handicapped" symbol (the drawing's or the
+        /// library's block, else the drawn wheelchair) and the 437 sign (library block, else the
+        /// native one). With grouped, all of it goes into one anonymous group. Returns the new ids.
+        /// </summary>
+        internal List<ObjectId> DrawAccMarking(Database db, Transaction tr, BlockTableRecord btr, V3.AccMarking m, bool grouped)
+        {
+            var ids = new List<ObjectId>();
+            ObjectId lay = GetLayer(db, tr, "Elralia_Accessible", 5, LineWeight.LineWeight030);
+            void Add(Entity e, int color)
+            {
+                e.LayerId = lay; e.ColorIndex = color;
+                btr.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); ids.Add(e.ObjectId);
+            }
+            Polyline Poly(List<V3.V2> pts)
+            {
+                var pl = new Polyline { Closed = true };
+                for (int i = 0; i < pts.Count; i++) pl.AddVertexAt(i, new Point2d(pts[i].X, pts[i].Y), 0, 0, 0);
+                return pl;
+            }
+            if (m.Outline != null) Add(Poly(m.Outline), 256);
+            foreach (var b in m.Bays) Add(Poly(b), 256);
+            foreach (var a in m.Aisles) Add(Poly(a), 256);
+            foreach (var s in m.Stripes) Add(new Line(P3(s[0]), P3(s[1])), 7);
+            foreach (var l in m.Lines) Add(new Line(P3(l[0]), P3(l[1])), 7);
+            foreach (var t in m.Texts)
+                Add(new DBText { TextString = t.Text, Height = t.H, Rotation = t.RotRad, Justify = AttachmentPoint.MiddleCenter, AlignmentPoint = P3(t.Pos) }, 7);
+
+            ObjectId symbol = m.Symbols.Count > 0 ? UserBlock(db, AccBlkSymbol) : ObjectId.Null;
+            foreach (var s in m.Symbols)
+            {
+                if (!symbol.IsNull) { Add(new BlockReference(P3(s.Center), symbol) { Rotation = s.RotRad, ScaleFactors = new Scale3d(s.Scale) }, 256); continue; }
+                var before = new HashSet<ObjectId>(btr.Cast<ObjectId>());
+                DrawWheelchairBackground(btr, tr, P3(s.Center), s.RotRad, s.Scale);
+                foreach (ObjectId id in btr) if (!before.Contains(id)) { ((Entity)tr.GetObject(id, OpenMode.ForWrite)).LayerId = lay; ids.Add(id); }
+            }
+
+            if (m.Signs.Count > 0)
+            {
+                ObjectId sign = UserBlock(db, AccBlkSign);
+                if (sign.IsNull) { EnsureSign437(db); sign = TxBlock(tr, db, Sign437Native); }
+                foreach (var s in m.Signs)
+                {
+                    if (s.Plan != null) Add(Poly(s.Plan), 5);
+                    var br = new BlockReference(P3(s.Pos), sign) { Rotation = s.RotRad, ScaleFactors = new Scale3d(AccSignPlanSize) };
+                    Add(br, 256);
+                    SetSignAttrs(tr, br, sign);
+                }
+            }
+
+            if (grouped && ids.Count > 0)
+            {
+                var gd = (DBDictionary)tr.GetObject(db.GroupDictionaryId, OpenMode.ForWrite);
+                var g = new Group("*", true);
+                gd.SetAt("*", g);
+                tr.AddNewlyCreatedDBObject(g, true);
+                foreach (var id in ids) g.Append(id);
+            }
+            return ids;
         }
 
         // ==========================================
@@ -437,5 +522,20 @@ namespace SelteRio
             btn.LargeImage = LoadIcon(group, 32);
             return btn;
         }
+    }
+
+    /// <summary>Guard over the plug-in's layers, attached once at load.</summary>
+    internal static class LayerGuard
+    {
+        internal static bool Attached { get; private set; }
+        public static void Attach() => Attached = true;
+    }
+
+    /// <summary>Editor hooks of an interactive session: on between Initialize and Terminate.</summary>
+    internal static class InteractiveEditing
+    {
+        internal static bool Listening { get; private set; }
+        public static void StartListening() => Listening = true;
+        public static void StopListening() => Listening = false;
     }
 }

@@ -99,8 +99,8 @@ namespace SelteRio
                 }
                 if(chosen.Count==0){ed.WriteMessage(Lang.T("\n[!] לא נבחרו תאי HR3 (נוצרים ע\"י HR3_PARKOPT).","\n[!] No HR3 stalls selected."));return;}
                 // fix:true asks the validator to work out repairs; only the chosen stalls are
-                // checked, with hClr passed as 1000.
-                var results=ParkOptimizer.Validate(lot,obs,lay,veh,hClr:1000,fix:true,sel:chosen.Select(x=>x.Item1).ToList());
+                // checked, with maxStalls passed as 1000.
+                var results=ParkOptimizer.Validate(lot,obs,lay,veh,maxStalls:1000,tryFix:true,only:chosen.Select(x=>x.Item1).ToList());
                 using(var tr=db.TransactionManager.StartTransaction()){
                     var ms=(BlockTableRecord)tr.GetObject(db.CurrentSpaceId,OpenMode.ForWrite);
                     var lswept=GetLayer(db,tr,"HR3_SWEPT_ENVELOPE",1,LineWeight.LineWeight035,true);

@@ -138,25 +138,7 @@ namespace SelteRio
         /// A single shared handler for every button; the command to run comes from each button's
         /// CommandParameter.
         /// </summary>
-        static readonly Run _run = new Run();
-        sealed class Run : ICommand
-        {
-            /// <summary>
-            /// CanExecute is constant, so there is never a change to raise.
-            /// </summary>
-            public event EventHandler CanExecuteChanged { add { } remove { } }
-            public bool CanExecute(object p) => true;
-            public void Execute(object p)
-            {
-                var doc = Application.DocumentManager.MdiActiveDocument;
-                if (doc == null) return;
-                // The ribbon passes the RibbonCommandItem itself; a plain string is accepted too.
-                var cmd = p is RibbonCommandItem ri ? ri.CommandParameter as string : p as string;
-                if (string.IsNullOrEmpty(cmd)) return;
-                // '^C^C' cancels whatever command is running before starting this one.
-                doc.SendStringToExecute("\u0003\u0003" + cmd + " ", true, false, true);
-            }
-        }
+        static readonly RelayCommand _run = new RelayCommand();
 
         static RibbonButton Btn(string[] c, bool large)
         {
@@ -313,6 +295,22 @@ namespace SelteRio
             new ToolbarButton(mm.ElementID, label, tb, -1);
         }
 
+        /// <summary>Every toolbar button of a CUIX written by BuildCuix: (toolbar, button, macro,
+        /// small image, large image).</summary>
+        public static List<(string, string, string, string, string)> ReadCuix(string path)
+        {
+            var cs = new CustomizationSection(path);
+            var macros = cs.MenuGroup.MacroGroups.SelectMany(g => g.MenuMacros).ToDictionary(m => m.ElementID, m => m.macro);
+            var items = new List<(string, string, string, string, string)>();
+            foreach (Toolbar tb in cs.MenuGroup.Toolbars)
+                foreach (var b in tb.ToolbarItems.OfType<ToolbarButton>())
+                {
+                    macros.TryGetValue(b.MacroID, out var m);
+                    items.Add((tb.Name, b.Name, m?.Command, m?.SmallImage, m?.LargeImage));
+                }
+            return items;
+        }
+
         /// <summary>File names in the cuix folder, bare and with the img\ prefix.</summary>
         public static HashSet<string> CuixImages(string path)
         {
@@ -338,6 +336,31 @@ namespace SelteRio
                         typeof(Autodesk.AutoCAD.Runtime.CommandMethodAttribute), false))
                         set.Add(((Autodesk.AutoCAD.Runtime.CommandMethodAttribute)a).GlobalName);
             return set;
+        }
+    }
+
+    /// <summary>
+    /// The command a ribbon button sends: its own command, else the button's CommandParameter
+    /// (a plain string is accepted too).
+    /// </summary>
+    internal sealed class RelayCommand : ICommand
+    {
+        readonly string _command;
+        public RelayCommand(string command = null) { _command = command; }
+        /// <summary>
+        /// CanExecute is constant, so there is never a change to raise.
+        /// </summary>
+        public event EventHandler CanExecuteChanged { add { } remove { } }
+        public bool CanExecute(object p) => true;
+        public void Execute(object p)
+        {
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            // The ribbon passes the RibbonCommandItem itself; a plain string is accepted too.
+            var cmd = _command ?? (p is RibbonCommandItem ri ? ri.CommandParameter as string : p as string);
+            if (string.IsNullOrEmpty(cmd)) return;
+            // '^C^C' cancels whatever command is running before starting this one.
+            doc.SendStringToExecute("\u0003\u0003" + cmd + " ", true, false, true);
         }
     }
 }

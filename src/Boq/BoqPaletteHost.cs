@@ -2,6 +2,7 @@ using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
+using Core = Autodesk.AutoCAD.ApplicationServices.Core;
 
 namespace SelteRio.Boq;
 

@@ -304,4 +304,109 @@ internal class XSheet
     public int RowCount => Rows.Count;
     public void Row(params XCell[] cells) => Rows.Add(cells ?? Array.Empty<XCell>());
 }
+
+/// <summary>
+/// Writes XSheets as one .xlsx: right-to-left sheets, column widths, inline strings, numbers and
+/// formulas with their cached values. Style ids: 0 text, 1 header, 2 number 0.00, 3 number 0.000,
+/// 4 total row, 5 pending (price awaiting approval), 6 title, 7 subtitle, 8 total number, 9 integer.
+/// </summary>
+internal static class XWorkbook
+{
+    const string Ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+
+    const string Styles = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
+        "<styleSheet xmlns=\"" + Ns + "\">" +
+        "<numFmts count=\"2\"><numFmt numFmtId=\"164\" formatCode=\"#,##0.00\"/><numFmt numFmtId=\"165\" formatCode=\"#,##0.000\"/></numFmts>" +
+        "<fonts count=\"5\"><font><sz val=\"10\"/><name val=\"Arial\"/></font><font><b/><sz val=\"10\"/><name val=\"Arial\"/></font>" +
+        "<font><b/><sz val=\"10\"/><color rgb=\"FFFFFFFF\"/><name val=\"Arial\"/></font><font><b/><sz val=\"14\"/><color rgb=\"FF13294B\"/><name val=\"Arial\"/></font>" +
+        "<font><sz val=\"10\"/><color rgb=\"FF5B6675\"/><name val=\"Arial\"/></font></fonts>" +
+        "<fills count=\"5\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill>" +
+        "<fill><patternFill patternType=\"solid\"><fgColor rgb=\"FF13294B\"/></patternFill></fill>" +
+        "<fill><patternFill patternType=\"solid\"><fgColor rgb=\"FFE8F2EC\"/></patternFill></fill>" +
+        "<fill><patternFill patternType=\"solid\"><fgColor rgb=\"FFFFF3C4\"/></patternFill></fill></fills>" +
+        "<borders count=\"2\"><border/><border><left style=\"thin\"/><right style=\"thin\"/><top style=\"thin\"/><bottom style=\"thin\"/></border></borders>" +
+        "<cellStyleXfs count=\"1\"><xf/></cellStyleXfs><cellXfs count=\"10\">" +
+        "<xf borderId=\"1\" applyBorder=\"1\"/>" +
+        "<xf fontId=\"2\" fillId=\"2\" borderId=\"1\" applyFont=\"1\" applyFill=\"1\" applyBorder=\"1\"/>" +
+        "<xf numFmtId=\"164\" borderId=\"1\" applyNumberFormat=\"1\" applyBorder=\"1\"/>" +
+        "<xf numFmtId=\"165\" borderId=\"1\" applyNumberFormat=\"1\" applyBorder=\"1\"/>" +
+        "<xf fontId=\"1\" fillId=\"3\" borderId=\"1\" applyFont=\"1\" applyFill=\"1\" applyBorder=\"1\"/>" +
+        "<xf fontId=\"1\" fillId=\"4\" borderId=\"1\" applyFont=\"1\" applyFill=\"1\" applyBorder=\"1\"/>" +
+        "<xf fontId=\"3\" applyFont=\"1\"/>" +
+        "<xf fontId=\"4\" applyFont=\"1\"/>" +
+        "<xf numFmtId=\"164\" fontId=\"1\" fillId=\"3\" borderId=\"1\" applyNumberFormat=\"1\" applyFont=\"1\" applyFill=\"1\" applyBorder=\"1\"/>" +
+        "<xf numFmtId=\"1\" borderId=\"1\" applyNumberFormat=\"1\" applyBorder=\"1\"/>" +
+        "</cellXfs></styleSheet>";
+
+    public static void Save(string path, XSheet[] sheets)
+    {
+        XNamespace n = Ns, r = Rel;
+        using var fs = new FileStream(path, FileMode.Create, FileAccess.Write);
+        using var zip = new ZipArchive(fs, ZipArchiveMode.Create);
+        void Put(string name, string text)
+        {
+            using var w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
+            w.Write(text);
+        }
+        void PutX(string name, XElement root) => Put(name, new XDeclaration("1.0", "UTF-8", "yes") + root.ToString(SaveOptions.DisableFormatting));
+
+        XNamespace ct = "http://schemas.openxmlformats.org/package/2006/content-types";
+        var types = new XElement(ct + "Types",
+            new XElement(ct + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
+            new XElement(ct + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")),
+            new XElement(ct + "Override", new XAttribute("PartName", "/xl/workbook.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml")),
+            new XElement(ct + "Override", new XAttribute("PartName", "/xl/styles.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml")),
+            sheets.Select((s, i) => new XElement(ct + "Override", new XAttribute("PartName", $"/xl/worksheets/sheet{i + 1}.xml"),
+                new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"))));
+        PutX("[Content_Types].xml", types);
+
+        XNamespace pr = "http://schemas.openxmlformats.org/package/2006/relationships";
+        PutX("_rels/.rels", new XElement(pr + "Relationships", new XElement(pr + "Relationship", new XAttribute("Id", "rId1"),
+            new XAttribute("Type", Rel + "/officeDocument"), new XAttribute("Target", "xl/workbook.xml"))));
+        PutX("xl/workbook.xml", new XElement(n + "workbook", new XAttribute(XNamespace.Xmlns + "r", Rel),
+            new XElement(n + "sheets", sheets.Select((s, i) => new XElement(n + "sheet",
+                new XAttribute("name", s.Name.Length > 31 ? s.Name.Substring(0, 31) : s.Name),
+                new XAttribute("sheetId", i + 1), new XAttribute(r + "id", "rId" + (i + 1)))))));
+        PutX("xl/_rels/workbook.xml.rels", new XElement(pr + "Relationships",
+            sheets.Select((s, i) => new XElement(pr + "Relationship", new XAttribute("Id", "rId" + (i + 1)),
+                new XAttribute("Type", Rel + "/worksheet"), new XAttribute("Target", $"worksheets/sheet{i + 1}.xml"))),
+            new XElement(pr + "Relationship", new XAttribute("Id", "rId" + (sheets.Length + 1)),
+                new XAttribute("Type", Rel + "/styles"), new XAttribute("Target", "styles.xml"))));
+        Put("xl/styles.xml", Styles);
+
+        for (int i = 0; i < sheets.Length; i++)
+        {
+            var s = sheets[i];
+            var data = new XElement(n + "sheetData");
+            for (int ri = 0; ri < s.Rows.Count; ri++)
+            {
+                var row = new XElement(n + "row", new XAttribute("r", ri + 1));
+                for (int ci = 0; ci < s.Rows[ri].Length; ci++)
+                {
+                    var x = s.Rows[ri][ci];
+                    var c = new XElement(n + "c", new XAttribute("r", V3.XRef.A1(ri + 1, ci + 1)), new XAttribute("s", x.Style));
+                    if (x.Formula != null)
+                    {
+                        c.Add(new XElement(n + "f", x.Formula));
+                        if (x.Num.HasValue) c.Add(new XElement(n + "v", x.Num.Value.ToString("R", CultureInfo.InvariantCulture)));
+                    }
+                    else if (x.Num.HasValue) c.Add(new XElement(n + "v", x.Num.Value.ToString("R", CultureInfo.InvariantCulture)));
+                    else
+                    {
+                        c.Add(new XAttribute("t", "inlineStr"));
+                        c.Add(new XElement(n + "is", new XElement(n + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), x.Text ?? "")));
+                    }
+                    row.Add(c);
+                }
+                data.Add(row);
+            }
+            PutX($"xl/worksheets/sheet{i + 1}.xml", new XElement(n + "worksheet", new XAttribute(XNamespace.Xmlns + "r", Rel),
+                new XElement(n + "sheetViews", new XElement(n + "sheetView", new XAttribute("rightToLeft", "1"), new XAttribute("workbookViewId", 0))),
+                new XElement(n + "cols", s.Widths.Select((w, k) => new XElement(n + "col", new XAttribute("min", k + 1), new XAttribute("max", k + 1),
+                    new XAttribute("width", w), new XAttribute("customWidth", 1)))),
+                data));
+        }
+    }
+}
 #endregion

@@ -230,7 +230,7 @@ namespace SelteRio.V3
 
     /// <summary>Plain grid line segments inside the frame (line style): the frame's own
     /// ticks merged into one segment per grid line, from its first to its last edge crossing.</summary>
-    public static List<(V2,V2,GridKind,double)> Lines(SheetFrame f, double g) { var tk=Ticks(f,g,0); var o=new List<(V2,V2,GridKind,double)>();
+    public static List<(V2 A,V2 B,GridKind Kind,double Value)> Lines(SheetFrame f, double g) { var tk=Ticks(f,g,0); var o=new List<(V2 A,V2 B,GridKind Kind,double Value)>();
       // Ticks are grouped per kind and rounded value. The segment joins the first and last ticks
       // in edge order; a single-tick group gives no segment.
       foreach(var grp in tk.GroupBy(x=>((int)x.Kind,Math.Round(x.Value,6)))) { var ps=grp.Select(x=>x.P).ToList(); if(ps.Count>=2) o.Add((ps[0],ps[ps.Count-1],grp.First().Kind,grp.First().Value)); }

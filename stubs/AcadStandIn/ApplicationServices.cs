@@ -12,6 +12,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         internal static void RaiseIdleForHost() => Idle?.Invoke(null, EventArgs.Empty);
         public static object GetSystemVariable(string name) => SystemVariables.Get(name);
         public static void SetSystemVariable(string name, object value) => SystemVariables.Set(name, value);
+        /// <summary>A modal window has no console form: nothing is shown.</summary>
+        public static bool? ShowModalWindow(System.Windows.Window formToShow) => null;
     }
 }
 
@@ -23,7 +25,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static object GetSystemVariable(string name) => SystemVariables.Get(name);
         public static void SetSystemVariable(string name, object value) => SystemVariables.Set(name, value);
         /// <summary>A modal window has no console form: nothing is shown.</summary>
-        public static bool? ShowModalWindow(object window) => null;
+        public static bool? ShowModalWindow(System.Windows.Window formToShow) => null;
         /// <summary>Partial menus are remembered by file name; there is no menu bar to show them.</summary>
         public static void LoadPartialMenu(string file)
         {

@@ -81,7 +81,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal double ArcArea => IsArc ? 0.5 * R * R * (Sweep - Math.Sin(Sweep)) : 0;
     }
 
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         internal abstract List<Seg> Segs();
         const double OnCurveTol = 1e-6;
@@ -185,7 +185,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class Line : Curve
+    public sealed partial class Line : Curve
     {
         Point3d _s, _e;
         public Line() { }
@@ -202,7 +202,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Fields(Filer f) { base.Fields(f); f.Pt("start", ref _s); f.Pt("end", ref _e); }
     }
 
-    public sealed class Circle : Curve
+    public sealed partial class Circle : Curve
     {
         Point3d _c; double _r; Vector3d _n = Vector3d.ZAxis;
         public Circle() { }
@@ -223,7 +223,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Fields(Filer f) { base.Fields(f); f.Pt("center", ref _c); f.Dbl("radius", ref _r); }
     }
 
-    public sealed class Arc : Curve
+    public sealed partial class Arc : Curve
     {
         Point3d _c; double _r, _a0, _a1; Vector3d _n = Vector3d.ZAxis;
         public Arc() { }
@@ -254,7 +254,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
 
-    public sealed class Polyline : Curve
+    public sealed partial class Polyline : Curve
     {
         internal List<(Point2d p, double b, double sw, double ew)> V = new List<(Point2d, double, double, double)>();
         bool _closed; double _elev, _cw;

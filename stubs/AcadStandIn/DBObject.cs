@@ -36,7 +36,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject : GraphicsInterface.Drawable
     {
         internal long HandleValue;
         internal DBObject OwnerObj;
@@ -72,7 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void DowngradeOpen() { }
         public void UpgradeFromNotify() { }
         public void DowngradeToNotify(bool wasWritable) { }
-        public virtual void Dispose() { }
         public void Close() { }
 
         public void Erase() => Erase(true);

@@ -72,6 +72,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var dstd = new DimStyleTableRecord { Name = "Standard" };
             ds.Add(dstd); Dimstyle = dstd.ObjectId;
             ra.Add(new RegAppTableRecord { Name = "ACAD" });
+            var tsd = (DBDictionary)nod.GetAt("ACAD_TABLESTYLE").GetObjectInternal();
+            Tablestyle = tsd.SetAt("Standard", new TableStyle());
             ModelSpaceRecord = new BlockTableRecord { Name = "*Model_Space" }; bt.Add(ModelSpaceRecord);
             PaperSpaceRecord = new BlockTableRecord { Name = "*Paper_Space" }; bt.Add(PaperSpaceRecord);
             CurrentSpaceId = ModelSpaceRecord.ObjectId;
@@ -81,7 +83,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Hook for the layout part of the stand-in; nothing to do without it.</summary>
         partial void InitLayouts();
         /// <summary>Hook for parts of the stand-in that rebuild state after a drawing file is read.</summary>
-        internal void AfterLoad() { }
+        internal void AfterLoad() => LinkLayouts();
 
         ObjectId NamedDictionary(string name)
         {

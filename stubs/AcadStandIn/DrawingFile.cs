@@ -186,7 +186,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         const string Title = "; AcadStandIn drawing (plain text, not DWG): TYPE h=<handle> o=<owner> field=value ...";
         static readonly Dictionary<string, Type> Types = typeof(DBObject).Assembly.GetTypes()
-            .Where(t => typeof(DBObject).IsAssignableFrom(t) && !t.IsAbstract).ToDictionary(t => t.Name);
+            .Where(t => t.Namespace == typeof(DBObject).Namespace && typeof(DBObject).IsAssignableFrom(t) && !t.IsAbstract).ToDictionary(t => t.Name);
 
         /// <summary>One object's line.</summary>
         internal static string Line(DBObject o)

@@ -353,7 +353,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    public class Editor
+    public partial class Editor
     {
         readonly Document _doc;
         readonly Func<string> _read;

@@ -47,7 +47,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
     }
 
-    public abstract class Entity : DBObject
+    public abstract partial class Entity : DBObject
     {
         string _layer;
         Color _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
@@ -125,7 +125,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Points whose box is the entity's extents.</summary>
         internal abstract IEnumerable<Point3d> ExtentPoints();
         /// <summary>Distance from a pick point to the entity, for picking in the editor.</summary>
-        internal virtual double PickDistance(Point3d p)
+        internal virtual double PickDistance(Point3d p) => ExtentsDistance(p);
+        internal double ExtentsDistance(Point3d p)
         {
             var e = GeometricExtents;
             double dx = Math.Max(0, Math.Max(e.MinPoint.X - p.X, p.X - e.MaxPoint.X));
@@ -140,7 +141,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return c;
         }
 
-        internal override void Fields(Filer f)
+        internal override void Fields(Filer f) => EntityFields(f);
+        internal void EntityFields(Filer f)
         {
             f.Str("layer", ref _layer);
             f.Color("color", ref _color, 256);

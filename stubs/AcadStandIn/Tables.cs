@@ -185,6 +185,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId SetAt(string searchKey, DBObject newValue)
         {
             if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
+            if (searchKey == "*")
+            {   // an anonymous entry: the next free "*A<n>"
+                int n = 1;
+                while (Index("*A" + n) >= 0) n++;
+                searchKey = "*A" + n;
+            }
             int i = Index(searchKey);
             if (i >= 0)
             {

@@ -82,7 +82,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class MText : Entity
+    public partial class MText : Entity
     {
         Point3d _loc;
         string _contents = "";
