@@ -151,11 +151,18 @@ namespace SelteRio
             catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray()!; }
             foreach (var t in types)
                 foreach (var m in t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
-                    foreach (CommandMethodAttribute a in m.GetCustomAttributes(typeof(CommandMethodAttribute), false))
+                    foreach (CommandMethodAttribute a in CommandAttributes(m))
                         if (!string.IsNullOrEmpty(a.GlobalName) && !Exempt.Contains(a.GlobalName))
                             _gated.Add(a.GlobalName);
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager
                 .DocumentLockModeChanged += OnLockModeChanged;
+        }
+
+        /// <summary>A method whose signature names a type that cannot load here (WPF under Mono) is no command.</summary>
+        private static object[] CommandAttributes(MethodInfo m)
+        {
+            try { return m.GetCustomAttributes(typeof(CommandMethodAttribute), false); }
+            catch (System.Exception) { return new object[0]; }
         }
 
         private static void OnLockModeChanged(object sender, DocumentLockModeChangedEventArgs e)

@@ -7,29 +7,10 @@ namespace SelteRio.Tests;
 /// its four stores and its licence folder pointed at a temporary place.</summary>
 public sealed class LicenseCoreTests : IDisposable
 {
-    static readonly DateTime T0 = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "selterio-lic-" + Guid.NewGuid().ToString("N"));
-    DateTime _now = T0;
+    static readonly DateTime T0 = TrialStores.T0;
+    readonly TrialStores _stores = new TrialStores();
 
-    public LicenseCoreTests()
-    {
-        Directory.CreateDirectory(_dir);
-        string tag = Path.GetFileName(_dir);
-        LicenseCore.RegMain = @"Software\SelteRioTests\" + tag + @"\Main";
-        LicenseCore.RegAlt = @"Software\SelteRioTests\" + tag + @"\Alt";
-        LicenseCore.FileA = Path.Combine(_dir, "a", "state.dat");
-        LicenseCore.FileB = Path.Combine(_dir, "b", "state.dat");
-        LicenseCore.MachineIdOverride = "A1B2C3D4E5F6";
-        LicenseCore.UtcNow = () => _now;
-        LicenseFile.Dirs = () => new[] { Path.Combine(_dir, "lic") };
-    }
-
-    public void Dispose()
-    {
-        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\SelteRioTests\" + Path.GetFileName(_dir), false); } catch { }
-        try { Directory.Delete(_dir, true); } catch { }
-        LicenseCore.UtcNow = () => DateTime.UtcNow;
-    }
+    public void Dispose() => _stores.Dispose();
 
     [Fact]
     public void FreshMachineStartsTheTrialAndCountsWholeDays()
@@ -39,7 +20,7 @@ public sealed class LicenseCoreTests : IDisposable
         Assert.Equal(14, first.TrialDaysLeft);
         Assert.True(first.Allowed);
 
-        _now = T0.AddDays(5.9);
+        _stores.Now = T0.AddDays(5.9);
         var later = LicenseCore.Evaluate();
         Assert.Equal(5, later.TrialDaysUsed);
         Assert.Equal(9, later.TrialDaysLeft);
@@ -50,9 +31,9 @@ public sealed class LicenseCoreTests : IDisposable
     public void AfterFourteenDaysTheTrialBlocks()
     {
         LicenseCore.Evaluate();
-        _now = T0.AddDays(13.99);
+        _stores.Now = T0.AddDays(13.99);
         Assert.Equal(LicState.Trial, LicenseCore.Evaluate().State);
-        _now = T0.AddDays(14);
+        _stores.Now = T0.AddDays(14);
         var over = LicenseCore.Evaluate();
         Assert.Equal(LicState.TrialExpired, over.State);
         Assert.Equal(0, over.TrialDaysLeft);
@@ -64,19 +45,19 @@ public sealed class LicenseCoreTests : IDisposable
     [Fact]
     public void ClockSetBackMoreThanTwoDaysCountsAsRolledBack()
     {
-        _now = T0.AddDays(6);
+        _stores.Now = T0.AddDays(6);
         LicenseCore.Evaluate();
-        _now = T0.AddDays(5);           // a day back: tolerated, days are counted from the last seen time
+        _stores.Now = T0.AddDays(5);           // a day back: tolerated, days are counted from the last seen time
         var tolerated = LicenseCore.Evaluate();
         Assert.Equal(LicState.Trial, tolerated.State);
         Assert.Equal(14, tolerated.TrialDaysLeft + tolerated.TrialDaysUsed);
 
-        _now = T0.AddDays(3.5);         // two and a half days behind the last seen time
+        _stores.Now = T0.AddDays(3.5);         // two and a half days behind the last seen time
         var back = LicenseCore.Evaluate();
         Assert.Equal(LicState.ClockRolledBack, back.State);
         Assert.False(back.Allowed);
 
-        _now = T0.AddDays(6.5);         // the clock put right again
+        _stores.Now = T0.AddDays(6.5);         // the clock put right again
         Assert.Equal(LicState.Trial, LicenseCore.Evaluate().State);
     }
 
@@ -84,14 +65,14 @@ public sealed class LicenseCoreTests : IDisposable
     public void DeletedStoresAreRestoredFromTheOthers()
     {
         LicenseCore.Evaluate();
-        _now = T0.AddDays(4);
+        _stores.Now = T0.AddDays(4);
         LicenseCore.Evaluate();
         File.Delete(LicenseCore.FileA);
         File.Delete(LicenseCore.FileB);
         Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(LicenseCore.RegAlt, false);
         Assert.Equal(1, LicenseCore.ValidStoreCount());
 
-        _now = T0.AddDays(4.5);
+        _stores.Now = T0.AddDays(4.5);
         var after = LicenseCore.Evaluate();
         Assert.Equal(4, after.TrialDaysUsed);   // the first run survives in the remaining store
         Assert.Equal(4, LicenseCore.ValidStoreCount());
@@ -130,7 +111,7 @@ public sealed class LicenseCoreTests : IDisposable
         Assert.Equal("not an ELTAVEX Pro Suite licence file", err);
 
         // a forged file in the licence folder is reported and leaves the trial in force
-        string licDir = Path.Combine(_dir, "lic");
+        string licDir = Path.Combine(_stores.Dir, "lic");
         Directory.CreateDirectory(licDir);
         File.WriteAllText(Path.Combine(licDir, "forged.lic"), Unsigned + "Signature=" + Convert.ToBase64String(new byte[64]) + "\n");
         var problems = new List<string>();
