@@ -88,7 +88,7 @@ namespace SelteRio
                             Vector3d perp = new Vector3d(-dir.Y, dir.X, 0.0);
                             // The second arrow is turned by π, so the two lanes point in opposite
                             // directions.
-                            double angle = Vector3d.XAxis.GetAngleTo(dir, Vector3d.ZAxis); if (dir.Y < 0) angle = -angle; double angleBack = angle + Math.PI;
+                            double angle = Vector3d.XAxis.GetAngleTo(dir, Vector3d.ZAxis); double angleBack = angle + Math.PI;
 
                             // arrow1 sits on the left of the drawing direction and points forward.
                             // arrow2, mirrored on the right, points back.
@@ -111,7 +111,7 @@ namespace SelteRio
                         {
                             double dist = i * spacing; if (dist >= totalLength - 1.0) continue;
                             Point3d pt = curve.GetPointAtDist(dist); Vector3d dir = curve.GetFirstDerivative(curve.GetParameterAtPoint(pt)).GetNormal();
-                            double angle = Vector3d.XAxis.GetAngleTo(dir, Vector3d.ZAxis); if (dir.Y < 0) angle = -angle;
+                            double angle = Vector3d.XAxis.GetAngleTo(dir, Vector3d.ZAxis);
 
                             BlockReference arrow = new BlockReference(pt, arrowBtrId) { Rotation = angle, ScaleFactors = new Scale3d(MainApp.GlobalScale) };
                             arrow.LayerId = layId;

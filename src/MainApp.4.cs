@@ -94,11 +94,8 @@ namespace SelteRio
                         var sideVec = (ppRes.Value - p).GetNormal();
                         if (stallNormal.DotProduct(sideVec) < 0) stallNormal = -stallNormal;
 
-                        // GetAngleTo about the Z axis already yields a signed angle in the range 0
-                        // to 2π, and the extra negation when tangent.Y is negative changes that
-                        // value.
+                        // GetAngleTo about the Z axis already yields the full angle, 0 to 2π.
                         double angle = Vector3d.XAxis.GetAngleTo(tangent, Vector3d.ZAxis);
-                        if (tangent.Y < 0) angle = -angle;
 
                         // The rectangle's base point is placed half a unit back along the tangent
                         // from the midpoint.

@@ -73,6 +73,8 @@ namespace SelteRio
                         new V2(basePt.X, basePt.Y), new V2(dirWTa.X, dirWTa.Y), new V2(dirL.X, dirL.Y),
                         takenotW, zebraAt, cl, cl >= 5.999999, cl - openEnd, false, 0.5);
                     List<ObjectId> markIds = DrawAccMarking(db, tr, btr, markNotes, true);
+                    // The bays follow the outline in the marking; each counts as an accessible stall in DDP_TABLE_PRO.
+                    for (int i = 1; i <= markNotes.Bays.Count; i++) MarkData(db, tr, (Entity)tr.GetObject(markIds[i], OpenMode.ForWrite), "Accessible");
                     // zebra run anchor = start of the access aisle
                     Point3d zebraRun = (isComb || isRight) ? basePt + dirWTa * cw : basePt;
 

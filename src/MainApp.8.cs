@@ -124,7 +124,6 @@ namespace SelteRio
                                     // along the curve.
                                     Autodesk.AutoCAD.Geometry.Vector3d dir = rowCurve.GetPointAtDist(startDist + barLength) - p1;
                                     double ang = Autodesk.AutoCAD.Geometry.Vector3d.XAxis.GetAngleTo(dir, Autodesk.AutoCAD.Geometry.Vector3d.ZAxis);
-                                    if (dir.Y < 0) ang = -ang;
                                     Autodesk.AutoCAD.Geometry.Point3d mid = p1 + dir / 2;
                                     // The rectangle is built at the origin and then moved so that
                                     // it lands on the chord's midpoint.

@@ -139,7 +139,6 @@ namespace SelteRio
                     // dy is the rotation applied to the base, stripe and triangles, so all of them
                     // follow the picked bump line.
                     double dy = Vector3d.XAxis.GetAngleTo(dirW, Vector3d.ZAxis);
-                    if (dirW.Y < 0) dy = -dy;
 
                     // Errors while building the geometry are only logged here. The transaction is
                     // still committed below, so whatever was drawn before the failure stays in the

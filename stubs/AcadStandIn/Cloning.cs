@@ -147,7 +147,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (exists) table[r.Name].GetObjectInternal().Erase();
             var copy = (SymbolTableRecord)r.Clone();
-            if (copy is BlockTableRecord cb) cb.EntityList.Clear();
             if (copy is LayerTableRecord cl && r is LayerTableRecord sl)
             {
                 var srcLt = sl.LinetypeObjectId.Obj as SymbolTableRecord;

@@ -83,7 +83,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Hook for the layout part of the stand-in; nothing to do without it.</summary>
         partial void InitLayouts();
         /// <summary>Hook for parts of the stand-in that rebuild state after a drawing file is read.</summary>
-        internal void AfterLoad() => LinkLayouts();
+        internal void AfterLoad()
+        {
+            // a hand-written drawing may leave out the layouts and the table style
+            var nod = (DBDictionary)NamedObjectsDictionaryId.GetObjectInternal();
+            foreach (var n in new[] { "ACAD_GROUP", "ACAD_LAYOUT", "ACAD_PLOTSETTINGS", "ACAD_TABLESTYLE" })
+                if (!nod.Contains(n)) nod.SetAt(n, new DBDictionary());
+            var tsd = (DBDictionary)nod.GetAt("ACAD_TABLESTYLE").GetObjectInternal();
+            if (Tablestyle.IsNull) Tablestyle = tsd.Contains("Standard") ? tsd.GetAt("Standard") : tsd.SetAt("Standard", new TableStyle());
+            if (((DBDictionary)LayoutDictionaryId.GetObjectInternal()).Count == 0) InitLayouts();
+            LinkLayouts();
+        }
 
         ObjectId NamedDictionary(string name)
         {

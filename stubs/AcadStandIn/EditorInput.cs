@@ -421,12 +421,15 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptDoubleResult GetDouble(string message) => GetDouble(new PromptDoubleOptions(message));
         public PromptDoubleResult GetDouble(PromptDoubleOptions o) => Numeric(o, x => x, () => o.DefaultValue);
         public PromptDoubleResult GetDistance(string message) => GetDistance(new PromptDistanceOptions(message));
-        public PromptDoubleResult GetDistance(PromptDistanceOptions o) => Numeric(o, x => x, () => o.DefaultValue);
+        public PromptDoubleResult GetDistance(PromptDistanceOptions o) => Numeric(o, x => x, () => o.DefaultValue,
+            o.UseBasePoint ? p => p.DistanceTo(o.BasePoint) : (Func<Point3d, double>)null);
         public PromptDoubleResult GetAngle(string message) => GetAngle(new PromptAngleOptions(message));
         /// <summary>The answer is in degrees; the result in radians.</summary>
-        public PromptDoubleResult GetAngle(PromptAngleOptions o) => Numeric(o, x => x * Math.PI / 180, () => o.DefaultValue);
+        public PromptDoubleResult GetAngle(PromptAngleOptions o) => Numeric(o, x => x * Math.PI / 180, () => o.DefaultValue,
+            o.UseBasePoint ? p => Seg.Norm(Math.Atan2(p.Y - o.BasePoint.Y, p.X - o.BasePoint.X)) : (Func<Point3d, double>)null);
 
-        PromptDoubleResult Numeric(PromptNumericalOptions o, Func<double, double> conv, Func<double> def)
+        /// <summary>A number, or (where the prompt has a base point) a picked point measured from it.</summary>
+        PromptDoubleResult Numeric(PromptNumericalOptions o, Func<double, double> conv, Func<double> def, Func<Point3d, double> fromPoint = null)
         {
             while (true)
             {
@@ -437,6 +440,7 @@ namespace Autodesk.AutoCAD.EditorInput
                                              : new PromptDoubleResult(PromptStatus.None, "");
                 var kw = o.Keywords.Match(s.Trim());
                 if (kw != null) return new PromptDoubleResult(PromptStatus.Keyword, kw.GlobalName);
+                if (fromPoint != null && s.Contains(",") && TryPoint(s, out Point3d pick)) { _last = pick; return new PromptDoubleResult(PromptStatus.OK, null, fromPoint(pick)); }
                 if (!TryNum(s, out double d)) { Reject("Requires numeric value."); continue; }
                 if (d < 0 && !o.AllowNegative) { Reject("Value must be positive."); continue; }
                 if (d == 0 && !o.AllowZero) { Reject("Value must be nonzero."); continue; }
@@ -532,7 +536,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (!ok(e)) continue;
                 double d;
                 try { d = e.PickDistance(p); } catch { continue; }
-                if (d < bd) { bd = d; best = e; }
+                if (d <= bd) { bd = d; best = e; }   // on a tie the later (top-most) entity wins
             }
             return bd <= Aperture ? best : null;
         }

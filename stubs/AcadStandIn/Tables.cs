@@ -132,7 +132,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
-        internal readonly List<Entity> EntityList = new List<Entity>();
+        internal List<Entity> EntityList = new List<Entity>();
         Point3d _origin;
         string _comments = "";
         int _units;
@@ -161,6 +161,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void AttachLoaded(DBObject child, string key) { if (child is Entity e) EntityList.Add(e); else base.AttachLoaded(child, key); }
         internal IEnumerable<Entity> Entities() => EntityList.ToList();
         internal override IEnumerable<DBObject> OwnedObjects() => base.OwnedObjects().Concat(EntityList);
+        internal override void CloneFixup() { EntityList = new List<Entity>(); LayoutId = ObjectId.Null; }
         internal override void RemoveOwned(DBObject child) { base.RemoveOwned(child); EntityList.Remove(child as Entity); }
         public IEnumerator<ObjectId> GetEnumerator() => EntityList.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -78,3 +78,38 @@ sealed class TrialStores : IDisposable
         LicenseCore.UtcNow = () => DateTime.UtcNow;
     }
 }
+
+/// <summary>Small input drawings in the stand-in's text format: the standard tables, then the given lines
+/// (model space is owner 13, handles from 100 up are free).</summary>
+static class Drawing
+{
+    const string Tables = @"HEADER next=1000 insunits=6 clayer=#F textstyle=#10 celtype=#D dimstyle=#11 blocks=#1 layers=#2 styles=#3 linetypes=#4 regapps=#5 dimstyles=#6 nod=#7
+BlockTable h=1
+LayerTable h=2
+TextStyleTable h=3
+LinetypeTable h=4
+RegAppTable h=5
+DimStyleTable h=6
+DBDictionary h=7
+LinetypeTableRecord h=C o=4 name=""ByBlock""
+LinetypeTableRecord h=D o=4 name=""ByLayer""
+LinetypeTableRecord h=E o=4 name=""Continuous""
+LayerTableRecord h=F o=2 name=""0""
+TextStyleTableRecord h=10 o=3 name=""Standard"" file=""txt""
+DimStyleTableRecord h=11 o=6 name=""Standard""
+RegAppTableRecord h=12 o=5 name=""ACAD""
+BlockTableRecord h=13 o=1 name=""*Model_Space""
+BlockTableRecord h=14 o=1 name=""*Paper_Space""
+";
+
+    public static string Write(string home, string name, params string[] lines)
+    {
+        string path = Path.Combine(home, name);
+        File.WriteAllText(path, Tables + string.Join("\n", lines) + "\n");
+        return path;
+    }
+
+    /// <summary>The listing lines of one type (and, if given, on one layer).</summary>
+    public static List<string> Objects(string output, string type, string? layer = null) =>
+        output.Split('\n').Where(l => l.StartsWith(type + " ") && (layer == null || l.Contains("layer=\"" + layer + "\""))).ToList();
+}
