@@ -169,7 +169,7 @@ public sealed class ParkingTests
         Assert.Equal((2, 2.50, 0.35), (o[0].N, o[0].BayW, Math.Round(o[0].E, 9)));
         Assert.Equal(2.30, o[0].Remainder, 9);
         Assert.Equal(new[] { 2.85, 2.85 }, o[0].Widths.Select(w => Math.Round(w, 9)));
-        Assert.Equal((1, 4.90), (o[1].N, o[1].BayW));                     // one wide bay fills the span
+        Assert.Equal((1, 4.90), (o[1].N, Math.Round(o[1].BayW, 9)));      // one wide bay fills the span
         Assert.Equal(0, o[1].Remainder, 9);
         Assert.Empty(ParkRegs.ColumnOptions(2, 5.25, 3.0));               // no bay fits
         Assert.Empty(ParkRegs.ColumnOptions(1, 4.0, 8.0));                // aisle too narrow for level 1
