@@ -159,7 +159,7 @@ namespace SelteRio
         }
 
         /// <summary>A method whose signature names a type that cannot load here (WPF under Mono) is no command.</summary>
-        private static object[] CommandAttributes(MethodInfo m)
+        internal static object[] CommandAttributes(MethodInfo m)
         {
             try { return m.GetCustomAttributes(typeof(CommandMethodAttribute), false); }
             catch (System.Exception) { return new object[0]; }

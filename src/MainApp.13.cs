@@ -188,7 +188,13 @@ namespace SelteRio
             }
             // A true result means external help was opened, and the built-in window is skipped.
             if (UiV23.OpenHelp("")) return; // external help when available; else the window below
+            try { ShowHelpWpf(); } catch (System.Exception ex) { Log.Write(ex, "DDP_HELP window"); }
+        }
 
+        /// <summary>The built-in help window (WPF): kept in its own method so the console path never loads WPF.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ShowHelpWpf()
+        {
             System.Windows.Window wnd = new System.Windows.Window { Title = Lang.T("VellaTia - עזרה", "VellaTia - Help"), Width = 800, Height = 750, Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(245, 247, 250)), WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen };
             System.Windows.Controls.ScrollViewer scroll = new System.Windows.Controls.ScrollViewer { VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
             System.Windows.Controls.StackPanel sp = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(30) };

@@ -266,7 +266,7 @@ public partial class MainApp : IExtensionApplication
         // One .cuix carries menu + toolbars + workspace.
         var ed = Application.DocumentManager.MdiActiveDocument.Editor;
         string cx = UiV23.CuixPath;
-        if (cx == null) { ed.WriteMessage(Lang.T("\n[!] HRAM_SUITE.cuix לא נמצא.", "\n[!] HRAM_SUITE.cuix not found.")); return; }
+        if (cx == null) { ed.WriteMessage(Lang.T("\n[!] ELTAVEX_SUITE.cuix לא נמצא.", "\n[!] ELTAVEX_SUITE.cuix not found.")); return; }
         // In a console session the file is found but never loaded, because there is no menu UI to
         // load it into.
         if (IsHeadless) { ed.WriteMessage("\n[HRAM] toolbars file: " + System.IO.Path.GetFileName(cx) + " (load skipped in console)"); return; }
@@ -276,7 +276,7 @@ public partial class MainApp : IExtensionApplication
             // become forward slashes so the path survives inside the LISP string.
             try { Autodesk.AutoCAD.ApplicationServices.Application.LoadPartialMenu(cx); }
             catch { Application.DocumentManager.MdiActiveDocument.SendStringToExecute("(command \"_.CUILOAD\" \"" + cx.Replace("\\", "/") + "\") ", true, false, false); }
-            ed.WriteMessage(Lang.T("\n[HRAM] סרגלי הכלים נטענים. להסרה: CUIUNLOAD HRAM_SUITE.", "\n[HRAM] Loading toolbars. To remove: CUIUNLOAD HRAM_SUITE."));
+            ed.WriteMessage(Lang.T("\n[HRAM] סרגלי הכלים נטענים. להסרה: CUIUNLOAD ELTAVEX_SUITE.", "\n[HRAM] Loading toolbars. To remove: CUIUNLOAD ELTAVEX_SUITE."));
         }
         catch (System.Exception ex) { Log.Write(ex, "DDP_TOOLBARS"); }
     }

@@ -328,12 +328,15 @@ namespace SelteRio
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Scans every method, including non-public and instance ones, so commands declared
             // anywhere in the assembly are found.
-            foreach (var t in typeof(UiV23).Assembly.GetTypes())
+            // Types and methods that cannot load here (WPF under Mono) are no commands.
+            Type[] types;
+            try { types = typeof(UiV23).Assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            foreach (var t in types)
                 foreach (var m in t.GetMethods(System.Reflection.BindingFlags.Public |
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static |
                     System.Reflection.BindingFlags.Instance))
-                    foreach (var a in m.GetCustomAttributes(
-                        typeof(Autodesk.AutoCAD.Runtime.CommandMethodAttribute), false))
+                    foreach (var a in Licensing.CommandAttributes(m))
                         set.Add(((Autodesk.AutoCAD.Runtime.CommandMethodAttribute)a).GlobalName);
             return set;
         }

@@ -72,7 +72,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BlockReference() { }
         public BlockReference(Point3d position, ObjectId blockTableRecord) { _pos = position; _btr = blockTableRecord; }
         public Point3d Position { get => _pos; set => _pos = value; }
-        public double Rotation { get => _rot; set => _rot = value; }
+        public double Rotation { get => _rot; set => _rot = Seg.Norm(value); }
         public Scale3d ScaleFactors { get => _scale; set => _scale = value; }
         public Vector3d Normal { get => Vector3d.ZAxis; set { } }
         public ObjectId BlockTableRecord { get => _btr; set => _btr = value; }

@@ -38,7 +38,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d AlignmentPoint { get => _align; set => _align = value; }
         public string TextString { get => _text; set => _text = value ?? ""; }
         public double Height { get => _h; set => _h = value; }
-        public double Rotation { get => _rot; set => _rot = value; }
+        public double Rotation { get => _rot; set => _rot = Seg.Norm(value); }
         public double WidthFactor { get => _wf; set => _wf = value; }
         public double Oblique { get => _obl; set => _obl = value; }
         public Vector3d Normal { get => Vector3d.ZAxis; set { } }
@@ -96,7 +96,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double TextHeight { get => _h; set => _h = value; }
         public double Height { get => _h; set => _h = value; }
         public double Width { get => _w; set => _w = value; }
-        public double Rotation { get => _rot; set => _rot = value; }
+        public double Rotation { get => _rot; set => _rot = Seg.Norm(value); }
         public AttachmentPoint Attachment { get => (AttachmentPoint)_att; set => _att = (int)value; }
         public ObjectId TextStyleId { get => _style; set => _style = value; }
         public Vector3d Normal { get => Vector3d.ZAxis; set { } }
