@@ -112,12 +112,12 @@ public class BoqTemplate
         Items = new()
         {
             new() { Code = "01.01", Description = "מקום חניה לרכב פרטי", Unit = "יח'", Layer = "Elralia_Private", Calc = "COUNT" },
-            new() { Code = "01.02", Description = "מקום חניה נגיש", Unit = "יח'", Layer = "Elralia_Accessible", Calc = "COUNT" },
-            new() { Code = "01.03", Description = "מקום חניה לרכב תפעולי", Unit = "יח'", Layer = "Elralia_Oper", Calc = "COUNT" },
-            new() { Code = "01.04", Description = "חניית אופניים ואופנועים", Unit = "יח'", Layer = "Elralia_Bike,Elralia_Moto", Calc = "COUNT" },
+            new() { Code = "01.02", Description = "מקום חניה לרכב תפעולי", Unit = "יח'", Layer = "Elralia_Oper", Calc = "COUNT" },
+            new() { Code = "01.03", Description = "מקום חניה מפריסת HR3", Unit = "יח'", Layer = "HR3_STALL*", Calc = "COUNT" },
+            new() { Code = "01.04", Description = "שטח חניית אופניים ואופנועים", Unit = "מ\"ר", Layer = "Elralia_Bike,Elralia_Moto", Calc = "AREA" },
             new() { Code = "02.01", Description = "סימון צבע על הכביש", Unit = "מ'", Layer = "Elralia_RoadMarks*", Calc = "LENGTH" },
             new() { Code = "02.02", Description = "אבני שפה", Unit = "מ'", Layer = "Elralia_Ramp_Curbs,Elralia_Curb", Calc = "LENGTH" },
-            new() { Code = "03.01", Description = "עמוד תמרור", Unit = "יח'", Layer = "Elralia_Poles", Calc = "COUNT" },
+            new() { Code = "03.01", Description = "תמרור על עמוד", Unit = "יח'", Layer = "Elralia_Signs", Calc = "COUNT" },
             new() { Code = "04.01", Description = "ריצוף מוחשי", Unit = "מ\"ר", Layer = "Elralia_Tactile*", Calc = "AREA" },
             new() { Code = "05.01", Description = "קירות רמפה", Unit = "מ'", Layer = "Elralia_Ramp_Walls", Calc = "LENGTH" },
         }

@@ -111,5 +111,5 @@ BlockTableRecord h=14 o=1 name=""*Paper_Space""
 
     /// <summary>The listing lines of one type (and, if given, on one layer).</summary>
     public static List<string> Objects(string output, string type, string? layer = null) =>
-        output.Split('\n').Where(l => l.StartsWith(type + " ") && (layer == null || l.Contains("layer=\"" + layer + "\""))).ToList();
+        output.Split('\n').Where(l => l.StartsWith(type + " h=") && (layer == null || l.Contains("layer=\"" + layer + "\""))).ToList();
 }
