@@ -118,6 +118,33 @@ public sealed class OfficeBoqTests
     }
 
     [Fact]
+    public void BlocksAndHatchesAreAssignedAndRunsGroupByAlignmentOrRanges()
+    {
+        string home = Host.NewHome();
+        string[] more =
+        {
+            "BlockTableRecord h=110 o=1 name=\"TREE\"", "Circle h=111 o=110 radius=1",
+            "BlockReference h=105 o=13 block=#110 position=80,0",
+            "Hatch h=106 o=13 pattern=\"SOLID\" loops=[\"16|90,0;94,0;94,4;90,4\"]",
+            "Line h=107 o=13 start=0,-20 end=100,-20",
+        };
+        string dwg = Drawing.Write(home, "site.dwg", Site.Concat(more).ToArray());
+        string[] assign = { "HR3_BOQSET", "02.002", "Block", "TREE", "1", "HR3_BOQSET", "01.001", "Hatch", "SOLID", "1", "0.3",
+                            "HR3_BOQSET", "02.001", "Layer", "KERB", "1" };
+        string o = Host.Run(home, Import(Bill(home)).Concat(assign).Concat(new[]
+            { "HR3_BOQOUT", "Proj", "Builder", "7701", "Dana", "", "Alignment", "50,-20", "10", "0", "Auto", "No" }).ToArray(), dwg);
+        Assert.Contains("שויכו 1 אובייקטים לסעיף 02.002 (Count)", o);
+        Assert.Contains("01.001  מ\"ק  מצטבר 4.8", o);                           // 16 m² hatch x 0.3 m
+        Assert.Contains("קיבוץ Alignment", o);
+        System.Threading.Thread.Sleep(1100);
+        string ranges = Host.Run(home, Import(Bill(home)).Concat(assign).Concat(new[]
+            { "HR3_BOQOUT", "Proj", "Builder", "7701", "Dana", "", "Ranges", "200-218", "15,0", "", "Auto", "No" }).ToArray(), dwg);
+        Assert.Contains("חתכים 200–218: 1 ישויות משויכות עודכנו", ranges);            // the range is kept with an en dash
+        Assert.Contains("קיבוץ Ranges", ranges);
+        Assert.Equal(2, Directory.GetDirectories(home, "חישובי כמויות HR3 *").Length);
+    }
+
+    [Fact]
     public void QcGateAndSketchQcWorkOnTheRunFolder()
     {
         string home = Host.NewHome();
