@@ -28,7 +28,8 @@ public sealed class V3EngineTests
     public void SweptPathDrawsItsLayersWithAndWithoutObstacles()
     {
         string home = Host.NewHome(), saved = System.IO.Path.Combine(home, "out.dwg");
-        string o = RunOn(home, Path, "HR3_SWEPT", "SU-9", "10,0", "Forward", "0.3", "", "HR3S", "P", "30,0", "", "0", "20,1", "SAVEAS " + saved);
+        string o = RunOn(home, Path, "HR3_SWEPT", "SU-9", "10,0", "Forward", "-1", "0.3", "", "HR3S", "P", "30,0", "", "0", "20,1", "SAVEAS " + saved);
+        Assert.Contains("Value must be positive.", o);                                     // a negative clearance is asked again
         Assert.Contains("cmd=SWEPT veh=SU-9 rev=0", o);
         Assert.Contains("hits=0", o.Substring(0, o.IndexOf("Command: HR3S")));
         Assert.Matches(@"cmd=SWEPT veh=P rev=0 .* hits=[1-9]", o);                         // the box beside the path is struck
@@ -67,6 +68,18 @@ public sealed class V3EngineTests
     }
 
     [Fact]
+    public void OptimizerWorksAroundAColumnForAllAnglesAndRefusesAnUntabledWidth()
+    {
+        string[] lot = Lot.Concat(new[] { "Circle h=101 o=13 center=9,8.5 radius=0.4" }).ToArray();
+        string o = RunOn(Host.NewHome(), lot, "HR3_PARKOPT", "0,10", "9.4,8.5", "All", "2.5", "", "1", "No",
+                         "HR3_PARKOPT", "0,10", "", "Perp", "2.53", "");
+        Assert.Contains("[!] Angled parking LOS 2-3 only.", o);                            // level 1 is raised to 2 for the angled ones
+        Assert.Contains("cmd=PARKOPT n=11 ang=90 acc=1/1", o);                             // the column costs two stalls
+        Assert.Contains("[!] No layout found.", o);
+        Assert.Contains("cmd=PARKOPT n=0 ok=0", o);
+    }
+
+    [Fact]
     public void ExitCheckFixesAndTheStallCheckAndQuantitiesFollow()
     {
         string home = Host.NewHome();
@@ -99,6 +112,17 @@ public sealed class V3EngineTests
         var csv = Directory.GetFiles(System.IO.Path.Combine(home, "HR3_SHEETS"), "lot_sheets_*.csv");
         Assert.NotEmpty(csv);
         Assert.StartsWith("sheet,center_E,center_N", File.ReadAllText(csv[0]).TrimStart('\uFEFF'));
+    }
+
+    [Fact]
+    public void SheetSettingsAndUnitsComeFromTheDrawing()
+    {
+        string home = Host.NewHome();
+        string o = Host.Run(home, new[] { "DDP_LANG", "SETVAR INSUNITS 4", "HR3_SHEETS", "A3", "Landscape", "500",
+            "Settings", "10", "0", "5", "0", "Lines", "", "S-", "1", "Window", "0,0", "300000,200000", "0", "No", "No" });
+        Assert.Contains("<1000>", o);                                                       // millimetres, from INSUNITS
+        Assert.Contains("4 frame(s) A3 1:500, frame 200000 x 138500 units", o);
+        Assert.NotEmpty(Directory.GetFiles(System.IO.Path.Combine(home, "ELTAVEX", "HR3_SHEETS"), "Drawing1_sheets_*.csv"));   // untitled: the documents folder
     }
 
     // ---- rules ----
