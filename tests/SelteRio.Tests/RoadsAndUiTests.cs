@@ -72,9 +72,10 @@ public sealed class RoadsAndUiTests
     [Fact]
     public void SweptPathIsClosedAndHatchedOrRefusedWhenTooTight()
     {
-        string[] paths = { "Line h=100 o=13 start=0,0 end=40,0", "Line h=101 o=13 start=0,50 end=40,50",
-                           "Polyline h=102 o=13 vertices=[0,20 10,20,1 10,26 0,26]" };
-        string o = RunOn(paths, "HRSW", "Private", "20,0", "DDP_SWEPT", "HeavyTruck", "20,50", "HRSW", "Private", "5,20");
+        string[] paths = { "Polyline h=100 o=13 vertices=[0,0 20,0,0.4142135624 40,20 40,40]", "Line h=101 o=13 start=0,50 end=40,50",
+                           "Polyline h=102 o=13 vertices=[0,-20 10,-20,1 10,-14 0,-14]" };
+        // a car round a 20 m bend, a truck along a line, then a car on a 3 m U-turn
+        string o = RunOn(paths, "HRSW", "Private", "10,0", "DDP_SWEPT", "HeavyTruck", "20,50", "HRSW", "Private", "5,-20");
         var env = Drawing.Objects(o, "Polyline", "Elralia_SweptPath");
         Assert.Equal(2, env.Count);
         Assert.All(env, e => Assert.Contains("closed=1", e));
