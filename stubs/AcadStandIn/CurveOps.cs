@@ -80,8 +80,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract partial class Curve
     {
         /// <summary>
-        /// Offset copies; a positive distance goes to the right of the direction of travel (outward
-        /// for a counter-clockwise closed curve, a larger circle or arc).
+        /// Offset copies. A positive distance moves a line or a polyline to the left of its direction
+        /// of travel (inward for a counter-clockwise closed polyline) and makes a circle or an arc larger.
         /// </summary>
         public virtual DBObjectCollection GetOffsetCurves(double offsetDist) =>
             throw new Runtime.Exception(ErrorStatus.NotApplicable, GetType().Name + " has no offset");
@@ -132,11 +132,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public override DBObjectCollection GetOffsetCurves(double d)
         {
-            var n = RightNormal(EndPoint - StartPoint) * d;
+            var n = LeftNormal(EndPoint - StartPoint) * d;
             var c = (Line)Clone(); c.StartPoint = StartPoint + n; c.EndPoint = EndPoint + n;
             return new DBObjectCollection { c };
         }
-        internal static Vector3d RightNormal(Vector3d dir) { var u = dir.GetNormal(); return new Vector3d(u.Y, -u.X, 0); }
+        internal static Vector3d LeftNormal(Vector3d dir) { var u = dir.GetNormal(); return new Vector3d(-u.Y, u.X, 0); }
     }
 
     public sealed partial class Circle
@@ -171,18 +171,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>
-        /// Each segment moves to its right by d (arcs change radius), and neighbouring segments are
+        /// Each segment moves to its left by d (arcs change radius), and neighbouring segments are
         /// joined at the intersection of their offset lines, or at the offset vertex where an arc meets.
         /// </summary>
         public override DBObjectCollection GetOffsetCurves(double d)
         {
             var segs = Segs().Where(s => s.Len > 1e-12).ToList();
             if (segs.Count == 0) throw new Runtime.Exception(ErrorStatus.DegenerateGeometry, "nothing to offset");
-            Vector3d NormalAt(Seg s, double t) { var dv = s.IsArc ? s.Deriv(t) : s.B - s.A; return Line.RightNormal(dv); }
+            Vector3d NormalAt(Seg s, double t) { var dv = s.IsArc ? s.Deriv(t) : s.B - s.A; return Line.LeftNormal(dv); }
             Seg Moved(Seg s)
             {
                 if (!s.IsArc) { var n = NormalAt(s, 0) * d; return Seg.Line(s.A + n, s.B + n, 0, 1); }
-                double r = s.R + (s.Sweep > 0 ? d : -d);
+                double r = s.R + (s.Sweep > 0 ? -d : d);   // left of a counter-clockwise arc is its centre side
                 if (r <= 1e-9) throw new Runtime.Exception(ErrorStatus.InvalidInput, "offset collapses an arc");
                 return Seg.Arc(s.C, r, s.A0, s.Sweep, 0, 1);
             }
