@@ -40,10 +40,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         static readonly Dictionary<string, object> Vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
-            { "FILEDIA", (short)0 }, { "CMDDIA", (short)0 }, { "CMDECHO", (short)1 }, { "OSMODE", (short)0 },
-            { "CLAYER", "0" }, { "CECOLOR", "BYLAYER" }, { "PDMODE", (short)0 }, { "LTSCALE", 1.0 },
-            { "DWGPREFIX", "" }, { "DWGNAME", "Drawing1.dwg" }, { "DWGTITLED", (short)0 },
-            { "PICKBOX", 0.5 }, { "ACADVER", "24.3s (LMS Tech)" }, { "PRODUCT", "AutoCAD" }, { "LOCALE", "ENU" }
+            { "FILEDIA", (short)0 }, { "PICKBOX", 0.5 }
         };
         internal static object Get(string name)
         {

@@ -70,8 +70,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public RXClass GetRXClass() => RXClass.GetClass(GetType());
         public void UpgradeOpen() { }
         public void DowngradeOpen() { }
-        public void UpgradeFromNotify() { }
-        public void DowngradeToNotify(bool wasWritable) { }
         public void Close() { }
 
         public void Erase() => Erase(true);

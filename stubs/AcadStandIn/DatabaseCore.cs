@@ -152,34 +152,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             switch (name.ToUpperInvariant())
             {
                 case "INSUNITS": v = (short)Insunits; return true;
-                case "MEASUREMENT": v = (short)Measurement; return true;
-                case "LTSCALE": v = Ltscale; return true;
-                case "TEXTSIZE": v = Textsize; return true;
-                case "PDMODE": v = (short)Pdmode; return true;
-                case "CLAYER": v = ((LayerTableRecord)Clayer.GetObjectInternal()).Name; return true;
-                case "TEXTSTYLE": v = ((TextStyleTableRecord)Textstyle.GetObjectInternal()).Name; return true;
-                case "DWGNAME": v = Filename.Length == 0 ? "Drawing1.dwg" : Path.GetFileName(Filename); return true;
-                case "DWGPREFIX": v = Filename.Length == 0 ? Environment.CurrentDirectory + Path.DirectorySeparatorChar : Path.GetDirectoryName(Path.GetFullPath(Filename)) + Path.DirectorySeparatorChar; return true;
                 case "DWGTITLED": v = (short)(Filename.Length == 0 ? 0 : 1); return true;
             }
             v = null; return false;
         }
         internal bool TrySetHeaderVar(string name, object value)
         {
-            var ic = System.Globalization.CultureInfo.InvariantCulture;
-            switch (name.ToUpperInvariant())
-            {
-                case "INSUNITS": Insunits = (UnitsValue)Convert.ToInt32(value, ic); return true;
-                case "MEASUREMENT": Measurement = (MeasurementValue)Convert.ToInt32(value, ic); return true;
-                case "LTSCALE": Ltscale = Convert.ToDouble(value, ic); return true;
-                case "TEXTSIZE": Textsize = Convert.ToDouble(value, ic); return true;
-                case "PDMODE": Pdmode = Convert.ToInt32(value, ic); return true;
-                case "CLAYER":
-                    var lt = LayerTableObj; string n = Convert.ToString(value, ic);
-                    if (!lt.Has(n)) throw new Runtime.Exception(ErrorStatus.KeyNotFound, "no layer " + n);
-                    Clayer = lt[n]; return true;
-            }
-            return false;
+            if (name.ToUpperInvariant() != "INSUNITS") return false;
+            Insunits = (UnitsValue)Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
+            return true;
         }
 
         // ---------------- files ----------------

@@ -138,14 +138,6 @@ namespace Autodesk.AutoCAD.EditorInput
         internal override string DefaultText => UseDefaultValue ? Fmt.N(DefaultValue) : null;
     }
 
-    public class PromptDistanceOptions : PromptDoubleOptions
-    {
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-        public bool Only2d { get; set; }
-        public PromptDistanceOptions(string message) : base(message) { }
-    }
-
     public class PromptAngleOptions : PromptDoubleOptions
     {
         public Point3d BasePoint { get; set; }
@@ -199,11 +191,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void RemoveAllowedClass(Type type) => Allowed.RemoveAll(a => a.type == type);
         internal bool Accepts(DBObject o) => Allowed.Count == 0
             || Allowed.Any(a => a.exact ? o.GetType() == a.type : a.type.IsInstanceOfType(o));
-    }
-
-    public class PromptNestedEntityOptions : PromptEntityOptions
-    {
-        public PromptNestedEntityOptions(string message) : base(message) { }
     }
 
     public class PromptSelectionOptions
@@ -420,9 +407,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptDoubleResult GetDouble(string message) => GetDouble(new PromptDoubleOptions(message));
         public PromptDoubleResult GetDouble(PromptDoubleOptions o) => Numeric(o, x => x, () => o.DefaultValue);
-        public PromptDoubleResult GetDistance(string message) => GetDistance(new PromptDistanceOptions(message));
-        public PromptDoubleResult GetDistance(PromptDistanceOptions o) => Numeric(o, x => x, () => o.DefaultValue,
-            o.UseBasePoint ? p => p.DistanceTo(o.BasePoint) : (Func<Point3d, double>)null);
         public PromptDoubleResult GetAngle(string message) => GetAngle(new PromptAngleOptions(message));
         /// <summary>The answer is in degrees; the result in radians.</summary>
         public PromptDoubleResult GetAngle(PromptAngleOptions o) => Numeric(o, x => x * Math.PI / 180, () => o.DefaultValue,
@@ -468,12 +452,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptResult GetKeywords(string message, params string[] globalKeywords)
-        {
-            var o = new PromptKeywordOptions(message);
-            foreach (var k in globalKeywords) o.Keywords.Add(k);
-            return GetKeywords(o);
-        }
         public PromptResult GetKeywords(PromptKeywordOptions o)
         {
             while (true)

@@ -42,20 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Polyline Outline = new Polyline();
         public double Area => Math.Abs(Outline.LoopArea());
         public double Perimeter => Outline.TotalLength;
-        public static DBObjectCollection CreateFromCurves(DBObjectCollection curveSegments)
-        {
-            var r = new DBObjectCollection();
-            foreach (var o in curveSegments)
-                if (o is Curve c && c.Closed)
-                {
-                    var pl = new Polyline();
-                    foreach (var s in c.Segs())
-                        pl.AddVertexAt(pl.NumberOfVertices, new Point2d(s.A.X, s.A.Y), s.IsArc ? Math.Tan(s.Sweep / 4) : 0, 0, 0);
-                    pl.Closed = true;
-                    r.Add(new Region { Outline = pl });
-                }
-            return r;
-        }
         /// <summary>Whether a point lies inside a closed curve (arcs followed in small steps).</summary>
         internal static bool Inside(Curve c, Point3d p)
         {

@@ -190,7 +190,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(new double[] { r[0], r[1], r[2], center.X - rc.X, r[3], r[4], r[5], center.Y - rc.Y,
                                                r[6], r[7], r[8], center.Z - rc.Z, 0, 0, 0, 1 });
         }
-        public static Matrix3d Mirroring(Point3d p) => Scaling(-1, p);
         internal static Matrix3d NonUniform(double x, double y, double z) =>
             new Matrix3d(new double[] { x, 0, 0, 0, 0, y, 0, 0, 0, 0, z, 0, 0, 0, 0, 1 });
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
@@ -201,8 +200,6 @@ namespace Autodesk.AutoCAD.Geometry
                     for (int k = 0; k < 4; k++) r[i * 4 + j] += a.M[i * 4 + k] * b.M[k * 4 + j];
             return new Matrix3d(r);
         }
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
         public Matrix3d Inverse()
         {
             // affine inverse: R^-1 = adj(R)/det, t' = -R^-1 t

@@ -33,12 +33,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PatternScale { get => _scale; set => _scale = value; }
         public double PatternAngle { get => _angle; set => _angle = value; }
         public double PatternSpace { get => _space; set => _space = value; }
-        public bool PatternDouble { get; set; }
         public bool Associative { get => _assoc; set => _assoc = value; }
         public double Elevation { get => _elev; set => _elev = value; }
         public HatchStyle HatchStyle { get => (HatchStyle)_style; set => _style = (int)value; }
         public Vector3d Normal { get => Vector3d.ZAxis; set { } }
-        public int NumberOfLoops => Loops.Count;
         public bool IsSolidFill => _pattern.Equals("SOLID", StringComparison.OrdinalIgnoreCase);
 
         public void SetHatchPattern(HatchPatternType patType, string patName) { _ptype = (int)patType; _pattern = patName ?? ""; }

@@ -157,8 +157,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         static Database Db => HostApplicationServices.WorkingDatabase ?? throw new Runtime.Exception(ErrorStatus.NotApplicable, "no working database");
         static DBDictionary Dict => (DBDictionary)Db.LayoutDictionaryId.GetObjectInternal();
         public bool LayoutExists(string name) => Dict.Contains(name);
-        public int LayoutCount => Dict.Count;
-        public ObjectId GetLayoutId(string name) => Dict.Contains(name) ? Dict.GetAt(name) : ObjectId.Null;
         public ObjectId CreateLayout(string newName)
         {
             var db = Db;

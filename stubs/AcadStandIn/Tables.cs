@@ -165,8 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void RemoveOwned(DBObject child) { base.RemoveOwned(child); EntityList.Remove(child as Entity); }
         public IEnumerator<ObjectId> GetEnumerator() => EntityList.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
-            new ObjectIdCollection(Database.AllObjects.OfType<BlockReference>().Where(b => !b.IsErased && b.BlockTableRecord == ObjectId).Select(b => b.ObjectId));
         internal override void Fields(Filer f)
         {
             base.Fields(f);
