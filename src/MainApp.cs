@@ -139,29 +139,23 @@ namespace SelteRio
         {
             var ids = new List<ObjectId>();
             ObjectId lay = GetLayer(db, tr, "Elralia_Accessible", 5, LineWeight.LineWeight030);
-            void Add(Entity e, int color)
+            void Put(Entity e, int color)
             {
                 e.LayerId = lay; e.ColorIndex = color;
-                btr.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); ids.Add(e.ObjectId);
+                ids.Add(Add(btr, tr, e));
             }
-            Polyline Poly(List<V3.V2> pts)
-            {
-                var pl = new Polyline { Closed = true };
-                for (int i = 0; i < pts.Count; i++) pl.AddVertexAt(i, new Point2d(pts[i].X, pts[i].Y), 0, 0, 0);
-                return pl;
-            }
-            if (m.Outline != null) Add(Poly(m.Outline), 256);
-            foreach (var b in m.Bays) Add(Poly(b), 256);
-            foreach (var a in m.Aisles) Add(Poly(a), 256);
-            foreach (var s in m.Stripes) Add(new Line(P3(s[0]), P3(s[1])), 7);
-            foreach (var l in m.Lines) Add(new Line(P3(l[0]), P3(l[1])), 7);
+            if (m.Outline != null) Put(PL(m.Outline, true, lay), 256);
+            foreach (var b in m.Bays) Put(PL(b, true, lay), 256);
+            foreach (var a in m.Aisles) Put(PL(a, true, lay), 256);
+            foreach (var s in m.Stripes) Put(new Line(P3(s[0]), P3(s[1])), 7);
+            foreach (var l in m.Lines) Put(new Line(P3(l[0]), P3(l[1])), 7);
             foreach (var t in m.Texts)
-                Add(new DBText { TextString = t.Text, Height = t.H, Rotation = t.RotRad, Justify = AttachmentPoint.MiddleCenter, AlignmentPoint = P3(t.Pos) }, 7);
+                Put(new DBText { TextString = t.Text, Height = t.H, Rotation = t.RotRad, Justify = AttachmentPoint.MiddleCenter, AlignmentPoint = P3(t.Pos) }, 7);
 
             ObjectId symbol = m.Symbols.Count > 0 ? UserBlock(db, AccBlkSymbol) : ObjectId.Null;
             foreach (var s in m.Symbols)
             {
-                if (!symbol.IsNull) { Add(new BlockReference(P3(s.Center), symbol) { Rotation = s.RotRad, ScaleFactors = new Scale3d(s.Scale) }, 256); continue; }
+                if (!symbol.IsNull) { Put(new BlockReference(P3(s.Center), symbol) { Rotation = s.RotRad, ScaleFactors = new Scale3d(s.Scale) }, 256); continue; }
                 var before = new HashSet<ObjectId>(btr.Cast<ObjectId>());
                 DrawWheelchairBackground(btr, tr, P3(s.Center), s.RotRad, s.Scale);
                 foreach (ObjectId id in btr) if (!before.Contains(id)) { ((Entity)tr.GetObject(id, OpenMode.ForWrite)).LayerId = lay; ids.Add(id); }
@@ -173,9 +167,9 @@ namespace SelteRio
                 if (sign.IsNull) { EnsureSign437(db); sign = TxBlock(tr, db, Sign437Native); }
                 foreach (var s in m.Signs)
                 {
-                    if (s.Plan != null) Add(Poly(s.Plan), 5);
+                    if (s.Plan != null) Put(PL(s.Plan, true, lay), 5);
                     var br = new BlockReference(P3(s.Pos), sign) { Rotation = s.RotRad, ScaleFactors = new Scale3d(AccSignPlanSize) };
-                    Add(br, 256);
+                    Put(br, 256);
                     SetSignAttrs(tr, br, sign);
                 }
             }
