@@ -40,12 +40,7 @@ namespace SelteRio
 
         private static void SkRect(BlockTableRecord btr, double x1, double y1, double x2, double y2, SketchCtx ctx)
         {
-            var pl = new Polyline { Closed = true, LayerId = ctx.FrameLayer };
-            pl.AddVertexAt(0, new Point2d(x1, y1), 0, 0, 0);
-            pl.AddVertexAt(1, new Point2d(x2, y1), 0, 0, 0);
-            pl.AddVertexAt(2, new Point2d(x2, y2), 0, 0, 0);
-            pl.AddVertexAt(3, new Point2d(x1, y2), 0, 0, 0);
-            Add(btr, ctx.Tr, pl);
+            Add(btr, ctx.Tr, PL(new[] { new V2(x1, y1), new V2(x2, y1), new V2(x2, y2), new V2(x1, y2) }, true, ctx.FrameLayer));
         }
 
         /// <summary>Text in visual order (CAD text has no BiDi); with a width it wraps at words to that width.</summary>
