@@ -89,8 +89,8 @@ namespace SelteRio
                     tr.AddNewlyCreatedDBObject(pl, true);
                     
                     Hatch baseHatch = new Hatch();
-                    baseHatch.ColorIndex = 7;
                     baseHatch.SetDatabaseDefaults();
+                    baseHatch.ColorIndex = 7;
                     btr.AppendEntity(baseHatch);
                     tr.AddNewlyCreatedDBObject(baseHatch, true);
                     // The hatch is appended to the space and the transaction before its pattern
@@ -118,8 +118,8 @@ namespace SelteRio
                         
                         // Hatch Wall
                         Hatch hatchW = new Hatch();
-                        hatchW.ColorIndex = 3;
                         hatchW.SetDatabaseDefaults();
+                        hatchW.ColorIndex = 3;
                         btr.AppendEntity(hatchW);
                         tr.AddNewlyCreatedDBObject(hatchW, true);
                         hatchW.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");

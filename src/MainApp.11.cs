@@ -285,7 +285,7 @@ public partial class MainApp : IExtensionApplication
 
                 string scaleText = Lang.T("קנה מידה אופקי 1:100\nקנה מידה אנכי 1:100", "Horizontal scale 1:100\nVertical scale 1:100");
                 var txtScale = new DBText { TextString = scaleText, Height = 0.3 * GlobalScale,
-                    Justify = AttachmentPoint.MiddleCenter, AlignmentPoint = pBase + new Vector3d((totalRunX / 2) * GlobalScale, gridBaseY + gridHeight + 1.5 * GlobalScale, 0) };
+                    Justify = AttachmentPoint.MiddleCenter, AlignmentPoint = pBase + new Vector3d((totalRunX / 2) * GlobalScale, gridBaseY - pBase.Y + gridHeight + 1.5 * GlobalScale, 0) };
                 txtScale.ColorIndex = 7; btr.AppendEntity(txtScale); tr.AddNewlyCreatedDBObject(txtScale, true);
 
                 tr.Commit();
@@ -368,8 +368,9 @@ public partial class MainApp : IExtensionApplication
 
                 try 
                 {
-                    Hatch hatch = new Hatch { ColorIndex = 84, LayerId = layerId };
+                    Hatch hatch = new Hatch();
                     hatch.SetDatabaseDefaults(); // Apply database defaults
+                    hatch.ColorIndex = 84; hatch.LayerId = layerId;
                     // The hatch is added to the database before its pattern and loop are set,
                     // because loops given by ObjectId refer to entities already in the database.
                     btr.AppendEntity(hatch); tr.AddNewlyCreatedDBObject(hatch, true);

@@ -217,8 +217,9 @@ namespace SelteRio
                                 }
                                 if (type == "Private") desPrivate++;
                                 else if (type == "Accessible") desAccessible++;
-                                else if (type == "Bike") desBike++;
-                                else if (type == "Moto") desMoto++;
+                                // A two-wheeler row carries its stall count as the extra string.
+                                else if (type == "Bike") desBike += int.TryParse(xd.Length > 2 ? xd[2].Value as string : null, out int nb) ? nb : 1;
+                                else if (type == "Moto") desMoto += int.TryParse(xd.Length > 2 ? xd[2].Value as string : null, out int nm) ? nm : 1;
                                 else if (type == "Oper") desOper++;
                             }
                         }

@@ -256,8 +256,9 @@ namespace SelteRio
             btr.AppendEntity(pl);
             tr.AddNewlyCreatedDBObject(pl, true);
 
-            Hatch hatch = new Hatch { ColorIndex = 7 };
+            Hatch hatch = new Hatch();
             hatch.SetDatabaseDefaults();
+            hatch.ColorIndex = 7;
             // The hatch and its boundary are added to the block before AppendLoop, because a loop
             // built from object ids needs database-resident entities.
             btr.AppendEntity(hatch);
@@ -287,8 +288,9 @@ namespace SelteRio
             btr.AppendEntity(border);
             tr.AddNewlyCreatedDBObject(border, true);
 
-            Hatch bg = new Hatch { ColorIndex = 5 };
+            Hatch bg = new Hatch();
             bg.SetDatabaseDefaults();
+            bg.ColorIndex = 5;
             btr.AppendEntity(bg);
             tr.AddNewlyCreatedDBObject(bg, true);
             bg.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
@@ -378,8 +380,9 @@ namespace SelteRio
             btr.AppendEntity(head);
             tr.AddNewlyCreatedDBObject(head, true);
 
-            Hatch headFill = new Hatch { ColorIndex = 7 };
+            Hatch headFill = new Hatch();
             headFill.SetDatabaseDefaults();
+            headFill.ColorIndex = 7;
             btr.AppendEntity(headFill);
             tr.AddNewlyCreatedDBObject(headFill, true);
             headFill.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");

@@ -269,13 +269,13 @@ namespace SelteRio
                         gp.Append(pl.ObjectId);
 
                         Hatch h = new Hatch();
+                        h.SetDatabaseDefaults();
                         h.ColorIndex = 251; // light grey
 
                         h.LayerId = fillLayerId;
-                        // Defaults are applied after setting colour and layer. The hatch is
+                        // Defaults are applied before setting colour and layer. The hatch is
                         // appended before the loop is set, because an associative loop needs the
                         // hatch to be in the database already.
-                        h.SetDatabaseDefaults();
                         btr.AppendEntity(h);
                         tr.AddNewlyCreatedDBObject(h, true);
                         h.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");

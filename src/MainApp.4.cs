@@ -125,10 +125,9 @@ namespace SelteRio
                         tr.AddNewlyCreatedDBObject(border, true);
                         group.Append(border.ObjectId);
 
-                        var solid = new Hatch { ColorIndex = 251, LayerId = privLayer };
-                        // SetDatabaseDefaults runs after the initializer, so it may reset the
-                        // layer and colour set in it.
+                        var solid = new Hatch();
                         solid.SetDatabaseDefaults();
+                        solid.ColorIndex = 251; solid.LayerId = privLayer;
                         cs.AppendEntity(solid);
                         tr.AddNewlyCreatedDBObject(solid, true);
                         // The pattern and boundary are set only after the hatch is appended to the
@@ -302,7 +301,7 @@ namespace SelteRio
                             stallIds.Add(border.ObjectId);
                             group.Append(border.ObjectId);
 
-                            var solid = new Hatch { ColorIndex = hatchColor }; solid.SetDatabaseDefaults();
+                            var solid = new Hatch(); solid.SetDatabaseDefaults(); solid.ColorIndex = hatchColor;
                             cs.AppendEntity(solid); tr.AddNewlyCreatedDBObject(solid, true);
                             solid.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                             var ids = new ObjectIdCollection { border.ObjectId }; solid.AppendLoop(HatchLoopTypes.Outermost, ids);

@@ -71,11 +71,11 @@ namespace SelteRio
                         rect.LayerId = pitLayer; rect.ColorIndex = 32; rect.ConstantWidth = 0.05 * GlobalScale;
                         space.AppendEntity(rect); tr.AddNewlyCreatedDBObject(rect, true); mainGrp.Append(rect.ObjectId);
 
-                        Hatch h = new Hatch { ColorIndex = 32, LayerId = pitLayer };
+                        Hatch h = new Hatch();
                         // The hatch is appended to the space before the pattern and loop are set,
                         // because AppendLoop with ObjectIds needs both the hatch and its boundary
                         // already in the database.
-                        h.SetDatabaseDefaults(); space.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
+                        h.SetDatabaseDefaults(); h.ColorIndex = 32; h.LayerId = pitLayer; space.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
                         h.SetHatchPattern(HatchPatternType.UserDefined, "_USER");
                         // Pattern lines run at 45 degrees to the unit axis, so the hatch rotates
                         // with the row rather than staying fixed to world X.
@@ -157,11 +157,12 @@ namespace SelteRio
                     Polyline rect = CreateRect(w * chunkCount, l, pdAng.Value, ppr.Value, 0);
                     rect.ConstantWidth = 0.1 * GlobalScale; rect.LayerId = layerNum; rect.ColorIndex = 7;
                     space.AppendEntity(rect); tr.AddNewlyCreatedDBObject(rect, true); mainGrp.Append(rect.ObjectId);
+                    MarkData(db, tr, rect, isBike ? "Bike" : "Moto", chunkCount.ToString());
 
                     // A solid fill in colour 251 under the outline. It goes before the divider
                     // lines, so the lines are drawn after it.
-                    Hatch hOpt = new Hatch { ColorIndex = 251, LayerId = layerNum };
-                    hOpt.SetDatabaseDefaults(); space.AppendEntity(hOpt); tr.AddNewlyCreatedDBObject(hOpt, true);
+                    Hatch hOpt = new Hatch();
+                    hOpt.SetDatabaseDefaults(); hOpt.ColorIndex = 251; hOpt.LayerId = layerNum; space.AppendEntity(hOpt); tr.AddNewlyCreatedDBObject(hOpt, true);
                     hOpt.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                     ObjectIdCollection iCol = new ObjectIdCollection(); iCol.Add(rect.ObjectId);
                     hOpt.AppendLoop(HatchLoopTypes.Outermost, iCol); hOpt.EvaluateHatch(true);

@@ -99,7 +99,7 @@ namespace SelteRio
                     pYellowFront.LayerId = layerAcc; pYellowFront.ColorIndex = 2; btr.AppendEntity(pYellowFront); tr.AddNewlyCreatedDBObject(pYellowFront, true);
                     gr.Append(pYellowFront.ObjectId);
 
-                    Hatch yellowHatch = new Hatch(); yellowHatch.ColorIndex = 2; yellowHatch.SetDatabaseDefaults(); btr.AppendEntity(yellowHatch); tr.AddNewlyCreatedDBObject(yellowHatch, true);
+                    Hatch yellowHatch = new Hatch(); yellowHatch.SetDatabaseDefaults(); yellowHatch.ColorIndex = 2; btr.AppendEntity(yellowHatch); tr.AddNewlyCreatedDBObject(yellowHatch, true);
                     // The pattern scale follows GlobalScale so the dot density stays the same at
                     // any drawing scale.
                     yellowHatch.SetHatchPattern(HatchPatternType.PreDefined, "DOTS"); yellowHatch.PatternScale = 0.05 * GlobalScale;
@@ -119,7 +119,7 @@ namespace SelteRio
                     pWhite.LayerId = layerAcc; pWhite.ColorIndex = 7; btr.AppendEntity(pWhite); tr.AddNewlyCreatedDBObject(pWhite, true);
                     gr.Append(pWhite.ObjectId);
 
-                    Hatch whiteHatch = new Hatch(); whiteHatch.ColorIndex = 7; whiteHatch.SetDatabaseDefaults(); btr.AppendEntity(whiteHatch); tr.AddNewlyCreatedDBObject(whiteHatch, true);
+                    Hatch whiteHatch = new Hatch(); whiteHatch.SetDatabaseDefaults(); whiteHatch.ColorIndex = 7; btr.AppendEntity(whiteHatch); tr.AddNewlyCreatedDBObject(whiteHatch, true);
                     whiteHatch.SetHatchPattern(HatchPatternType.PreDefined, "ANSI31"); whiteHatch.PatternScale = 0.5 * GlobalScale;
                     ObjectIdCollection whiteBoundary = new ObjectIdCollection(); whiteBoundary.Add(pWhite.ObjectId);
                     whiteHatch.AppendLoop(HatchLoopTypes.External, whiteBoundary); whiteHatch.EvaluateHatch(true);
@@ -247,7 +247,7 @@ namespace SelteRio
 
             btr.AppendEntity(pRect); tr.AddNewlyCreatedDBObject(pRect, true); gr.Append(pRect.ObjectId);
 
-            Hatch hatch = new Hatch(); hatch.ColorIndex = 5; hatch.SetDatabaseDefaults(); btr.AppendEntity(hatch); tr.AddNewlyCreatedDBObject(hatch, true);
+            Hatch hatch = new Hatch(); hatch.SetDatabaseDefaults(); hatch.ColorIndex = 5; btr.AppendEntity(hatch); tr.AddNewlyCreatedDBObject(hatch, true);
             hatch.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
             ObjectIdCollection hBound = new ObjectIdCollection(); hBound.Add(pRect.ObjectId);
             hatch.AppendLoop(HatchLoopTypes.External, hBound); hatch.EvaluateHatch(true);
@@ -273,7 +273,7 @@ namespace SelteRio
 
             btr.AppendEntity(pRect); tr.AddNewlyCreatedDBObject(pRect, true); gr.Append(pRect.ObjectId);
 
-            Hatch hatch = new Hatch(); hatch.ColorIndex = 7; hatch.LayerId = layer; hatch.SetDatabaseDefaults(); btr.AppendEntity(hatch); tr.AddNewlyCreatedDBObject(hatch, true);
+            Hatch hatch = new Hatch(); hatch.SetDatabaseDefaults(); hatch.ColorIndex = 7; hatch.LayerId = layer; btr.AppendEntity(hatch); tr.AddNewlyCreatedDBObject(hatch, true);
             // A 45° pattern angle is added on top of the diagonal ANSI31 pattern.
             hatch.SetHatchPattern(HatchPatternType.PreDefined, "ANSI31"); hatch.PatternScale = 0.5 * GlobalScale; hatch.PatternAngle = Math.PI / 4;
             ObjectIdCollection hBound = new ObjectIdCollection(); hBound.Add(pRect.ObjectId);

@@ -31,12 +31,15 @@ namespace SelteRio {
 
                     double ang = Vector3d.XAxis.GetAngleTo(dir, Vector3d.ZAxis);
                     
+                    // A negative length builds the stripe on the right of the edge, where normal
+                    // was flipped.
+                    double stripeLen = dblRes.Value * normal.DotProduct(new Vector3d(-dir.Y, dir.X, 0));
                     // One stripe starts at every whole metre from 0.5 while below width minus 0.5,
                     // e.g. width 4.2 puts stripes at 0.5, 1.5, 2.5 and 3.5. A width of 1.0 or less
                     // draws no stripes, yet the group and the success message are still created.
                     for (double x = 0.5; x < width - 0.5; x++)
                     {
-                        var r = CreateRect(0.5, dblRes.Value, 0, Point3d.Origin, 0);
+                        var r = CreateRect(0.5, stripeLen, 0, Point3d.Origin, 0);
                         r.LayerId = ly; r.ColorIndex = 7;
                         // Each stripe is built at the origin, then rotated onto the edge direction
                         // before it is moved, so the rotation turns about the origin and not about
@@ -50,7 +53,7 @@ namespace SelteRio {
                         // The hatch must be appended and added to the transaction before its loop
                         // is set, because the loop refers to the rectangle by ObjectId and
                         // associative hatching needs both objects in the database.
-                        var h_s = new Hatch(); h_s.ColorIndex = 7; h_s.LayerId = ly; h_s.SetDatabaseDefaults(); cm.AppendEntity(h_s); tr.AddNewlyCreatedDBObject(h_s, true);
+                        var h_s = new Hatch(); h_s.SetDatabaseDefaults(); h_s.ColorIndex = 7; h_s.LayerId = ly; cm.AppendEntity(h_s); tr.AddNewlyCreatedDBObject(h_s, true);
                         h_s.SetHatchPattern(HatchPatternType.PreDefined, "SOLID"); var hoid_s = new ObjectIdCollection(); hoid_s.Add(r.ObjectId); h_s.AppendLoop(HatchLoopTypes.Outermost, hoid_s); h_s.EvaluateHatch(true); grp.Append(h_s.ObjectId);
                     }
                     tr.Commit(); ed.WriteMessage(Lang.T("\n[OK] מעבר חצייה (זברות) שורטט בהצלחה.", "\n[OK] Crosswalk created."));
@@ -95,8 +98,8 @@ namespace SelteRio {
                     auth_r.LayerId = stop_ly; auth_r.ColorIndex = 2; auth_r.ConstantWidth = 0.1; cm.AppendEntity(auth_r); tr.AddNewlyCreatedDBObject(auth_r, true); grp.Append(auth_r.ObjectId);
                     // Two user-defined line hatches at plus and minus 45 degrees from the traffic
                     // direction, each spaced 1.0, overlay to form the cross-hatch inside the box.
-                    var h1 = new Hatch(); h1.ColorIndex = 2; h1.LayerId = auth_r.LayerId; h1.SetDatabaseDefaults(); cm.AppendEntity(h1); tr.AddNewlyCreatedDBObject(h1, true); h1.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h1.PatternAngle = angRes.Value + Math.PI / 4; h1.PatternSpace = 1.0; var hoid1 = new ObjectIdCollection(); hoid1.Add(auth_r.ObjectId); h1.AppendLoop(HatchLoopTypes.Outermost, hoid1); h1.EvaluateHatch(true); grp.Append(h1.ObjectId);
-                    var h2 = new Hatch(); h2.ColorIndex = 2; h2.LayerId = auth_r.LayerId; h2.SetDatabaseDefaults(); cm.AppendEntity(h2); tr.AddNewlyCreatedDBObject(h2, true); h2.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h2.PatternAngle = angRes.Value - Math.PI / 4; h2.PatternSpace = 1.0; var hoid2 = new ObjectIdCollection(); hoid2.Add(auth_r.ObjectId); h2.AppendLoop(HatchLoopTypes.Outermost, hoid2); h2.EvaluateHatch(true); grp.Append(h2.ObjectId);
+                    var h1 = new Hatch(); h1.SetDatabaseDefaults(); h1.ColorIndex = 2; h1.LayerId = auth_r.LayerId; cm.AppendEntity(h1); tr.AddNewlyCreatedDBObject(h1, true); h1.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h1.PatternAngle = angRes.Value + Math.PI / 4; h1.PatternSpace = 1.0; var hoid1 = new ObjectIdCollection(); hoid1.Add(auth_r.ObjectId); h1.AppendLoop(HatchLoopTypes.Outermost, hoid1); h1.EvaluateHatch(true); grp.Append(h1.ObjectId);
+                    var h2 = new Hatch(); h2.SetDatabaseDefaults(); h2.ColorIndex = 2; h2.LayerId = auth_r.LayerId; cm.AppendEntity(h2); tr.AddNewlyCreatedDBObject(h2, true); h2.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h2.PatternAngle = angRes.Value - Math.PI / 4; h2.PatternSpace = 1.0; var hoid2 = new ObjectIdCollection(); hoid2.Add(auth_r.ObjectId); h2.AppendLoop(HatchLoopTypes.Outermost, hoid2); h2.EvaluateHatch(true); grp.Append(h2.ObjectId);
 
                     tr.Commit(); ed.WriteMessage(Lang.T("\n[OK] תחנת אוטובוס נגישה (20ג) שורטטה בהצלחה.", "\n[OK] Accessible bus stop created."));
                 }
@@ -109,8 +112,8 @@ namespace SelteRio {
         private void DrawPad(BlockTableRecord btr, Transaction tr, Point3d pt, double ang, ObjectId layer, int color) { var r = CreateRect(2.0, 2.0, ang, pt, 0); r.LayerId = layer; r.ColorIndex = color; btr.AppendEntity(r); tr.AddNewlyCreatedDBObject(r, true); }
         private void DrawWarning(BlockTableRecord btr, Transaction tr, Point3d pt, double ang, ObjectId layer) {
             var r = CreateRect(1.1, 0.6, ang, pt, 0); r.LayerId = layer; r.ColorIndex = 2; btr.AppendEntity(r); tr.AddNewlyCreatedDBObject(r, true);
-            var h = new Hatch(); h.ColorIndex=2; h.LayerId=layer;
-            h.SetDatabaseDefaults(); btr.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
+            var h = new Hatch(); h.SetDatabaseDefaults(); h.ColorIndex=2; h.LayerId=layer;
+            btr.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
             // The dot pattern scale follows GlobalScale, so the dot density changes with that
             // setting, while the strip size stays fixed at 1.1 by 0.6.
             h.SetHatchPattern(HatchPatternType.PreDefined, "DOTS"); h.PatternScale = 0.05 * GlobalScale;

@@ -58,9 +58,9 @@ namespace SelteRio
                         var toDepth = depthDir - startPt;
                         if (toDepth.DotProduct(outward) < 0) outward = -outward;
                         // Offsetting by half the width puts the band's centreline half a width
-                        // away from the picked curve. The dome rows are then spread across the
-                        // band on both sides of that line.
-                        using var innerBands = lwpl.GetOffsetCurves(innerDiameter / 2);
+                        // away from the picked curve, on the outward side. The dome rows are then
+                        // spread across the band on both sides of that line.
+                        using var innerBands = lwpl.GetOffsetCurves(innerDiameter / 2 * outward.DotProduct(new Autodesk.AutoCAD.Geometry.Vector3d(-tangent.Y, tangent.X, 0).GetNormal()));
                         foreach (var ibObj in innerBands) {
                             var ibCurve = ibObj as Autodesk.AutoCAD.DatabaseServices.Curve;
                             if (ibCurve == null) continue;
@@ -133,7 +133,7 @@ namespace SelteRio
                                     // The hatch is added to the database before its loop is set.
                                     // The loop refers to the rectangle by ObjectId, so the
                                     // rectangle must already be in the space.
-                                    var hatch = new Autodesk.AutoCAD.DatabaseServices.Hatch() { ColorIndex = 2, LayerId = tactileLayer }; hatch.SetDatabaseDefaults(); space.AppendEntity(hatch); tr.AddNewlyCreatedDBObject(hatch, true);
+                                    var hatch = new Autodesk.AutoCAD.DatabaseServices.Hatch(); hatch.SetDatabaseDefaults(); hatch.ColorIndex = 2; hatch.LayerId = tactileLayer; space.AppendEntity(hatch); tr.AddNewlyCreatedDBObject(hatch, true);
                                     hatch.SetHatchPattern(Autodesk.AutoCAD.DatabaseServices.HatchPatternType.PreDefined, "SOLID");
                                     hatch.AppendLoop(Autodesk.AutoCAD.DatabaseServices.HatchLoopTypes.Outermost, new Autodesk.AutoCAD.DatabaseServices.ObjectIdCollection { pl.ObjectId });
                                     // Each bar's outline and its fill both join the group, so the
@@ -164,7 +164,7 @@ namespace SelteRio
             var id = bt.Add(btr); tr.AddNewlyCreatedDBObject(btr, true);
             var c = new Autodesk.AutoCAD.DatabaseServices.Circle { Center = Autodesk.AutoCAD.Geometry.Point3d.Origin, Radius = diameter / 2.0, LayerId = layer, ColorIndex = 2 };
             btr.AppendEntity(c); tr.AddNewlyCreatedDBObject(c, true);
-            var h = new Autodesk.AutoCAD.DatabaseServices.Hatch() { ColorIndex = 2, LayerId = layer }; h.SetDatabaseDefaults(); btr.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
+            var h = new Autodesk.AutoCAD.DatabaseServices.Hatch(); h.SetDatabaseDefaults(); h.ColorIndex = 2; h.LayerId = layer; btr.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
             h.SetHatchPattern(Autodesk.AutoCAD.DatabaseServices.HatchPatternType.PreDefined, "SOLID");
             h.AppendLoop(Autodesk.AutoCAD.DatabaseServices.HatchLoopTypes.Outermost, new Autodesk.AutoCAD.DatabaseServices.ObjectIdCollection { c.ObjectId });
             h.EvaluateHatch(true);

@@ -129,6 +129,9 @@ namespace SelteRio
                 // on. A pick exactly on that line gives a dot product of zero and keeps the
                 // left-hand perpendicular.
                 if ((ppr3.Value - ppr1.Value).DotProduct(dirL) < 0) dirL = -dirL;
+                // side is -1 when dirL was flipped: the base, stripe and triangles are then mirrored
+                // onto the right of the bump line.
+                double side = dirL.DotProduct(new Vector3d(-dirW.Y, dirW.X, 0));
 
                 using (Transaction tr = dwg.TransactionManager.StartTransaction())
                 {
@@ -146,16 +149,16 @@ namespace SelteRio
                     try
                     {
                         // Grey base
-                        Polyline pBC = CreateRect(width, 4.0, dy, ppr1.Value, 0);
+                        Polyline pBC = CreateRect(width, 4.0 * side, dy, ppr1.Value, 0);
                         pBC.LayerId = layerBC;
                         pBC.ColorIndex = 252;
                         btr.AppendEntity(pBC);
                         tr.AddNewlyCreatedDBObject(pBC, true);
 
                         Hatch h1 = new Hatch();
+                        h1.SetDatabaseDefaults();
                         h1.ColorIndex = 252;
                         h1.LayerId = layerBC;
-                        h1.SetDatabaseDefaults();
                         // The hatch and its boundary polyline must already be in the database
                         // before AppendLoop. The loop refers to the boundary by ObjectId, which is
                         // only valid once the polyline is appended.
@@ -168,16 +171,16 @@ namespace SelteRio
                         h1.EvaluateHatch(true);
 
                         // White marks
-                        Polyline pIn = CreateRect(width, 0.5, dy, ppr1.Value, 0);
+                        Polyline pIn = CreateRect(width, 0.5 * side, dy, ppr1.Value, 0);
                         pIn.LayerId = layerDW;
                         pIn.ColorIndex = 7;
                         btr.AppendEntity(pIn);
                         tr.AddNewlyCreatedDBObject(pIn, true);
 
                         Hatch h2 = new Hatch();
+                        h2.SetDatabaseDefaults();
                         h2.ColorIndex = 7;
                         h2.LayerId = layerDW;
-                        h2.SetDatabaseDefaults();
                         btr.AppendEntity(h2);
                         tr.AddNewlyCreatedDBObject(h2, true);
                         h2.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
@@ -200,20 +203,20 @@ namespace SelteRio
                             tri.LayerId = layerDW;
                             tri.ColorIndex = 7;
                             // This is a local triangle with a base of 1 and a height of 2, its
-                            // apex on local +Y. It is rotated by dy and then moved to the lane
+                            // apex on local +Y (-Y when mirrored). It is rotated by dy and then moved to the lane
                             // centre, shifted 0.5 along the driving direction.
                             tri.AddVertexAt(0, new Point2d(-0.5, 0), 0, 0.0, 0.0);
                             tri.AddVertexAt(1, new Point2d(0.5, 0), 0, 0.0, 0.0);
-                            tri.AddVertexAt(2, new Point2d(0, 2), 0, 0.0, 0.0);
+                            tri.AddVertexAt(2, new Point2d(0, 2 * side), 0, 0.0, 0.0);
                             tri.TransformBy(Matrix3d.Rotation(dy, Vector3d.ZAxis, Point3d.Origin));
                             tri.TransformBy(Matrix3d.Displacement((triPt + (dirL * 0.5)).GetAsVector()));
                             btr.AppendEntity(tri);
                             tr.AddNewlyCreatedDBObject(tri, true);
 
                             Hatch h3 = new Hatch();
+                            h3.SetDatabaseDefaults();
                             h3.ColorIndex = 7;
                             h3.LayerId = layerDW;
-                            h3.SetDatabaseDefaults();
                             btr.AppendEntity(h3);
                             tr.AddNewlyCreatedDBObject(h3, true);
                             h3.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");

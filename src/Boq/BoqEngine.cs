@@ -43,8 +43,8 @@ public static class BoqEngine
             case QtyKind.Length: raw = len; return e is Curve && len > 0;
             case QtyKind.Area:
             case QtyKind.Volume: raw = area; return area > 0;
-            // annotation is not an element to count (as HR3 assignment skips it)
-            default: raw = 1; return !(e is DBText || e is MText || e is Dimension);
+            // annotation (as HR3 assignment skips it) and an element's fill are not elements to count
+            default: raw = 1; return !(e is DBText || e is MText || e is Dimension || e is Hatch);
         }
     }
 

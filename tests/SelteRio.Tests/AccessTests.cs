@@ -27,6 +27,7 @@ public sealed class AccessTests
         string o = Run("HRCW", "0,0", "0,4", "10,0", "3");
         Assert.Contains("[OK] Crosswalk created.", o);
         Assert.Equal(3, Count(o, "Polyline", "Elralia_Crosswalk"));
+        Assert.Contains("vertices=[0,0.5 0,1 3,1 3,0.5]", Drawing.Objects(o, "Polyline", "Elralia_Crosswalk")[0]);   // toward the direction point
     }
 
     [Fact]
@@ -38,14 +39,18 @@ public sealed class AccessTests
     }
 
     [Fact]
-    public void TactileBarsRunAlongADownwardKerb()
+    public void TactileBarsRunAlongADownwardKerbAndDomesLieOnTheDepthSide()
     {
-        string o = RunOn(Host.NewHome(), new[] { "Line h=100 o=13 start=0,10 end=10,0" }, "HRTAC", "Guiding", "5,5", "6,6");
+        string o = RunOn(Host.NewHome(), new[] { "Line h=100 o=13 start=0,10 end=10,0", "Line h=101 o=13 start=20,0 end=21.2,0" },
+                         "HRTAC", "Guiding", "5,5", "6,6", "HRTAC", "Warning", "20.6,0", "20.6,-5");
         Assert.Contains("[OK] Tactile paving (0.60 m wide) created and grouped.", o);
         var bar = Drawing.Objects(o, "Polyline", "Elralia_Tactile_Geometric")[0];
         var v = bar.Substring(bar.IndexOf("vertices=[") + 10).TrimEnd(']', ' ').Split(' ').Take(2)
                    .Select(p => p.Split(',').Select(x => double.Parse(x.Trim(']'), System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
         Assert.True(v[1][0] > v[0][0] && v[1][1] < v[0][1], bar);        // the long side runs down to the right, like the kerb
+        var domes = Drawing.Objects(o, "BlockReference", "Elralia_Tactile_Geometric");
+        Assert.NotEmpty(domes);
+        Assert.All(domes, d => Assert.Matches(@"position=[\d.]+,-", d));   // below the kerb, as picked
     }
 
     [Fact]
@@ -103,9 +108,13 @@ public sealed class AccessTests
     [Fact]
     public void SpeedBumpLiesBetweenTheEndsEvenWhenTheyRunDown()
     {
-        string o = Run("HRBU", "70,6", "70,0", "80,3", "2");
-        Assert.Contains("vertices=[70,6 70,0 74,0 74,6]", Drawing.Objects(o, "Polyline", "Elralia_SpeedBump").Single());
-        Assert.Equal(1 + 2, Count(o, "Polyline", "Elralia_RoadMarks"));   // the stripe and one triangle a lane
+        string o = Run("HRBU", "70,6", "70,0", "80,3", "2", "HRBU", "70,6", "70,0", "60,3", "1");
+        var bumps = Drawing.Objects(o, "Polyline", "Elralia_SpeedBump");
+        Assert.Contains("vertices=[70,6 70,0 74,0 74,6]", bumps[0]);
+        Assert.Contains("vertices=[70,6 70,0 66,0 66,6]", bumps[1]);   // mirrored toward the direction point
+        var marks = Drawing.Objects(o, "Polyline", "Elralia_RoadMarks");
+        Assert.Equal(1 + 2 + 1 + 1, marks.Count);                         // the stripe and one triangle a lane
+        Assert.Contains("vertices=[69.5,3.5 69.5,2.5 67.5,3]", marks[4]);  // pointing toward it
     }
 
     [Fact]

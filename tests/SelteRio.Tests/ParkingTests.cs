@@ -37,6 +37,7 @@ public sealed class ParkingTests
         Assert.Contains("[OK] 4 stalls created", o);
         Assert.Equal(4, Drawing.Objects(o, "Polyline", "Elralia_Private").Count);
         Assert.Contains("text=\"4\"", Drawing.Objects(o, "DBText", "Elralia_Numbers").Last());
+        Assert.All(Drawing.Objects(o, "Hatch"), h => Assert.Contains("layer=\"Elralia_Private\" color=251", h));
         Assert.Contains("[!] Distance is too short for even one stall.", o);
     }
 
@@ -138,12 +139,13 @@ public sealed class ParkingTests
     public void ParkingTableCountsWhatTheCommandsDrew()
     {
         string o = Run("HRPL", "0,20", "12,20", "DDP_ACC_COMB_REG", "Right", "0,0", "0", "HROP", "Light", "Free", "1", "40,0", "",
-                       "HRTB", "10", "4", "300", "0", "100,100");
+                       "HRBK", "5", "60,0", "0", "HRMO", "3", "60,10", "0", "HRTB", "10", "4", "300", "0", "100,100");
         var cells = Between(Drawing.Objects(o, "Table").Single(), "cells=[", "]").Split(new[] { "\" \"" }, StringSplitOptions.None);
         int Row(string use) => Array.FindIndex(cells, c => c.Trim('"') == use);
         Assert.Equal("4", cells[Row("Private cars") - 3]);              // status, designed, required, basis, use
         Assert.Equal("2", cells[Row("Accessible (of total)") - 3]);
         Assert.Equal("1", cells[Row("Service vehicles") - 3]);
+        Assert.Equal("8", cells[Row("Two-wheelers (bicycles/motorcycles)") - 3]);   // 5 bikes + 3 motorcycles
         Assert.Equal("26", cells[Row("Private cars") - 2]);              // 10 + 4 x 1.5 + 300/30
     }
 

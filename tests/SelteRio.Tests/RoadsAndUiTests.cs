@@ -36,9 +36,10 @@ public sealed class RoadsAndUiTests
     [Fact]
     public void LongProfileKeepsTheGradesAndRefusesBadLevels()
     {
-        string o = Run("HRRF", "Private", "3.5", "0", "0,0", "HRRF", "Heavy", "0", "3.5", "0,0", "HRRF", "Heavy", "0.3", "0", "0,0");
+        string o = Run("HRRF", "Private", "3.5", "0", "0,100", "HRRF", "Heavy", "0", "3.5", "0,0", "HRRF", "Heavy", "0.3", "0", "0,0");
         // 3 m at 7.5 %, the ramp at 15 %, 3 m at 7.5 %: 3.05 / 0.15 = 20.33 m, drawn at scale 2
-        Assert.Contains("vertices=[0,21 6,20.55 46.666666667,14.45 52.666666667,14]", Drawing.Objects(o, "Polyline", "Elralia_Prof_Line").Single());
+        Assert.Contains("vertices=[0,121 6,120.55 46.666666667,114.45 52.666666667,114]", Drawing.Objects(o, "Polyline", "Elralia_Prof_Line").Single());
+        Assert.Contains("align=26.333333333,127 ", Drawing.Objects(o, "DBText").Single(t => t.Contains("Horizontal scale")));   // above the grid
         Assert.Equal(new[] { "7.5%", "15.0%", "7.5%" }, Drawing.Objects(o, "DBText", "Elralia_Prof_Slope").Select(t => t.Split('"')[3]));
         Assert.Contains("[!] Top level must be higher than bottom level.", o);
         Assert.Contains("[!] Level difference is too small for a standard ramp with transitions.", o);
