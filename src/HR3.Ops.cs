@@ -216,6 +216,7 @@ namespace SelteRio
                 try { SketchDwg(db, itemIds[item.Code], hdr, item, path); extraFiles.Add(path); dwgOk++; }
                 catch (Exception ex) { ed.WriteMessage("\nסקיצה " + item.Code + " נכשלה: " + ex.Message); }
             }
+            SelteRio.V3.CalcSheetWriter.WriteQc(work, hdr, items, written, extraFiles);
 
             // Updated source Excel: patched onto a copy in the output folder.
             if (string.IsNullOrEmpty(B3.Work) || !System.IO.File.Exists(B3.Work) || B3.Work.EndsWith(".xls", StringComparison.OrdinalIgnoreCase))

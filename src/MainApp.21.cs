@@ -71,8 +71,11 @@ namespace SelteRio
                                 Factor = m.A.Factor,
                                 Qty = q,
                                 Formula = formula,
+                                Geo = SafeOutline(m.E),
                                 Closed = (m.E as Polyline) is Polyline p && p.Closed || m.E is Hatch,
                             });
+                            if (m.A.Thick > 0) ci.Thickness = m.A.Thick;
+                            if (m.A.Dens > 0) ci.Density = m.A.Dens;
                         }
                         // Segment ids are ensured before the per-item checks run on the lines.
                         SegmentIds.Ensure(ci.Lines);

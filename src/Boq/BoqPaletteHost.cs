@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
@@ -26,7 +27,13 @@ static class BoqPaletteHost
             BoqPaletteView.RunCommand =
                 code => Core.Application.DocumentManager.MdiActiveDocument?
                     .SendStringToExecute("\x03\x03" + code + "\n", true, false, true);
-            _view.ItemChanged += code => BoqSession.CurrentCode = code;
+            var view = _view;
+            // The view hands its two boxes over as raw text: the depth box shows and sets the
+            // active item's depth, the tag-height box the text height of the BOQ tags.
+            view.ItemChanged += code => { BoqSession.CurrentCode = code; view.DepthBox.Text = Text(BoqSession.Current?.Depth ?? 0); };
+            view.DepthBox.TextChanged += (s, e) => { if (Num(view.DepthBox.Text) is double d && d >= 0 && BoqSession.Current is BoqItem it) it.Depth = d; };
+            view.TextHeightBox.TextChanged += (s, e) => { if (Num(view.TextHeightBox.Text) is double h && h > 0) MainApp.LastTextHeight = h; };
+            view.TextHeightBox.Text = Text(MainApp.LastTextHeight);
 
             _ps = new PaletteSet("ELTAVEX - כתב כמויות",
                 new Guid("6E0C9A41-3B7D-4C2E-9B1F-1F7A4D13294B"))
@@ -50,4 +57,7 @@ static class BoqPaletteHost
         _view.SetItems(tmpl.Items, BoqSession.CurrentCode);
         _view.SetResults(BoqSession.Results, BoqSession.Template.Currency);
     }
+
+    static string Text(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+    static double? Num(string t) => double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : null;
 }

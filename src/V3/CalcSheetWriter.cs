@@ -245,7 +245,12 @@ namespace SelteRio.V3
             htmlToPdf.Add(new KeyValuePair<string, string>(SummaryHtml(h, items), Path.Combine(root, "ריכוז סעיפים.pdf")));
 
             WriteCum(root, h, items, created);
+            return res;
+        }
 
+        /// <summary>The delivery gate and the QC report, once the run's deliverables (sketches included) are in place.</summary>
+        public static void WriteQc(string root, CalcHeader h, IList<CalcItem> items, Dictionary<string, string> res, List<string> created)
+        {
             var blockers = new List<string>();
             foreach (var it in items)
             {
@@ -263,7 +268,6 @@ namespace SelteRio.V3
                     .Concat(SopQc.CheckDuplicates(items))),
                 new UTF8Encoding(true));
             created.Add(Path.Combine(root, "SOP_QC_REPORT.txt"));
-            return res;
         }
 
         static bool Thick(CalcItem it) { return (it.Kind == QtyKind.Volume || it.Kind == QtyKind.Weight) && it.Thickness > 0; }

@@ -150,17 +150,18 @@ public sealed class OfficeBoqTests
         string home = Host.NewHome();
         Run(home, Import(Bill(home)).Concat(Assign).Concat(Out(home)).ToArray());
         string run = RunDir(home);
-        // the run's own QC report was written before its sketches, so it still lists them as missing
-        string blocked = Run(home, "HR3_BOQGATE", run, "Prepare", "Dana", "HR3GATE", run, "Check", "Dana", "Avi", "HR3_BOQGATE", run, "Status");
-        Assert.Contains("Cannot advance while ERROR findings remain (3). Status stays Prepared.", blocked);
-        Assert.Contains("\"status\": \"Prepared\"", blocked.Substring(blocked.LastIndexOf("Command: HR3_BOQGATE")));
+        Assert.DoesNotContain("DELIV.SKETCH", File.ReadAllText(Path.Combine(run, "SOP_QC_REPORT.txt")));   // checked once the sketches are written
+        string o = Run(home, "HR3_BOQGATE", run, "Prepare", "Dana", "HR3GATE", run, "Check", "Dana", "Avi", "HR3_BOQGATE", run, "Await", "Dana", "Avi", "HR3_BOQGATE", run, "Show");
+        Assert.Contains("[HR3_BOQGATE] Status=Checked", o);
+        Assert.Contains("\"status\": \"AwaitingMohammed\"", o.Substring(o.LastIndexOf("Command: HR3_BOQGATE")));
         string qc = Run(home, "HR3_SKETCHQC", run);
         Assert.Contains("[HR3_SKETCHQC] Wrote " + Path.Combine(run, "SKETCH_QC_REPORT.txt"), qc);
         Assert.Contains("Errors: 0", File.ReadAllText(Path.Combine(run, "SKETCH_QC_REPORT.txt")));
-        // with the findings cleared the check goes through
-        File.WriteAllLines(Path.Combine(run, "SOP_QC_REPORT.txt"), File.ReadAllLines(Path.Combine(run, "SOP_QC_REPORT.txt")).Where(l => !l.StartsWith("ERROR")));
-        string o = Run(home, "HR3_BOQGATE", run, "Await", "Dana", "Avi", "HR3_BOQGATE", run, "Show");
-        Assert.Contains("\"status\": \"AwaitingMohammed\"", o.Substring(o.LastIndexOf("Command: HR3_BOQGATE")));
+        // an ERROR finding in the report holds the gate at Prepared
+        File.AppendAllText(Path.Combine(run, "SOP_QC_REPORT.txt"), "ERROR [X] open finding\n");
+        string blocked = Run(home, "HR3_BOQGATE", run, "Check", "Dana", "Avi", "HR3_BOQGATE", run, "Status");
+        Assert.Contains("Cannot advance while ERROR findings remain (1). Status stays Prepared.", blocked);
+        Assert.Contains("\"status\": \"Prepared\"", blocked.Substring(blocked.LastIndexOf("Command: HR3_BOQGATE")));
         Assert.Contains("Folder not found.", Run(home, "HR3_BOQGATE", Path.Combine(home, "nowhere")));
     }
 
@@ -168,9 +169,13 @@ public sealed class OfficeBoqTests
     public void QcReportsBoqFindings()
     {
         string home = Host.NewHome();
-        string o = Run(home, new[] { "HR3_BOQCHK" }.Concat(Import(Bill(home))).Concat(Assign).Concat(new[] { "HR3_BOQCHK" }).ToArray());
+        string o = Run(home, new[] { "HR3_BOQCHK" }.Concat(Import(Bill(home))).Concat(Assign).Concat(new[]
+            { "HR3_BOQSET", "01.001", "Select", "1", "0.5", "60,2", "HR3_BOQCHK", "HR3_BOQSET", "01.002", "Select", "1", "20,15", "HR3_BOQCHK" }).ToArray());
         Assert.Contains("אין כתב כמויות טעון - הרץ HR3_BOQIMPORT קודם.", o);
-        Assert.Contains("[HR3_BOQCHK] PASS (no ERROR findings).", o);
+        string last = o.Substring(o.LastIndexOf("Command: HR3_BOQCHK"));
+        Assert.Contains("[HR3_BOQCHK] PASS (no ERROR findings).", o.Substring(0, o.Length - last.Length));   // the volume item's thickness is documented
+        Assert.Contains("ERROR [AREA.OPEN]", last);                                  // an open polyline under an area item
+        Assert.Contains("[HR3_BOQCHK] FAIL", last);
     }
 
     [Fact]
