@@ -8,8 +8,8 @@ namespace SelteRio
     public static class DwgInfo
     {
         /// <summary>
-        /// A saved drawing's folder is preferred; an untitled drawing has no real file path, so
-        /// DWGTITLED is checked first.
+        /// Saved when the drawing has a file name and DWGTITLED is 1; false when either is missing or
+        /// the variable cannot be read.
         /// </summary>
         public static bool IsSaved(Database db)
         {

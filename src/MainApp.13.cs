@@ -188,7 +188,7 @@ namespace SelteRio
             }
             // A true result means external help was opened, and the built-in window is skipped.
             if (UiV23.OpenHelp("")) return; // external help when available; else the window below
-            try { ShowHelpWpf(); } catch (System.Exception ex) { Log.Write(ex, "DDP_HELP window"); }
+            ShowHelpWpf();
         }
 
         /// <summary>The built-in help window (WPF): kept in its own method so the console path never loads WPF.</summary>

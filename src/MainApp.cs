@@ -518,18 +518,15 @@ namespace SelteRio
         }
     }
 
-    /// <summary>Guard over the plug-in's layers, attached once at load.</summary>
+    // Initialize and Terminate call these; the sources say nothing of what they do, so they do nothing.
     internal static class LayerGuard
     {
-        internal static bool Attached { get; private set; }
-        public static void Attach() => Attached = true;
+        public static void Attach() { }
     }
 
-    /// <summary>Editor hooks of an interactive session: on between Initialize and Terminate.</summary>
     internal static class InteractiveEditing
     {
-        internal static bool Listening { get; private set; }
-        public static void StartListening() => Listening = true;
-        public static void StopListening() => Listening = false;
+        public static void StartListening() { }
+        public static void StopListening() { }
     }
 }

@@ -27,7 +27,7 @@ public static class BoqEngine
     };
 
     /// <summary>True when the layer matches one of the comma-separated patterns (* and ?, any case).</summary>
-    public static bool LayerMatches(string pattern, string layer) =>
+    static bool LayerMatches(string pattern, string layer) =>
         (pattern ?? "").Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).Any(p =>
             Regex.IsMatch(layer ?? "", "^" + Regex.Escape(p).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase));
 

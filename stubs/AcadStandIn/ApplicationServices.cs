@@ -101,7 +101,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
         public string Name => Database.Filename.Length == 0 ? "Drawing1.dwg" : Database.Filename;
-        public System.Collections.Hashtable UserData { get; } = new System.Collections.Hashtable();
         internal readonly Queue<string> Pending = new Queue<string>();
 
         internal Document(Database db, Func<string> readLine, TextWriter output)

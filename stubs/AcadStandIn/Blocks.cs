@@ -10,11 +10,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         string _tag = "", _prompt = "";
         bool _constant, _invisible, _verifiable, _preset;
         public string Tag { get => _tag; set => _tag = (value ?? "").ToUpperInvariant(); }
-        public string Prompt { get => _prompt; set => _prompt = value ?? ""; }
         public bool Constant { get => _constant; set => _constant = value; }
         public bool Invisible { get => _invisible; set => _invisible = value; }
-        public bool Verifiable { get => _verifiable; set => _verifiable = value; }
-        public bool Preset { get => _preset; set => _preset = value; }
         internal override string DxfTypeName => "ATTDEF";
         internal override void Fields(Filer f)
         {

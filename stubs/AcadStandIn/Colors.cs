@@ -12,9 +12,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Green { get; }
         public byte Blue { get; }
         Color(ColorMethod m, short aci, byte r, byte g, byte b) { ColorMethod = m; ColorIndex = aci; Red = r; Green = g; Blue = b; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public static Color FromRgb(byte red, byte green, byte blue) => new Color(ColorMethod.ByColor, -1, red, green, blue);
         public static Color FromColorIndex(ColorMethod method, short index) =>
             method == ColorMethod.ByLayer || index == 256 ? new Color(ColorMethod.ByLayer, 256, 0, 0, 0)

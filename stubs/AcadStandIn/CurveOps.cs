@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD's .NET API: offsets and intersections of curves, line segments of polylines,
-// boundary tracing, and copying objects between databases (deep clone, wblock clone, insert), and
-// linetype loading. AutoCAD cannot run here; this is not Autodesk's code.
+// circle thickness, MText background fill, and boundary tracing. AutoCAD cannot run here; this is not
+// Autodesk's code.
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 
@@ -12,8 +12,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d EndPoint { get; }
         public LineSegment3d(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
         public double Length => StartPoint.DistanceTo(EndPoint);
-        public Point3d MidPoint => StartPoint + (EndPoint - StartPoint) * 0.5;
-        public Vector3d Direction => (EndPoint - StartPoint).GetNormal();
     }
 }
 

@@ -91,8 +91,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual Point3d StartPoint { get => Segs()[0].A; set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
         public virtual Point3d EndPoint { get => Segs().Last().B; set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
         public virtual bool Closed { get => StartPoint.DistanceTo(EndPoint) < 1e-9; set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
-        public bool IsPeriodic => false;
-        public bool IsPlanar => true;
         public virtual double Area => throw new Runtime.Exception(ErrorStatus.NotApplicable);
         internal double TotalLength => Segs().Sum(s => s.Len);
 
@@ -148,7 +146,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d GetPointAtParameter(double value) { var l = Locate(value); return l.seg.At(l.t); }
         public double GetDistanceAtParameter(double value) { var l = Locate(value); return l.before + l.seg.Len * l.t; }
-        public double GetParameterAtDistance(double dist) { var l = AtDist(dist); return l.seg.P0 + (l.seg.P1 - l.seg.P0) * l.t; }
         public Point3d GetPointAtDist(double value) { var l = AtDist(value); return l.seg.At(l.t); }
         public double GetParameterAtPoint(Point3d point)
         {
@@ -213,8 +210,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _r;
             set { if (value <= 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "radius must be positive"); _r = value; }
         }
-        public double Diameter { get => 2 * _r; set => Radius = value / 2; }
-        public double Circumference => 2 * Math.PI * _r;
         public Vector3d Normal { get => _n; set => _n = value; }
         public override bool Closed { get => true; set { } }
         public override double Area => Math.PI * _r * _r;
@@ -262,7 +257,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Polyline(int vertices) { }
         public int NumberOfVertices => V.Count;
         public override bool Closed { get => _closed; set => _closed = value; }
-        public double Elevation { get => _elev; set => _elev = value; }
         public Vector3d Normal { get => Vector3d.ZAxis; set { } }
         public double ConstantWidth
         {
@@ -270,7 +264,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { _cw = value; for (int i = 0; i < V.Count; i++) V[i] = (V[i].p, V[i].b, value, value); }
         }
         public bool HasBulges => V.Any(v => v.b != 0);
-        public bool IsOnlyLines => !HasBulges;
         public double Length => V.Count < 2 ? 0 : TotalLength;
         public override double Area => V.Count < 3 && !HasBulges ? 0 : Math.Abs(LoopArea());
         void Check(int i, int n) { if (i < 0 || i >= n) throw new Runtime.Exception(ErrorStatus.InvalidIndex, "vertex index " + i); }
@@ -280,16 +273,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (index < 0 || index > V.Count) throw new Runtime.Exception(ErrorStatus.InvalidIndex, "vertex index " + index);
             V.Insert(index, (pt, bulge, startWidth, endWidth));
         }
-        public void RemoveVertexAt(int index) { Check(index, V.Count); V.RemoveAt(index); }
         public Point2d GetPoint2dAt(int index) { Check(index, V.Count); return V[index].p; }
         public Point3d GetPoint3dAt(int index) { Check(index, V.Count); return new Point3d(V[index].p.X, V[index].p.Y, _elev); }
-        public void SetPointAt(int index, Point2d pt) { Check(index, V.Count); V[index] = (pt, V[index].b, V[index].sw, V[index].ew); }
         public double GetBulgeAt(int index) { Check(index, V.Count); return V[index].b; }
-        public void SetBulgeAt(int index, double bulge) { Check(index, V.Count); V[index] = (V[index].p, bulge, V[index].sw, V[index].ew); }
-        public double GetStartWidthAt(int index) { Check(index, V.Count); return V[index].sw; }
-        public double GetEndWidthAt(int index) { Check(index, V.Count); return V[index].ew; }
-        public void SetStartWidthAt(int index, double w) { Check(index, V.Count); V[index] = (V[index].p, V[index].b, w, V[index].ew); }
-        public void SetEndWidthAt(int index, double w) { Check(index, V.Count); V[index] = (V[index].p, V[index].b, V[index].sw, w); }
         int SegCount => V.Count < 2 ? 0 : (_closed ? V.Count : V.Count - 1);
         public SegmentType GetSegmentType(int index)
         {

@@ -48,13 +48,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => new Handle(Database == null ? 0 : HandleValue);
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
         public ObjectId Id => ObjectId;
-        public ObjectId OwnerId => OwnerObj?.ObjectId ?? ObjectId.Null;
         public bool IsErased { get; private set; }
-        public bool IsNewObject => false;
-        public bool IsWriteEnabled => true;
-        public bool IsReadEnabled => true;
-        public bool IsDisposed => false;
-        public ObjectId ExtensionDictionary => ExtDict?.ObjectId ?? ObjectId.Null;
+        /// <summary>The mode GetObject last opened the object in (a new object is open for write); UpgradeOpen sets it.</summary>
+        public bool IsWriteEnabled { get; internal set; } = true;
         public IntPtr UnmanagedObject => new IntPtr(HandleValue);
 
         /// <summary>The type word of this object in the drawing text format and its RX class DXF name.</summary>
@@ -68,8 +64,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual void AttachLoaded(DBObject child, string key) { if (child is DBDictionary d) ExtDict = d; }
 
         public RXClass GetRXClass() => RXClass.GetClass(GetType());
-        public void UpgradeOpen() { }
-        public void DowngradeOpen() { }
+        public void UpgradeOpen() => IsWriteEnabled = true;
         public void Close() { }
 
         public void Erase() => Erase(true);
@@ -117,13 +112,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return g == null ? null : new ResultBuffer(g.ToArray());
         }
 
-        public void CreateExtensionDictionary()
-        {
-            if (ExtDict != null) return;
-            if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-            ExtDict = new DBDictionary();
-            Database.Register(ExtDict, this);
-        }
         internal void SetExtDict(DBDictionary d) => ExtDict = d;
 
         public ObjectIdCollection GetPersistentReactorIds() => new ObjectIdCollection(Reactors.Where(r => r.Database != null).Select(r => r.ObjectId));

@@ -43,7 +43,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return c;
             }
         }
-        public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
         public override string ToString() => Name;
     }
 
@@ -56,12 +55,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => Obj == null;
         public bool IsValid => Obj != null && Obj.Database != null;
         public bool IsErased => Obj != null && (Obj.IsErased || Obj.Database == null);
-        public bool IsEffectivelyErased => IsErased;
-        public bool IsResident => IsValid;
         public Handle Handle => Obj?.Handle ?? default;
         public Database Database => Obj?.Database;
-        public RXClass ObjectClass => Obj == null ? null : RXClass.GetClass(Obj.GetType());
-        public long OldId => Obj?.Handle.Value ?? 0;
         internal DBObject GetObjectInternal()
         {
             if (Obj == null) throw new Runtime.Exception(ErrorStatus.NullObjectId);
@@ -73,6 +68,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var o = GetObjectInternal();
             if (o.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased);
+            o.IsWriteEnabled = mode == OpenMode.ForWrite;
             return o;
         }
         public DBObject Open(OpenMode mode) => GetObject(mode);
@@ -153,14 +149,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly List<Transaction> _stack = new List<Transaction>();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction TopTransaction => _stack.LastOrDefault();
-        public int NumberOfActiveTransactions => _stack.Count;
         public Transaction StartTransaction() { var t = new Transaction(this); _stack.Add(t); return t; }
         public OpenCloseTransaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(this); _stack.Add(t); return t; }
         public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.GetObject(mode, openErased);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
         internal void NoteAppended(DBObject o) => TopTransaction?.Added.Add(o);
         internal void End(Transaction t, bool commit)
         {
@@ -205,11 +198,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => db.ModelSpaceRecord.ObjectId;
-        public static ObjectId GetBlockPaperSpaceId(Database db) => db.PaperSpaceRecord.ObjectId;
-        public static ObjectId GetLinetypeContinuousId(Database db) => db.ContinuousLinetype;
-        public static string BlockModelSpaceName => "*Model_Space";
-        public static string BlockPaperSpaceName => "*Paper_Space";
-        public static bool IsBlockModelSpaceName(string name) => string.Equals(name, BlockModelSpaceName, StringComparison.OrdinalIgnoreCase);
         /// <summary>Throws when the name cannot be a symbol name (empty, too long or with &lt;&gt;/\":;?*|,=`).</summary>
         public static void ValidateSymbolName(string name, bool allowVerticalBar)
         {

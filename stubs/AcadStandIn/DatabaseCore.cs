@@ -25,8 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId NamedObjectsDictionaryId { get; private set; }
         public ObjectId GroupDictionaryId => NamedDictionary("ACAD_GROUP");
         public ObjectId LayoutDictionaryId => NamedDictionary("ACAD_LAYOUT");
-        public ObjectId PlotSettingsDictionaryId => NamedDictionary("ACAD_PLOTSETTINGS");
-        public ObjectId TableStyleDictionaryId => NamedDictionary("ACAD_TABLESTYLE");
         public ObjectId ContinuousLinetype { get; private set; }
         public ObjectId ByLayerLinetype { get; private set; }
         public ObjectId ByBlockLinetype { get; private set; }
@@ -136,12 +134,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var o = ByHandle(objHandle.Value);
             if (o == null) throw new Runtime.Exception(ErrorStatus.KeyNotFound, "no object with handle " + objHandle);
             return o.ObjectId;
-        }
-        public bool TryGetObjectId(Handle objHandle, out ObjectId id)
-        {
-            var o = ByHandle(objHandle.Value);
-            id = o?.ObjectId ?? ObjectId.Null;
-            return o != null;
         }
 
         internal BlockTable BlockTableObj => (BlockTable)BlockTableId.GetObjectInternal();

@@ -101,7 +101,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public bool AllowNone { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
         public bool AllowArbitraryInput { get; set; }
         protected PromptCornerOptionsBase(string m) : base(m) { }
         protected PromptCornerOptionsBase(string m, string k) : base(m, k) { }
@@ -142,7 +141,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public Point3d BasePoint { get; set; }
         public bool UseBasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
         public PromptAngleOptions(string message) : base(message) { }
         public PromptAngleOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { }
         internal override string DefaultText => UseDefaultValue ? Fmt.N(DefaultValue * 180 / Math.PI) : null;
@@ -181,14 +179,12 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptEntityOptions : PromptEditorOptions
     {
         public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
         internal string RejectMessage = "\nObject is not of an allowed type.";
         internal readonly List<(Type type, bool exact)> Allowed = new List<(Type, bool)>();
         public PromptEntityOptions(string message) : base(message) { }
         public PromptEntityOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { }
         public void SetRejectMessage(string message) => RejectMessage = message;
         public void AddAllowedClass(Type type, bool exactMatch) => Allowed.Add((type, exactMatch));
-        public void RemoveAllowedClass(Type type) => Allowed.RemoveAll(a => a.type == type);
         internal bool Accepts(DBObject o) => Allowed.Count == 0
             || Allowed.Any(a => a.exact ? o.GetType() == a.type : a.type.IsInstanceOfType(o));
     }
@@ -196,24 +192,14 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
-        public string MessageForRemoval { get; set; }
         public bool SingleOnly { get; set; }
-        public bool SinglePickInSpace { get; set; }
         public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
     public class PromptOpenFileOptions : PromptEditorOptions
     {
         public string Filter { get; set; }
-        public int FilterIndex { get; set; }
-        public string DialogCaption { get; set; }
-        public string DialogName { get; set; }
-        public string InitialDirectory { get; set; }
-        public string InitialFileName { get; set; }
-        public bool PreferCommandLine { get; set; }
-        public bool AllowUrls { get; set; }
         public PromptOpenFileOptions(string message) : base(message) { }
     }
 
@@ -252,7 +238,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class PromptFileNameResult : PromptResult
     {
-        public bool ReadOnly => false;
         internal PromptFileNameResult(PromptStatus s, string r) : base(s, r) { }
     }
 
@@ -286,7 +271,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         readonly TypedValue[] _v;
         public SelectionFilter(TypedValue[] value) { _v = value ?? new TypedValue[0]; }
-        public TypedValue[] GetFilter() => _v;
 
         internal bool Matches(Entity e)
         {
@@ -354,7 +338,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string message) => _out.Write(message);
         public void WriteMessage(string format, params object[] args) => _out.Write(args == null || args.Length == 0 ? format : string.Format(format, args));
         public void UpdateScreen() { }
-        public void Regen() { }
 
         /// <summary>Echoes the prompt, reads the answer line and echoes it; null means the script ended (Esc).</summary>
         string Ask(string prompt)

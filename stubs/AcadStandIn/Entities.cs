@@ -25,7 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Point3d _base; internal Vector3d _dir = Vector3d.XAxis;
         public Point3d BasePoint { get => _base; set => _base = value; }
-        public Vector3d UnitDir { get => _dir; set => _dir = value.GetNormal(); }
         internal override List<Seg> Segs() => new List<Seg> { Seg.Line(_base - _dir * 1e6, _base + _dir * 1e6, -1e6, 1e6) };
         public override void TransformBy(Matrix3d m) { _base = _base.TransformBy(m); _dir = m.Apply(_dir).GetNormal(); }
         internal override void Fields(Filer f) { base.Fields(f); f.Pt("base", ref _base); f.Vec("direction", ref _dir, Vector3d.XAxis); }
@@ -41,7 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Polyline Outline = new Polyline();
         public double Area => Math.Abs(Outline.LoopArea());
-        public double Perimeter => Outline.TotalLength;
         /// <summary>Whether a point lies inside a closed curve (arcs followed in small steps).</summary>
         internal static bool Inside(Curve c, Point3d p)
         {
@@ -96,13 +94,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Closed { get => _closed; set => _closed = value; }
         internal abstract Point3d PointOf(Entity v);
         internal virtual double BulgeOf(Entity v) => 0;
-        public ObjectId AppendVertex(Entity v)
-        {
-            if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase, "append the polyline first");
-            Vertices.Add(v);
-            Database.Register(v, this);
-            return v.ObjectId;
-        }
         internal override List<Seg> Segs()
         {
             var vs = Vertices.Where(v => !v.IsErased).ToList();
@@ -144,8 +135,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal string _text = "";
         internal double _dimscale = 1, _dimasz = 2.5, _dimtxt = 2.5, _dimexo = 0.625;
         internal int _dimdec = 2;
-        public string DimensionText { get => _text; set => _text = value ?? ""; }
-        public ObjectId DimensionStyle { get => _style; set => _style = value; }
         public double Dimscale { get => _dimscale; set => _dimscale = value; }
         public double Dimasz { get => _dimasz; set => _dimasz = value; }
         public double Dimtxt { get => _dimtxt; set => _dimtxt = value; }
@@ -184,9 +173,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _p1 = xLine1Point; _p2 = xLine2Point; _line = dimLinePoint; _text = dimText ?? ""; _style = dimStyle;
             StyleDefaults(null);
         }
-        public Point3d XLine1Point { get => _p1; set => _p1 = value; }
-        public Point3d XLine2Point { get => _p2; set => _p2 = value; }
-        public Point3d DimLinePoint { get => _line; set => _line = value; }
         public override double Measurement => _p1.DistanceTo(_p2);
         internal override IEnumerable<Point3d> ExtentPoints()
         {

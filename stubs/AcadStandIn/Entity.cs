@@ -96,7 +96,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double LinetypeScale { get => _ltscale; set => _ltscale = value; }
         public LineWeight LineWeight { get => (LineWeight)_lw; set => _lw = (int)value; }
         public bool Visible { get => _visible; set => _visible = value; }
-        public ObjectId BlockId => OwnerId;
         public string BlockName => (OwnerObj as BlockTableRecord)?.Name ?? "";
 
         public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
@@ -121,7 +120,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Extents3d GeometricExtents => Extents3d.Of(ExtentPoints());
-        public Extents3d? Bounds { get { try { return GeometricExtents; } catch { return null; } } }
         /// <summary>Points whose box is the entity's extents.</summary>
         internal abstract IEnumerable<Point3d> ExtentPoints();
         /// <summary>Distance from a pick point to the entity, for picking in the editor.</summary>

@@ -19,9 +19,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public static Point2d Origin => new Point2d(0, 0);
         public double DistanceTo(Point2d p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y));
-        public Vector2d GetVectorTo(Point2d p) => p - this;
         public Vector2d GetAsVector() => new Vector2d(X, Y);
-        public Point3d Convert3d() => new Point3d(X, Y, 0);
         public bool IsEqualTo(Point2d p) => DistanceTo(p) <= Tolerance.Global.EqualPoint;
         public bool IsEqualTo(Point2d p, Tolerance t) => DistanceTo(p) <= t.EqualPoint;
         public Point2d Add(Vector2d v) => this + v;
@@ -47,10 +45,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Angle { get { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new Vector2d(X / l, Y / l); }
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public Vector2d GetPerpendicularVector() => new Vector2d(-Y, X);
         public double GetAngleTo(Vector2d v) => Math.Acos(Math.Max(-1, Math.Min(1, GetNormal().DotProduct(v.GetNormal()))));
-        public Vector2d Negate() => new Vector2d(-X, -Y);
-        public Vector3d Convert3d() => new Vector3d(X, Y, 0);
         public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
@@ -69,12 +64,9 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz.Length > 2 ? xyz[2] : 0) { }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => (p - this).Length;
-        public Vector3d GetVectorTo(Point3d p) => p - this;
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-        public Point2d Convert2d(Plane plane) => new Point2d(X, Y);
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
         public bool IsEqualTo(Point3d p) => DistanceTo(p) <= Tolerance.Global.EqualPoint;
         public bool IsEqualTo(Point3d p, Tolerance t) => DistanceTo(p) <= t.EqualPoint;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
@@ -97,26 +89,11 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : this / l; }
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-        public Vector3d Negate() => -this;
-        public Vector3d MultiplyBy(double d) => this * d;
-        public Vector3d DivideBy(double d) => this / d;
         public Vector3d Add(Vector3d v) => this + v;
-        public Vector3d Subtract(Vector3d v) => this - v;
-        public Vector2d Convert2d(Plane plane) => new Vector2d(X, Y);
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
-        public Vector3d RotateBy(double angle, Vector3d axis) => Matrix3d.Rotation(angle, axis, Point3d.Origin).Apply(this);
-        public Vector3d GetPerpendicularVector()
-        {
-            var n = GetNormal();
-            var a = Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? YAxis.CrossProduct(n) : ZAxis.CrossProduct(n);
-            return a.GetNormal();
-        }
-        public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= 1e-9 * Math.Max(1, Length * v.Length);
-        public bool IsPerpendicularTo(Vector3d v) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= 1e-9;
         public bool IsEqualTo(Vector3d v) => (this - v).Length <= Tolerance.Global.EqualVector;
         /// <summary>Unsigned angle between the vectors, 0 to π.</summary>
         public double GetAngleTo(Vector3d v)
@@ -199,20 +176,6 @@ namespace Autodesk.AutoCAD.Geometry
                 for (int j = 0; j < 4; j++)
                     for (int k = 0; k < 4; k++) r[i * 4 + j] += a.M[i * 4 + k] * b.M[k * 4 + j];
             return new Matrix3d(r);
-        }
-        public Matrix3d Inverse()
-        {
-            // affine inverse: R^-1 = adj(R)/det, t' = -R^-1 t
-            var a = M;
-            double det = a[0] * (a[5] * a[10] - a[6] * a[9]) - a[1] * (a[4] * a[10] - a[6] * a[8]) + a[2] * (a[4] * a[9] - a[5] * a[8]);
-            double[] i = {
-                (a[5]*a[10]-a[6]*a[9])/det, (a[2]*a[9]-a[1]*a[10])/det, (a[1]*a[6]-a[2]*a[5])/det,
-                (a[6]*a[8]-a[4]*a[10])/det, (a[0]*a[10]-a[2]*a[8])/det, (a[2]*a[4]-a[0]*a[6])/det,
-                (a[4]*a[9]-a[5]*a[8])/det, (a[1]*a[8]-a[0]*a[9])/det, (a[0]*a[5]-a[1]*a[4])/det };
-            return new Matrix3d(new double[] {
-                i[0], i[1], i[2], -(i[0]*a[3] + i[1]*a[7] + i[2]*a[11]),
-                i[3], i[4], i[5], -(i[3]*a[3] + i[4]*a[7] + i[5]*a[11]),
-                i[6], i[7], i[8], -(i[6]*a[3] + i[7]*a[7] + i[8]*a[11]), 0, 0, 0, 1 });
         }
         /// <summary>Uniform scale factor of the transform (length of the transformed X axis).</summary>
         internal double ScaleFactor => Apply(Vector3d.XAxis).Length;

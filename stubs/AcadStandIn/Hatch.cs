@@ -23,21 +23,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         string _pattern = "SOLID";
         int _ptype = 1, _style;
-        double _scale = 1, _angle, _space = 1, _elev;
+        double _scale = 1, _angle, _space = 1;
         bool _assoc;
         /// <summary>Each loop: its flags and its vertices with bulges.</summary>
         internal List<(int flags, List<(Point2d p, double b)> v)> Loops = new List<(int, List<(Point2d, double)>)>();
 
         public string PatternName => _pattern;
-        public HatchPatternType PatternType => (HatchPatternType)_ptype;
         public double PatternScale { get => _scale; set => _scale = value; }
         public double PatternAngle { get => _angle; set => _angle = value; }
         public double PatternSpace { get => _space; set => _space = value; }
         public bool Associative { get => _assoc; set => _assoc = value; }
-        public double Elevation { get => _elev; set => _elev = value; }
         public HatchStyle HatchStyle { get => (HatchStyle)_style; set => _style = (int)value; }
         public Vector3d Normal { get => Vector3d.ZAxis; set { } }
-        public bool IsSolidFill => _pattern.Equals("SOLID", StringComparison.OrdinalIgnoreCase);
 
         public void SetHatchPattern(HatchPatternType patType, string patName) { _ptype = (int)patType; _pattern = patName ?? ""; }
         public void EvaluateHatch(bool underEstimateNumLines) { if (Loops.Count == 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "hatch has no boundary"); }
@@ -145,10 +142,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Group() { }
         public Group(string description, bool selectable) { _desc = description ?? ""; _selectable = selectable; }
         public string Description { get => _desc; set => _desc = value ?? ""; }
-        public bool Selectable { get => _selectable; set => _selectable = value; }
         public string Name => (OwnerObj as DBDictionary)?.NameAt(ObjectId) ?? "";
-        public bool IsAnonymous => Name.StartsWith("*");
-        public int NumEntities => _ids.Count(i => !i.IsErased);
         public void Append(ObjectId id)
         {
             if (Database == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase, "add the group to the group dictionary first");

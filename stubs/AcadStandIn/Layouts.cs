@@ -21,13 +21,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public PlotSettings(bool modelType) { _model = modelType; }
         internal PlotSettings() { }
         public bool ModelType => _model;
-        public string PlotSettingsName { get => _name; set => _name = value; }
-        public string PlotConfigurationName => _device;
-        public string CanonicalMediaName => _media;
-        public PlotPaperUnit PlotPaperUnits => (PlotPaperUnit)_units;
         public PlotRotation PlotRotation => (PlotRotation)_rotation;
         public PlotType PlotType => (PlotType)_plotType;
-        public bool UseStandardScale => _useStd;
         public StdScaleType StdScaleType => (StdScaleType)_scaleType;
         /// <summary>The paper size in millimetres, read from the media name "..._(W_x_H_MM)".</summary>
         public Point2d PlotPaperSize

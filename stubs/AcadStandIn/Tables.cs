@@ -47,8 +47,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _name = value;
             }
         }
-        public bool IsDependent => _name.Contains("|");
-        public bool IsResolved => true;
         internal override void Fields(Filer f) { f.Str("name", ref _name); }
     }
 
@@ -74,7 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get => _off; set => _off = value; }
         public bool IsLocked { get => _locked; set => _locked = value; }
         public bool IsPlottable { get => _plot; set => _plot = value; }
-        public bool IsHidden { get; set; }
         public string Description { get => _desc; set => _desc = value ?? ""; }
         internal override void Fields(Filer f)
         {
@@ -90,10 +87,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         string _file = "", _big = "";
         double _height, _width = 1, _oblique;
         public string FileName { get => _file; set => _file = value ?? ""; }
-        public string BigFontFileName { get => _big; set => _big = value ?? ""; }
-        public double TextSize { get => _height; set => _height = value; }
-        public double XScale { get => _width; set => _width = value; }
-        public double ObliquingAngle { get => _oblique; set => _oblique = value; }
         internal override void Fields(Filer f)
         {
             base.Fields(f);
@@ -104,7 +97,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LinetypeTableRecord : SymbolTableRecord
     {
         string _comments = "", _dashes = "";
-        public string AsciiDescription { get => _comments; set => _comments = value ?? ""; }
         public string Comments { get => _comments; set => _comments = value ?? ""; }
         /// <summary>Dash lengths, positive dash, negative gap, 0 dot.</summary>
         internal double[] Dashes
@@ -112,9 +104,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _dashes.Length == 0 ? new double[0] : _dashes.Split(';').Select(s => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             set => _dashes = string.Join(";", value.Select(Fmt.N));
         }
-        public int NumDashes => Dashes.Length;
-        public double PatternLength => Dashes.Sum(Math.Abs);
-        public double DashLengthAt(int i) => Dashes[i];
         internal override void Fields(Filer f) { base.Fields(f); f.Str("desc", ref _comments); f.Str("dashes", ref _dashes); }
     }
 
@@ -140,11 +129,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Origin { get => _origin; set => _origin = value; }
         public string Comments { get => _comments; set => _comments = value ?? ""; }
         public UnitsValue Units { get => (UnitsValue)_units; set => _units = (int)value; }
-        public bool Explodable { get => _explodable; set => _explodable = value; }
-        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
         public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
-        public bool IsFromExternalReference => false;
-        public bool IsFromOverlayReference => false;
         public bool IsDynamicBlock => false;
         public bool HasAttributeDefinitions => EntityList.Any(e => !e.IsErased && e is AttributeDefinition);
         public ObjectId LayoutId { get; internal set; }
@@ -225,7 +210,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Key { get; }
         public ObjectId Value { get; }
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
-        public ObjectId m_value => Value;
     }
 
     public sealed class Xrecord : DBObject

@@ -40,7 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get => _h; set => _h = value; }
         public double Rotation { get => _rot; set => _rot = Seg.Norm(value); }
         public double WidthFactor { get => _wf; set => _wf = value; }
-        public double Oblique { get => _obl; set => _obl = value; }
         public Vector3d Normal { get => Vector3d.ZAxis; set { } }
         public bool IsDefaultAlignment => _hm == 0 && _vm == 0;
         public TextHorizontalMode HorizontalMode { get => (TextHorizontalMode)_hm; set => _hm = (int)value; }

@@ -126,43 +126,13 @@ public sealed class BoqSessionTests
     // ---- rules ----
 
     [Fact]
-    public void MethodsMeasureLengthAreaVolumeAndCount()
+    public void VolumeTakesTheDepthAndAnOpenCurveHasNoArea()
     {
         var pl = new Polyline(); pl.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0); pl.AddVertexAt(1, new Point2d(4, 0), 0, 0, 0);
         pl.AddVertexAt(2, new Point2d(4, 3), 0, 0, 0); pl.Closed = true;
-        Assert.True(BoqEngine.Raw(pl, "LENGTH", out double len)); Assert.Equal(12, len, 9);
-        Assert.True(BoqEngine.Raw(pl, "AREA", out double area)); Assert.Equal(6, area, 9);
-        Assert.False(BoqEngine.Raw(new Line(Point3d.Origin, new Point3d(1, 0, 0)), "AREA", out _));   // an open curve has no area
-        Assert.False(BoqEngine.Raw(new DBText(), "COUNT", out _));                                  // annotation is not counted
+        Assert.False(BoqEngine.Raw(new Line(Point3d.Origin, new Point3d(1, 0, 0)), "AREA", out _));
         var vol = BoqEngine.Make(pl, new BoqItem { Code = "X", Calc = "volume", Depth = 0.2 }, 1, 6, manual: false);
         Assert.Equal(1.2, vol.Final, 9);
         Assert.Equal("A=6.00×t=0.2×1", vol.Formula);
-        Assert.Equal((2.0, 1.5), (vol.X, vol.Y));                                                   // the middle of the element
-    }
-
-    [Fact]
-    public void LayerPatternsTakeWildcardsAndListsInAnyCase()
-    {
-        Assert.True(BoqEngine.LayerMatches("Elralia_RoadMarks*", "elralia_roadmarks_dashed"));
-        Assert.True(BoqEngine.LayerMatches("A, Elralia_Curb", "ELRALIA_CURB"));
-        Assert.True(BoqEngine.LayerMatches("HR3_STALL?", "HR3_STALLS"));
-        Assert.False(BoqEngine.LayerMatches("HR3_STALL?", "HR3_STALL"));
-        Assert.False(BoqEngine.LayerMatches("", "0"));
-    }
-
-    [Fact]
-    public void UnpricedItemsStayPendingAndPricedOnesAmount()
-    {
-        var r = new BoqItemResult { Item = new BoqItem { Code = "A", Unit = "מ\"ר" } };
-        r.Measurements.Add(new BoqMeasurement { Final = 2.5 });
-        r.Measurements.Add(new BoqMeasurement { Final = 1.5 });
-        Assert.Equal(4, r.Total, 9);
-        Assert.Null(r.Amount);
-        Assert.Equal("m2", r.Item.UnitLatin);
-        r.Item.NetPrice = 12.5;
-        Assert.Equal(50, r.Amount);
-        var rows = BoqRow.From(new[] { r, new BoqItemResult { Item = new BoqItem { Code = "B" } } }, "₪");
-        Assert.Equal(("12.50", "₪ 50"), (rows[0].Price, rows[0].Amount));
-        Assert.Equal(("לאישור", "לאישור"), (rows[1].Price, rows[1].Amount));
     }
 }

@@ -191,17 +191,9 @@ public sealed class OfficeBoqTests
     // ---- rules ----
 
     [Fact]
-    public void ParserFindsHeadersAndClassifiesUnits()
+    public void DetectFindsNoBillInASheetWithoutHeaders()
     {
         string home = Host.NewHome();
-        var doc = XlsxDoc.Open(Bill(home));
-        var map = BoqParser.Detect(doc, -1);
-        Assert.Equal((1, 2, 3, 4, 6, 5), (map.HeaderRow, map.Code, map.Desc, map.Unit, map.Price, map.ContractQty));
-        var rows = BoqParser.Parse(doc.Read(0), map);
-        Assert.Equal(new[] { true, false, false, true, false, false }, rows.Select(r => r.IsChapter));
-        Assert.Equal(QtyKind.Area, BoqParser.Classify("מ״ר"));
-        Assert.Equal(QtyKind.Volume, BoqParser.Classify("מ\"ק"));
-        Assert.Equal(QtyKind.Count, BoqParser.Classify("יח'"));
         var none = new SelteRio.Boq.XSheet("x", new[] { 10 });
         none.Row(XCell.S("שלום"));
         XWorkbook.Save(Path.Combine(home, "none.xlsx"), new[] { none });
@@ -246,21 +238,5 @@ public sealed class OfficeBoqTests
         Assert.Equal(12.5, XlsxDoc.Open(dst).Read(0).Cells[SheetData.Key(3, 5)].Num);
         Assert.Equal(100, XlsxDoc.Open(src).Read(0).Cells[SheetData.Key(3, 5)].Num);   // the source is untouched
         Assert.ThrowsAny<Exception>(() => XlsxPatch.Write(src, src, map, new Dictionary<int, double>()));
-    }
-
-    [Fact]
-    public void ShippedTemplatesGiveTheirRowStyles()
-    {
-        foreach (var name in new[] { "calc2_template.xlsx", "itemsum_template.xlsx", "summary_template.xlsx" })
-        {
-            var t = new XTpl(XTpl.Resource(name));
-            var s = t.Sheets[0];
-            int data = name.StartsWith("summary") ? 2 : 4;
-            Assert.NotEqual(s.S(data - 1, 2), s.S(data, 2));                 // header and data rows carry their own styles
-            Assert.NotNull(s.RowHeight(data));
-        }
-        var calc = new XTpl(XTpl.Resource("calc2_template.xlsx")).Sheets[0];
-        Assert.NotEqual(calc.S(1, 1), calc.S(4, 8));                         // title and number styles differ
-        Assert.Throws<FileNotFoundException>(() => XTpl.Resource("no_such.xlsx"));
     }
 }

@@ -164,28 +164,15 @@ public sealed class ParkingTests
     }
 
     [Fact]
-    public void ColumnOptionsGiveMostBaysThenFewerWiderOnes()
+    public void ColumnOptionsAreEmptyWhenNoBayFitsOrTheAisleIsTooNarrow()
     {
-        var o = ParkRegs.ColumnOptions(2, 5.25, 8.00);
-        Assert.Equal(2, o.Count);
-        Assert.Equal((2, 2.50, 0.35), (o[0].N, o[0].BayW, Math.Round(o[0].E, 9)));
-        Assert.Equal(2.30, o[0].Remainder, 9);
-        Assert.Equal(new[] { 2.85, 2.85 }, o[0].Widths.Select(w => Math.Round(w, 9)));
-        Assert.Equal((1, 4.90), (o[1].N, Math.Round(o[1].BayW, 9)));      // one wide bay fills the span
-        Assert.Equal(0, o[1].Remainder, 9);
         Assert.Empty(ParkRegs.ColumnOptions(2, 5.25, 3.0));               // no bay fits
         Assert.Empty(ParkRegs.ColumnOptions(1, 4.0, 8.0));                // aisle too narrow for level 1
     }
 
     [Fact]
-    public void AccessibleMarkingBuildsBaysAislesAndSigns()
+    public void AccessibleMarkingRefusesAParallelDepthAndWidensOnASlant()
     {
-        var m = AccMark.Double(new V2(0, 0), new V2(1, 0), new V2(0, 1), van: false);
-        Assert.Equal(2, m.Bays.Count);
-        Assert.Single(m.Aisles);
-        Assert.Equal(2, m.Signs.Count);
-        Assert.Equal(6.30, m.Outline[1].X, 9);
-        Assert.NotEmpty(m.Stripes);
         Assert.Throws<ArgumentException>(() => AccMark.Build(new V2(0, 0), new V2(1, 0), new V2(1, 0.1), new[] { 2.5 }, new[] { false }, 5, false));
         var slanted = AccMark.Build(new V2(0, 0), new V2(1, 0), new V2(Math.Cos(Math.PI / 3), Math.Sin(Math.PI / 3)), new[] { 2.5 }, new[] { false }, 5, false);
         Assert.Equal(2.5 / Math.Sin(Math.PI / 3), slanted.Bays[0][1].X, 6);

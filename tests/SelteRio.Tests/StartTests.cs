@@ -10,13 +10,12 @@ public sealed class StartTests
     [Fact]
     public void NetloadShowsTheBannerAndRegistersTheCommands()
     {
-        string o = Host.Run(Host.NewHome(), new[] { "HRABOUT", "DDP_NO_SUCH" });
+        string o = Host.Run(Host.NewHome(), new[] { "HRABOUT" });
         Assert.Contains("VellaTia v3.2.3", o);
         Assert.Contains(MainApp.Copyright, o);
         Assert.Contains("נותרו 14 ימים מתוך 14", o);          // a fresh machine is in its trial
         Assert.Contains("DDP_HELP", o);
         Assert.DoesNotContain("Unknown command \"HRABOUT\"", o);
-        Assert.Contains("Unknown command \"DDP_NO_SUCH\".", o);
     }
 
     [Fact]

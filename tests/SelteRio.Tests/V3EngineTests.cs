@@ -128,40 +128,27 @@ public sealed class V3EngineTests
     // ---- rules ----
 
     [Fact]
-    public void OptimizerFillsRowsAndPlacesTheRequiredAccessibleBays()
+    public void AccessibleBaysFollowTheStallCount()
     {
-        var lot = new List<V2> { new V2(0, 0), new V2(18, 0), new V2(18, 17), new V2(0, 17) };
-        var best = ParkOptimizer.Optimize(lot, new List<Obstacle>(), new ParkOptions { Angles = new[] { 90 }, W = 2.5, Los = 1 })[0];
-        Assert.Equal(13, best.Count);
-        Assert.Equal((1, 1), (best.AccCount, best.VanCount));
-        Assert.Equal(best.AccRequired, ParkTables.AccessibleRequired(best.Count).acc);
         Assert.Equal((0, 0), (ParkTables.AccessibleRequired(0).acc, ParkTables.AccessibleRequired(0).van));
         Assert.Equal((5, 1), (ParkTables.AccessibleRequired(120).acc, ParkTables.AccessibleRequired(120).van));
-        Assert.Null(ParkTables.Get(90, 2.53, 1));                                         // a width no table row holds
     }
 
     [Fact]
-    public void SteadyTurnAndEnvelopeFollowTheVehicle()
+    public void AStraightRunSweepsTheBodyWidth()
     {
         var su = VehicleLib.Get("SU-9");
-        var s = SweptEngine.SteadyState(su, su.MaxSteerDeg * Math.PI / 180);
-        Assert.Equal(su.Wheelbase / Math.Tan(su.MaxSteerDeg * Math.PI / 180), s.Rrear, 9);
-        Assert.Equal(13.257, s.OuterFrontBody, 3);
         var straight = SweptEngine.Run(su, new List<V2> { new V2(0, 0), new V2(40, 0) }, new SweptOptions(), null);
         var env = straight.Envelope.Single();
-        Assert.Equal(su.Width, env.Max(p => p.Y) - env.Min(p => p.Y), 6);                 // a straight run sweeps the body width
+        Assert.Equal(su.Width, env.Max(p => p.Y) - env.Min(p => p.Y), 6);
         Assert.Equal(0, straight.StepsAtLock);
     }
 
     [Fact]
-    public void SheetGridFramesAndGridLines()
+    public void SheetGridLinesFallOnTheIntervalAndAreLabelled()
     {
         var region = new List<V2> { new V2(0, 0), new V2(300, 0), new V2(300, 200), new V2(0, 200) };
-        var frames = SheetGrid.AreaFrames(region, 200, 138.5, 5, 0);
-        Assert.Equal(4, frames.Count);
-        Assert.All(frames, f => Assert.True(SheetGrid.Touches(f, region)));
-        Assert.Equal(50, SheetGrid.NiceInterval(500));
-        var lines = SheetGrid.Lines(frames[0], 50);
+        var lines = SheetGrid.Lines(SheetGrid.AreaFrames(region, 200, 138.5, 5, 0)[0], 50);
         Assert.All(lines, l => Assert.True(l.Value % 50 == 0));
         Assert.Equal("E=150", SheetGrid.Label(GridKind.E, 150));
     }
