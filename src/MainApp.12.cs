@@ -202,6 +202,8 @@ namespace SelteRio
                                 // application name. Entities with fewer values get an empty type
                                 // and match nothing.
                                 string type = xd.Length > 1 ? xd[1].Value.ToString() : "";
+                                // A two-wheeler row carries its stall count as the extra string.
+                                int rowStalls = int.TryParse(xd.Length > 2 ? xd[2].Value as string : null, out int n) ? n : 1;
                                 // Stalls carry "V3" xdata followed by "STALL|..."; regular stalls count as private,
                                 // all other stalls as accessible.
                                 if (type == XV3 && xd.Length > 2)
@@ -217,9 +219,8 @@ namespace SelteRio
                                 }
                                 if (type == "Private") desPrivate++;
                                 else if (type == "Accessible") desAccessible++;
-                                // A two-wheeler row carries its stall count as the extra string.
-                                else if (type == "Bike") desBike += int.TryParse(xd.Length > 2 ? xd[2].Value as string : null, out int nb) ? nb : 1;
-                                else if (type == "Moto") desMoto += int.TryParse(xd.Length > 2 ? xd[2].Value as string : null, out int nm) ? nm : 1;
+                                else if (type == "Bike") desBike += rowStalls;
+                                else if (type == "Moto") desMoto += rowStalls;
                                 else if (type == "Oper") desOper++;
                             }
                         }

@@ -299,7 +299,7 @@ namespace SelteRio
         /// <summary>
         /// Invariant culture keeps a dot as the decimal separator whatever the system locale is.
         /// </summary>
-        static string D(double v, string f = "0.00") { return v.ToString(f, IC); }
+        internal static string D(double v, string f = "0.00") { return v.ToString(f, IC); }
 
         // ---------------------------------------------------------------- interactive pieces
 

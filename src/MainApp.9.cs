@@ -203,8 +203,8 @@ namespace SelteRio
                             tri.LayerId = layerDW;
                             tri.ColorIndex = 7;
                             // This is a local triangle with a base of 1 and a height of 2, its
-                            // apex on local +Y (-Y when mirrored). It is rotated by dy and then moved to the lane
-                            // centre, shifted 0.5 along the driving direction.
+                            // apex on local +Y (-Y when mirrored). It is rotated by dy and then
+                            // moved to the lane centre, shifted 0.5 along the driving direction.
                             tri.AddVertexAt(0, new Point2d(-0.5, 0), 0, 0.0, 0.0);
                             tri.AddVertexAt(1, new Point2d(0.5, 0), 0, 0.0, 0.0);
                             tri.AddVertexAt(2, new Point2d(0, 2 * side), 0, 0.0, 0.0);

@@ -30,10 +30,10 @@ static class BoqPaletteHost
             var view = _view;
             // The view hands its two boxes over as raw text: the depth box shows and sets the
             // active item's depth, the tag-height box the text height of the BOQ tags.
-            view.ItemChanged += code => { BoqSession.CurrentCode = code; view.DepthBox.Text = Text(BoqSession.Current?.Depth ?? 0); };
+            view.ItemChanged += code => { BoqSession.CurrentCode = code; view.DepthBox.Text = MainApp.D(BoqSession.Current?.Depth ?? 0); };
             view.DepthBox.TextChanged += (s, e) => { if (Num(view.DepthBox.Text) is double d && d >= 0 && BoqSession.Current is BoqItem it) it.Depth = d; };
             view.TextHeightBox.TextChanged += (s, e) => { if (Num(view.TextHeightBox.Text) is double h && h > 0) MainApp.LastTextHeight = h; };
-            view.TextHeightBox.Text = Text(MainApp.LastTextHeight);
+            view.TextHeightBox.Text = MainApp.D(MainApp.LastTextHeight);
 
             _ps = new PaletteSet("ELTAVEX - כתב כמויות",
                 new Guid("6E0C9A41-3B7D-4C2E-9B1F-1F7A4D13294B"))
@@ -58,6 +58,5 @@ static class BoqPaletteHost
         _view.SetResults(BoqSession.Results, BoqSession.Template.Currency);
     }
 
-    static string Text(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
-    static double? Num(string t) => double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : null;
+    static double? Num(string t) => double.TryParse(t, NumberStyles.Float, MainApp.IC, out double v) ? v : null;
 }
