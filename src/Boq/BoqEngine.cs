@@ -41,8 +41,9 @@ public static class BoqEngine
         switch (Kind(calcU))
         {
             case QtyKind.Length: raw = len; return e is Curve && len > 0;
+            // an element's fill is not measured again: its outline is
             case QtyKind.Area:
-            case QtyKind.Volume: raw = area; return area > 0;
+            case QtyKind.Volume: raw = area; return area > 0 && !(e is Hatch);
             // annotation (as HR3 assignment skips it) and an element's fill are not elements to count
             default: raw = 1; return !(e is DBText || e is MText || e is Dimension || e is Hatch);
         }

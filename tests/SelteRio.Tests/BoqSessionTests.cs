@@ -44,13 +44,14 @@ public sealed class BoqSessionTests
     [Fact]
     public void RunMeasuresEveryItemAndTagsEachElement()
     {
-        string o = Run(Host.NewHome(), "HRPL", "80,0", "85,0", "HRQR", "Site A");
+        string o = Run(Host.NewHome(), "HRPL", "80,0", "85,0", "HRBK", "2", "0,300", "0", "HRQR", "Site A");
         Assert.Contains("  01.01                  2.00 pcs  x2", o);     // the stalls, not their fills
+        Assert.Contains("  01.04                  3.20 m2   x1", o);     // the two-wheeler row, not its fill
         Assert.Contains("  02.02                 44.00 m    x2", o);     // 30 + 14 of kerb
         Assert.Contains("  03.01                  1.00 pcs  x1", o);     // the sign, not its label
         Assert.Contains("  04.01                  8.00 m2   x1", o);
         Assert.Contains("pending items: 9", o);
-        Assert.Equal(2 + 4, Drawing.Objects(o, "DBText", BoqEngine.TagLayer).Count);
+        Assert.Equal(2 + 4 + 1, Drawing.Objects(o, "DBText", BoqEngine.TagLayer).Count);
         Assert.Contains("text=\"02.02#2\"", string.Join("\n", Drawing.Objects(o, "DBText", BoqEngine.TagLayer)));
     }
 
