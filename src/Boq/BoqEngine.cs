@@ -37,15 +37,16 @@ public static class BoqEngine
     /// <summary>The base quantity of an element for a method; false when the element has none.</summary>
     public static bool Raw(Entity e, string calcU, out double raw)
     {
+        // an element's fill is neither measured again nor counted: its outline is
+        if (e is Hatch) { raw = 0; return false; }
         MainApp.Measure(e, out double len, out double area);
         switch (Kind(calcU))
         {
             case QtyKind.Length: raw = len; return e is Curve && len > 0;
-            // an element's fill is not measured again: its outline is
             case QtyKind.Area:
-            case QtyKind.Volume: raw = area; return area > 0 && !(e is Hatch);
-            // annotation (as HR3 assignment skips it) and an element's fill are not elements to count
-            default: raw = 1; return !(e is DBText || e is MText || e is Dimension || e is Hatch);
+            case QtyKind.Volume: raw = area; return area > 0;
+            // annotation is not an element to count (as HR3 assignment skips it)
+            default: raw = 1; return !(e is DBText || e is MText || e is Dimension);
         }
     }
 
