@@ -158,10 +158,10 @@ namespace SelteRio
                     {
                         AlignedDimension ad = new AlignedDimension(uniq[i], uniq[i + 1], dimLinePoint, "<>", db.Dimstyle);
                         ad.LayerId = dimLayerId;
-                        // Arrow size is also multiplied by the plot factor. With a factor of 2,
+                        // Dimscale multiplies the arrow size by the plot factor. With a factor of 2,
                         // arrows are 0.3 units.
                         ad.Dimscale = GlobalScale; // scale-independent plot: size the dim by the plot factor
-                        ad.Dimasz = 0.15 * GlobalScale;
+                        ad.Dimasz = 0.15;
                         btr.AppendEntity(ad); tr.AddNewlyCreatedDBObject(ad, true);
                     }
                     tr.Commit();

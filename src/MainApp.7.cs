@@ -115,8 +115,9 @@ namespace SelteRio {
             var h = new Hatch(); h.SetDatabaseDefaults(); h.ColorIndex=2; h.LayerId=layer;
             btr.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
             // The dot pattern scale follows GlobalScale, so the dot density changes with that
-            // setting, while the strip size stays fixed at 1.1 by 0.6.
-            h.SetHatchPattern(HatchPatternType.PreDefined, "DOTS"); h.PatternScale = 0.05 * GlobalScale;
+            // setting, while the strip size stays fixed at 1.1 by 0.6. The scale is set before the
+            // pattern, which takes it up when it is set.
+            h.PatternScale = 0.05 * GlobalScale; h.SetHatchPattern(HatchPatternType.PreDefined, "DOTS");
             var oids = new ObjectIdCollection(); oids.Add(r.ObjectId);
             h.AppendLoop(HatchLoopTypes.Outermost, oids); h.EvaluateHatch(true);
         }

@@ -235,10 +235,11 @@ namespace SelteRio
                     // This is the unit vector at the sign angle minus 90°. For a curb-aligned sign
                     // that angle is the curb's own tangent direction.
                     Autodesk.AutoCAD.Geometry.Vector3d norm = new Autodesk.AutoCAD.Geometry.Vector3d(Math.Cos(angle - (Math.PI / 2)), Math.Sin(angle - (Math.PI / 2)), 0);
-                    // Top-centre justification uses AlignmentPoint rather than Position. The label
-                    // sits 0.8 block widths from the pole along that vector.
+                    // Top-centre justification uses AlignmentPoint rather than Position, which
+                    // AdjustAlignment sets from it once the text is appended. The label sits 0.8
+                    // block widths from the pole along that vector.
                     var dt = new Autodesk.AutoCAD.DatabaseServices.DBText { TextString = qSignName, Height = adjH, Justify = Autodesk.AutoCAD.DatabaseServices.AttachmentPoint.TopCenter, AlignmentPoint = ppr.Value + norm * (bmW * 0.8), ColorIndex = 3, LayerId = drawingLayer, Rotation = angle };
-                    space.AppendEntity(dt); tr.AddNewlyCreatedDBObject(dt, true); group.Append(dt.ObjectId);
+                    space.AppendEntity(dt); tr.AddNewlyCreatedDBObject(dt, true); dt.AdjustAlignment(db); group.Append(dt.ObjectId);
                     tr.Commit(); ed.WriteMessage(Lang.T($"\n[OK] עמוד ותמרור '{qSignName}' הוצבו בהצלחה דינמית.", $"\n[OK] Pole and sign '{qSignName}' placed."));
                 }
             } catch(System.Exception ex) { Log.Write(ex); ed.WriteMessage(Lang.T("\n[!] שגיאה בהצבת עמוד ותמרור.", "\n[!] Error placing pole and sign.")); }

@@ -143,9 +143,8 @@ namespace SelteRio
                     // follow the picked bump line.
                     double dy = Vector3d.XAxis.GetAngleTo(dirW, Vector3d.ZAxis);
 
-                    // Errors while building the geometry are only logged here. The transaction is
-                    // still committed below, so whatever was drawn before the failure stays in the
-                    // drawing.
+                    // An error while building the geometry is logged and reported, and the
+                    // transaction is left uncommitted, so nothing of the bump stays in the drawing.
                     try
                     {
                         // Grey base
@@ -226,7 +225,7 @@ namespace SelteRio
                             h3.EvaluateHatch(true);
                         }
                     }
-                    catch(System.Exception ex) { Log.Write(ex, null); }
+                    catch(System.Exception ex) { Log.Write(ex, null); ed.WriteMessage(Lang.T("\n[!] שגיאה בשרטוט פס האטה.", "\n[!] Error drawing the speed bump.")); return; }
                     tr.Commit();
                     ed.WriteMessage(Lang.T("\n[OK] פס האטה (821) תקני שורטט בהצלחה.", "\n[OK] Speed bump (821) created."));
                 }

@@ -69,6 +69,7 @@ public sealed class AccessTests
         Assert.Contains("rotation=90", signs[0]);                         // square to the kerb
         Assert.Contains("1000:\"TrafficSignBlock\" 1000:\"301\"", signs[0]);
         Assert.Contains("rotation=30 scale=2,2,2", signs[1]);
+        Assert.Contains("text=\"301\" position=45.48,5 align=45.48,5 ", Drawing.Objects(o, "DBText", "Elralia_Signs")[0]);   // the label beside its sign
         Assert.Equal(3, Count(o, "Circle", "Elralia_Poles"));              // the unknown sign keeps its pole
         Assert.Contains("[!] Sign '999' was not found in the blocks drawing.", o);
         Assert.Contains("[!] No sign number - cancelled.", o);

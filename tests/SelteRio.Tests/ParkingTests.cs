@@ -117,8 +117,9 @@ public sealed class ParkingTests
         string o = Run("HRPL", "0,0", "7.5,0", "HRDIM", "-1,2", "9,2", "0,-3");
         // from the row start to the first stall, the three stalls, then on to the row end
         Assert.Contains("[OK] 5 dimensions created.", o);
-        Assert.Equal(new[] { "-1,2", "0,2", "2.45,2", "4.9,2", "7.35,2" },
-                     Drawing.Objects(o, "AlignedDimension", "Elralia_Dimensions").Select(d => Between(d, "xline1=", " ")));
+        var dims = Drawing.Objects(o, "AlignedDimension", "Elralia_Dimensions");
+        Assert.Equal(new[] { "-1,2", "0,2", "2.45,2", "4.9,2", "7.35,2" }, dims.Select(d => Between(d, "xline1=", " ")));
+        Assert.All(dims, d => Assert.Contains("dimscale=2 dimasz=0.15 ", d));   // the plot factor reaches the arrows once
     }
 
     [Fact]
@@ -146,7 +147,7 @@ public sealed class ParkingTests
         Assert.Equal("2", cells[Row("Accessible (of total)") - 3]);
         Assert.Equal("1", cells[Row("Service vehicles") - 3]);
         Assert.Equal("8", cells[Row("Two-wheelers (bicycles/motorcycles)") - 3]);   // 5 bikes + 3 motorcycles
-        Assert.Equal("26", cells[Row("Private cars") - 2]);              // 10 + 4 x 1.5 + 300/30
+        Assert.Equal("25", cells[Row("Private cars") - 2]);              // 10 + 4 x 1.5 + 300/30, less the accessible one
     }
 
     // ---- rules ----

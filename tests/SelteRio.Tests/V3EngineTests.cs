@@ -63,7 +63,7 @@ public sealed class V3EngineTests
         Assert.Equal(13, Drawing.Objects(o, "DBText", "HR3_NUM").Count);
         Assert.Single(Drawing.Objects(o, "BlockReference", "Elralia_Accessible"));       // the 437 sign of the van bay
         string table = Drawing.Objects(o, "Table").Single();
-        Assert.Contains("\"-8\" \"12\" \"20\"", table);                                    // 12 private designed against 20 required
+        Assert.Contains("\"-7\" \"12\" \"19\"", table);                                    // 12 private designed against the 19 of 20 required that are not accessible
         Assert.Contains("\"0\" \"1\" \"1\"", table);                                      // the accessible bay meets its one
     }
 
@@ -97,13 +97,15 @@ public sealed class V3EngineTests
     public void SheetsFrameWindowsAlignmentsAndBoundariesWithLayouts()
     {
         string home = Host.NewHome(), saved = System.IO.Path.Combine(home, "out.dwg");
-        string[] map = { "Polyline h=100 o=13 closed=1 vertices=[0,0 300,0 300,200 0,200]", "Polyline h=101 o=13 vertices=[0,300 400,300 600,500]" };
+        string[] map = { "Polyline h=100 o=13 closed=1 vertices=[0,0 300,0 300,200 0,200]", "Polyline h=101 o=13 vertices=[0,300 400,300 600,500]", "Polyline h=102 o=13 vertices=[1000,0 1000,600]" };
         string o = RunOn(home, map, "HR3_SHEETS", "A3", "Portrait", "500", "Boundary", "150,0", "0", "No", "No",
                          "HR3_SHEETS", "A3", "Landscape", "500", "Window", "0,0", "300,200", "0", "Yes", "Yes",
-                         "HR3SH", "A3", "Landscape", "500", "Alignment", "10,300", "Along", "0", "0", "No", "No", "SAVEAS " + saved);
+                         "HR3SH", "A3", "Landscape", "500", "Alignment", "10,300", "Along", "0", "0", "No", "No",
+                         "HR3SH", "A3", "Landscape", "500", "Alignment", "1000,10", "North", "0", "0", "No", "No", "SAVEAS " + saved);
         Assert.Contains("[HR3_SHEETS] 4 frame(s) A3 1:500, frame 200 x 138.5 units, grid 50 m, 0 match line(s), 4 layout(s).", o);
         Assert.Matches(@"\[HR3_SHEETS\] \d+ frame\(s\) A3 1:500, .* [1-9]\d* match line\(s\), 0 layout\(s\)", o);
         Assert.Contains(" frame 138.5 x 200 units", o);                                   // portrait
+        Assert.DoesNotContain(Drawing.Objects(o, "DBText", "0-KEY-MATCH"), t => t.Contains("rotation=180"));   // north frames on a route running north: match labels upright
         Assert.Single(Drawing.Objects(o, "Table", "0-KEY-FRM"));
         Assert.Equal(10, Drawing.Objects(o, "Viewport").Count);                            // 4 sheets and the index, 2 each
         var lines = File.ReadAllLines(saved);
