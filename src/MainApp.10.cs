@@ -199,34 +199,36 @@ namespace SelteRio
                     // fixed value.
                     var d1 = new AlignedDimension(basePt + Y * 0.3, basePt + X * p1 + Y * 0.3, basePt + X * (p1/2) + Y * 0.3, "<>", db.Dimstyle);
                     d1.LayerId = dimLayer;
-                    // The dimension scale and arrow size follow GlobalScale so that the annotation
-                    // matches the scaled geometry.
+                    // Dimscale follows GlobalScale and scales the arrow size with it, so that the
+                    // annotation matches the scaled geometry.
                     d1.Dimscale = GlobalScale;
-                    d1.Dimasz = 0.1 * GlobalScale;
+                    d1.Dimasz = 0.1;
                     btr.AppendEntity(d1); tr.AddNewlyCreatedDBObject(d1, true);
                     
                     var d2 = new AlignedDimension(basePt + X * p1 + Y * 0.3, basePt + X * (p1 + p2/2) + Y * 0.3, basePt + X * (p1 + p2/4) + Y * 0.3, "<>", db.Dimstyle);
                     d2.LayerId = dimLayer;
                     d2.Dimscale = GlobalScale;
-                    d2.Dimasz = 0.1 * GlobalScale;
+                    d2.Dimasz = 0.1;
                     btr.AppendEntity(d2); tr.AddNewlyCreatedDBObject(d2, true);
                     
-                    var d3 = new AlignedDimension(basePt + X * (p1 + p2/2) + Y * 0.3, basePt + X * (p1 + p2/2 + p1) + Y * 0.3, basePt + X * (p1 + p2/2 + p1/2) + Y * 0.3, "<>", db.Dimstyle);
+                    var d3 = new AlignedDimension(basePt + X * (p1 + p2/2) + Y * 0.3, basePt + X * (p1 + p2) + Y * 0.3, basePt + X * (p1 + p2*3/4) + Y * 0.3, "<>", db.Dimstyle);
                     d3.LayerId = dimLayer;
                     d3.Dimscale = GlobalScale;
-                    d3.Dimasz = 0.1 * GlobalScale;
+                    d3.Dimasz = 0.1;
                     btr.AppendEntity(d3); tr.AddNewlyCreatedDBObject(d3, true);
                     
-                    var d4 = new AlignedDimension(basePt + X * (p1 + p2/2 + p1) + Y * 0.3, basePt + X * (p1 + p2 + p1) + Y * 0.3, basePt + X * (p1 + p2 + p1/2) + Y * 0.3, "<>", db.Dimstyle);
+                    var d4 = new AlignedDimension(basePt + X * (p1 + p2) + Y * 0.3, basePt + X * (p1 + p2 + p1) + Y * 0.3, basePt + X * (p1 + p2 + p1/2) + Y * 0.3, "<>", db.Dimstyle);
                     d4.LayerId = dimLayer;
                     d4.Dimscale = GlobalScale;
-                    d4.Dimasz = 0.1 * GlobalScale;
+                    d4.Dimasz = 0.1;
                     btr.AppendEntity(d4); tr.AddNewlyCreatedDBObject(d4, true);
                     
-                    var d5 = new AlignedDimension(basePt + X * (p1 + p2 + p1) + Y * 0.3, basePt + X * (p1*2 + p2) + Y * 0.3, basePt + X * (p1*2 + p2 - p1/2) + Y * 0.3, "<>", db.Dimstyle);
+                    // The chain above is curb, lane, lane, curb; this one spans the whole section,
+                    // a row above it.
+                    var d5 = new AlignedDimension(basePt + Y * 0.3, basePt + X * (p1*2 + p2) + Y * 0.3, basePt + X * (p1 + p2/2) + Y * (0.3 + GlobalScale), "<>", db.Dimstyle);
                     d5.LayerId = dimLayer;
                     d5.Dimscale = GlobalScale;
-                    d5.Dimasz = 0.1 * GlobalScale;
+                    d5.Dimasz = 0.1;
                     btr.AppendEntity(d5); tr.AddNewlyCreatedDBObject(d5, true);
 
                     // Nothing is written to the drawing unless this commit runs. On an exception

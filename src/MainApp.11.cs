@@ -284,8 +284,9 @@ public partial class MainApp : IExtensionApplication
                 txtHighlight.LayerId = textLay; txtHighlight.ColorIndex = 2; btr.AppendEntity(txtHighlight); tr.AddNewlyCreatedDBObject(txtHighlight, true);
 
                 string scaleText = Lang.T("קנה מידה אופקי 1:100\nקנה מידה אנכי 1:100", "Horizontal scale 1:100\nVertical scale 1:100");
-                var txtScale = new DBText { TextString = scaleText, Height = 0.3 * GlobalScale,
-                    Justify = AttachmentPoint.MiddleCenter, AlignmentPoint = pBase + new Vector3d((totalRunX / 2) * GlobalScale, gridBaseY - pBase.Y + gridHeight + 1.5 * GlobalScale, 0) };
+                // Multiline text, so the two scale notes stand on two lines.
+                var txtScale = new MText { Contents = scaleText, TextHeight = 0.3 * GlobalScale,
+                    Attachment = AttachmentPoint.MiddleCenter, Location = pBase + new Vector3d((totalRunX / 2) * GlobalScale, gridBaseY - pBase.Y + gridHeight + 1.5 * GlobalScale, 0) };
                 txtScale.ColorIndex = 7; btr.AppendEntity(txtScale); tr.AddNewlyCreatedDBObject(txtScale, true);
 
                 tr.Commit();
@@ -380,7 +381,9 @@ public partial class MainApp : IExtensionApplication
                     hatch.AppendLoop(HatchLoopTypes.Outermost, loopIds);
                     hatch.EvaluateHatch(true);
                 }
-                catch (System.Exception ex) { Log.Write(ex, null); }
+                // A failed loop or hatch is logged and reported below; the transaction is then
+                // left uncommitted, so no empty hatch stays in the drawing.
+                catch (System.Exception ex) { Log.Write(ex, null); throw; }
 
                 tr.Commit();
                 ed.WriteMessage(Lang.T("\n[OK] שובל תנועה תקני שורטט בהצלחה.", "\n[OK] Swept path created."));

@@ -182,12 +182,15 @@ namespace SelteRio
 
             for (int i = 1; i < pl.NumberOfVertices - 1; i++)
             {
-                Point2d pPre = pl.GetPoint2dAt(i - 1);
                 Point2d pCurr = pl.GetPoint2dAt(i);
+                // The previous point is the nearest earlier vertex apart from this one, so the last
+                // copy of a repeated corner still sees the segment that leads into it.
+                int iPre = i - 1; while (iPre > 0 && pl.GetPoint2dAt(iPre).IsEqualTo(pCurr)) iPre--;
+                Point2d pPre = pl.GetPoint2dAt(iPre);
                 Point2d pNext = pl.GetPoint2dAt(i + 1);
 
-                // A vertex that repeats a neighbor is dropped, since no direction can be taken
-                // from a zero-length segment.
+                // A vertex that repeats its next neighbor is dropped, since no direction can be
+                // taken from a zero-length segment; the copy after it stands for the corner.
                 if (pPre.IsEqualTo(pCurr) || pCurr.IsEqualTo(pNext)) continue;
 
                 Vector2d v1 = (pPre - pCurr).GetNormal();

@@ -167,10 +167,10 @@ namespace SelteRio
                             }
                         }
                     }
-                    catch (System.Exception ex1) { Log.Write(ex1); }
+                    catch (System.Exception ex1) { Log.Write(ex1); ed.WriteMessage(Lang.T("\n[!] שגיאה מערכתית בפקודת רמפה.", "\n[!] Ramp command error.")); return; }
 
-                    // Commit runs after the offset block even if it threw, keeping whatever was
-                    // appended before the error.
+                    // An error in the offset block returns before this commit, so no partial ramp
+                    // is kept.
                     tr.Commit();
                     ed.WriteMessage(Lang.T("\n[OK] רמפה משורטטת בהצלחה.", "\n[OK] Ramp created."));
                 }
@@ -196,6 +196,8 @@ namespace SelteRio
                 var pPt = new PromptPointOptions(Lang.T("\nבחר מרכז מעגל תנועה: ", "\nRoundabout center: "));
                 var rPt = Px.Pt(ed, pPt);
                 if (rPt.Status != PromptStatus.OK) return;
+                // The picked point is in the current UCS; the circles are built in WCS.
+                Point3d centre = ToWcs(ed, rPt.Value);
 
                 var pRadOut = new PromptDoubleOptions(Lang.T("\nרדיוס חיצוני: ", "\nOuter radius: ")) { AllowNegative = false, AllowZero = false, DefaultValue = 15.0 };
                 var rRadOut = Px.Dbl(ed, pRadOut);
@@ -225,7 +227,7 @@ namespace SelteRio
                     // Centerlines (reference only)
                     Circle cCtr = new Circle
                     {
-                        Center = rPt.Value,
+                        Center = centre,
                         Radius = rRadOut.Value * GlobalScale,
                         LayerId = GetLayer(db, tr, "Elralia_CenterLine", 1, LineWeight.ByLineWeightDefault, true, "Continuous"),
                         ColorIndex = 1
@@ -236,7 +238,7 @@ namespace SelteRio
                     // Island curb ring
                     Circle cExt = new Circle
                     {
-                        Center = rPt.Value,
+                        Center = centre,
                         Radius = rRadIn.Value * GlobalScale,
                         LayerId = layCurb,
                         ColorIndex = 7,
@@ -254,7 +256,7 @@ namespace SelteRio
                         {
                             Circle cInt = new Circle
                             {
-                                Center = rPt.Value,
+                                Center = centre,
                                 Radius = (rRadIn.Value - 2.0) * GlobalScale,
                                 LayerId = layCurb,
                                 ColorIndex = 7

@@ -23,13 +23,17 @@ public sealed class RoadsAndUiTests
         Assert.Equal(2, Drawing.Objects(o, "Polyline", "Elralia_Ramp_Curbs").Count);
         Assert.Equal(2, Drawing.Objects(o, "Polyline", "Elralia_Ramp_Walls").Count);
         Assert.Equal(2, Drawing.Objects(o, "Polyline", "Elralia_Ramp_Median").Count);
+        string twice = RunOn(new[] { "Polyline h=100 o=13 vertices=[0,0 30,0 30,0 30,30]" }, "HRRP", "15,0", "TwoWay");
+        Assert.Contains("vertices=[0,0 26,0,0.414213562 30,4 30,30]", Drawing.Objects(twice, "Polyline", "Elralia_Ramp_Center").Single());   // a corner entered twice is still rounded
     }
 
     [Fact]
     public void CrossSectionIsDimensioned()
     {
         string o = Run("HRRS", "1Way", "200,0");
-        Assert.Equal(5, Drawing.Objects(o, "AlignedDimension", "Elralia_Dimensions").Count);
+        // curb, lane, lane, curb, then the whole section
+        Assert.Equal(new[] { "200 200.6", "200.6 206.1", "206.1 211.6", "211.6 212.2", "200 212.2" },
+                     Drawing.Objects(o, "AlignedDimension", "Elralia_Dimensions").Select(d => System.Text.RegularExpressions.Regex.Replace(d, @".* xline1=([\d.]+),\S+ xline2=([\d.]+),.*", "$1 $2")));
         Assert.Single(Drawing.Objects(o, "MText", "Elralia_Ramp_Section"));
     }
 
@@ -39,7 +43,7 @@ public sealed class RoadsAndUiTests
         string o = Run("HRRF", "Private", "3.5", "0", "0,100", "HRRF", "Heavy", "0", "3.5", "0,0", "HRRF", "Heavy", "0.3", "0", "0,0");
         // 3 m at 7.5 %, the ramp at 15 %, 3 m at 7.5 %: 3.05 / 0.15 = 20.33 m, drawn at scale 2
         Assert.Contains("vertices=[0,121 6,120.55 46.666666667,114.45 52.666666667,114]", Drawing.Objects(o, "Polyline", "Elralia_Prof_Line").Single());
-        Assert.Contains("align=26.333333333,127 ", Drawing.Objects(o, "DBText").Single(t => t.Contains("Horizontal scale")));   // above the grid
+        Assert.Contains("location=26.333333333,127 ", Drawing.Objects(o, "MText").Single(t => t.Contains("Horizontal scale")));   // above the grid
         Assert.Equal(new[] { "7.5%", "15.0%", "7.5%" }, Drawing.Objects(o, "DBText", "Elralia_Prof_Slope").Select(t => t.Split('"')[3]));
         Assert.Contains("[!] Top level must be higher than bottom level.", o);
         Assert.Contains("[!] Level difference is too small for a standard ramp with transitions.", o);
