@@ -204,7 +204,9 @@ namespace SelteRio
             {
                 string staged = Path.Combine(stage, (hi++) + ".html");
                 File.WriteAllText(staged, hp.Key, new System.Text.UTF8Encoding(true));
-                if (SelteRio.Boq.BoqExport.HtmlToPdf(staged, hp.Value, out chromeErr)) { pdfOk++; extraFiles.Add(hp.Value); }
+                // The first failure's reason is the one reported.
+                if (SelteRio.Boq.BoqExport.HtmlToPdf(staged, hp.Value, out string err)) { pdfOk++; extraFiles.Add(hp.Value); }
+                else if (chromeErr == "") chromeErr = err;
             }
             try { Directory.Delete(stage, true); } catch (Exception) { }
 
@@ -218,16 +220,17 @@ namespace SelteRio
             }
             SelteRio.V3.CalcSheetWriter.WriteQc(work, hdr, items, written, extraFiles);
 
-            // Updated source Excel: patched onto a copy in the output folder.
+            // Updated source Excel: patched onto a copy in the output folder. Without the source
+            // bill only the patch is skipped; the summary below is still reported.
+            bool haveSrc = true; int upd = 0;
             if (string.IsNullOrEmpty(B3.Work) || !System.IO.File.Exists(B3.Work) || B3.Work.EndsWith(".xls", StringComparison.OrdinalIgnoreCase))
             {
-                if (!System.IO.File.Exists(B3.Src)) { ed.WriteMessage("\nאזהרה: כתב המקור לא נמצא (" + B3.Src + ") - לא נוצר כתב מעודכן."); return; }
-                B3.Work = B3.Src.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) ? XlsToXlsx(B3.Src) : B3.Src;
+                if (!System.IO.File.Exists(B3.Src)) { ed.WriteMessage("\nאזהרה: כתב המקור לא נמצא (" + B3.Src + ") - לא נוצר כתב מעודכן."); haveSrc = false; }
+                else B3.Work = B3.Src.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) ? XlsToXlsx(B3.Src) : B3.Src;
             }
             string updatedDst = Path.Combine(work, Path.GetFileNameWithoutExtension(B3.Src) + " - HR3 מעודכן.xlsx");
             var toCell = items.ToDictionary(i => B3.Find(i.Code).Row, i => Math.Round(i.Sum, 3));
-            int upd = SelteRio.V3.XlsxPatch.Write(B3.Work, updatedDst, B3.Map, toCell);
-            extraFiles.Add(updatedDst);
+            if (haveSrc) { upd = SelteRio.V3.XlsxPatch.Write(B3.Work, updatedDst, B3.Map, toCell); extraFiles.Add(updatedDst); }
             ed.WriteMessage("\n[HR3-BOQ] " + items.Count + " סעיפים | PDF " + pdfOk + "/" + htmlPdf.Count + (pdfOk < htmlPdf.Count ? " (" + chromeErr + ")" : "") + " | DWG " + dwgOk + "/" + items.Count + " | כתב מעודכן: " + upd + " שורות");
             ed.WriteMessage("\n[HR3-BOQ] תיקייה: " + work);
             foreach (var it in items) ed.WriteMessage("\n  " + it.Code + "  " + SelteRio.V3.CalcSheetWriter.UnitShort(it) + "  מצטבר " + D(it.Sum, "0.###") + "  קודם " + D(it.PrevQty ?? 0, "0.###") + "  נוכחי " + D(it.Current, "0.###"));
@@ -301,7 +304,7 @@ namespace SelteRio
             tb.SetSize(items.Count + 2, 4);
             tb.SetRowHeight(0.8);
             tb.SetColumnWidth(3);
-            tb.Columns[1].Width = 12;
+            tb.Columns[2].Width = 12;
             tb.Cells[0, 0].TextString = "ריכוז כמויות HR3";
             string[] heads = { "כמות", "יחידה", "תיאור", "סעיף" };
             for (int c = 0; c < 4; c++) tb.Cells[1, c].TextString = heads[c];

@@ -233,7 +233,7 @@ public partial class MainApp
         try
         {
             var pv = PlotSettingsValidator.Current;
-            var ps = new PlotSettings(lay.ModelType); ps.CopyFrom(lay);
+            using var ps = new PlotSettings(lay.ModelType); ps.CopyFrom(lay);   // disposed on every path
             phase = "device list";
             pv.RefreshLists(ps);
             var devs = new List<string>(); bool havePc3 = false;
@@ -304,7 +304,6 @@ public partial class MainApp
                 }
                 else if (!System.Linq.Enumerable.Any(notes, n => n.StartsWith("Page setup")))
                     notes.Add("Page setup: no DWG To PDF media of " + _sh.PaperW + "x" + _sh.PaperH + " mm - set the page setup of the new layouts manually (user-defined size).");
-                ps.Dispose();
             }
         }
         catch (System.Exception e)

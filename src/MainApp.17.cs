@@ -252,18 +252,18 @@ namespace SelteRio
             // The source is copied to a uniquely named temp file and converted from there, so the
             // user's .xls is never opened by Excel; the .xlsx is written next to that copy.
             string tmp = Path.Combine(Path.GetTempPath(), "hr3_" + Guid.NewGuid().ToString("N") + ".xls");
-            File.Copy(xls, tmp);
             string outp = Path.ChangeExtension(tmp, ".xlsx");
             Type T = Type.GetTypeFromProgID("Excel.Application")
                      ?? throw new InvalidOperationException("Excel לא מותקן - שמור את הקובץ כ-xlsx");
-            object app = Activator.CreateInstance(T);
+            File.Copy(xls, tmp);
+            object app = Activator.CreateInstance(T), wbs = null, wb = null;
             const System.Reflection.BindingFlags M = System.Reflection.BindingFlags.Default;
             try
             {
                 app.GetType().InvokeMember("DisplayAlerts", System.Reflection.BindingFlags.SetProperty, null, app, new object[] { false });
-                object wbs = app.GetType().InvokeMember("Workbooks", M | System.Reflection.BindingFlags.GetProperty, null, app, null);
+                wbs = app.GetType().InvokeMember("Workbooks", M | System.Reflection.BindingFlags.GetProperty, null, app, null);
                 // The workbook is opened read-only, with 0 for the link-update argument.
-                object wb = wbs.GetType().InvokeMember("Open", M | System.Reflection.BindingFlags.InvokeMethod, null, wbs, new object[] { tmp, 0, true });
+                wb = wbs.GetType().InvokeMember("Open", M | System.Reflection.BindingFlags.InvokeMethod, null, wbs, new object[] { tmp, 0, true });
                 // File format 51 is Excel's xlOpenXMLWorkbook (.xlsx).
                 wb.GetType().InvokeMember("SaveAs", M | System.Reflection.BindingFlags.InvokeMethod, null, wb, new object[] { outp, 51 });
                 wb.GetType().InvokeMember("Close", M | System.Reflection.BindingFlags.InvokeMethod, null, wb, new object[] { false });
@@ -271,9 +271,13 @@ namespace SelteRio
             finally
             {
                 // Quit runs even if open or save throws, so a failed conversion does not leave a
-                // hidden Excel process running.
+                // hidden Excel process running; every COM reference is released, and the temp copy
+                // is removed.
                 app.GetType().InvokeMember("Quit", M | System.Reflection.BindingFlags.InvokeMethod, null, app, Array.Empty<object>());
+                if (wb != null) Marshal.ReleaseComObject(wb);
+                if (wbs != null) Marshal.ReleaseComObject(wbs);
                 Marshal.ReleaseComObject(app);
+                try { File.Delete(tmp); } catch (System.Exception) { }
             }
             return outp;
         }

@@ -307,6 +307,7 @@ public partial class MainApp : IExtensionApplication
             if (!File.Exists(p2)) { ed.WriteMessage("\nלא נמצא: " + p2); return; }
             B3.Rules = BoqTemplates.FromJson(File.ReadAllText(p2));
             ed.WriteMessage($"\nנטענו {B3.Rules.Count} כללים.");
+            return;
         }
         // Apply: שיוך אוטומטי של ישויות *שטרם שויכו* לפי הכללים
         int add = 0;

@@ -26,6 +26,7 @@ namespace SelteRio {
     // ceiling to its bottom; with top=100, bot=0 the tolerance is 3, so a box topping at 97 still
     // joins.
     foreach(var c in System.Linq.Enumerable.OrderByDescending(all,t=>t.Item3)){
+     if(c.Item3>=top && c.Item2<=bot) continue; // the outer border spans the whole block: it frames the stack, not part of it
      if(c.Item3<ceiling-keepTol) break; // walk down the anchor stack; stop once a box sits clear below
      ceiling=System.Math.Min(ceiling,c.Item2);
     }

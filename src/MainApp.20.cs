@@ -109,12 +109,11 @@ namespace SelteRio
                 // לוגו מתוך המשאבים
                 skStage = "logo";
                 ctx.LogoId = ObjectId.Null;
+                // ReadDwgFile needs a file path, so the embedded logo is first written to a temp
+                // file. The GUID in its name keeps parallel runs from sharing the same file.
+                string tmp = Path.Combine(Path.GetTempPath(), "hr3_logo_" + Guid.NewGuid().ToString("N") + ".dwg");
                 try
                 {
-                    // ReadDwgFile needs a file path, so the embedded logo is first written to a
-                    // temp file. The GUID in its name keeps parallel runs from sharing the same
-                    // file.
-                    string tmp = Path.Combine(Path.GetTempPath(), "hr3_logo_" + Guid.NewGuid().ToString("N") + ".dwg");
                     File.WriteAllBytes(tmp, XTpl.Resource("ELTAVEX_LOGO_FINAL.dwg"));
                     using (var logoDb = new Database(false, true))
                     {
@@ -133,8 +132,9 @@ namespace SelteRio
                 catch (System.Exception)
                 {
                     // Any failure while loading the logo leaves LogoId null, and the sketch is
-                    // still produced.
+                    // still produced; the temp file goes too.
                     ctx.LogoId = ObjectId.Null;
+                    try { File.Delete(tmp); } catch (System.Exception) { }
                 }
 
                 List<V2> pts = it.Lines.SelectMany(l => l.Geo).ToList();

@@ -216,9 +216,10 @@ public partial class MainApp
                     var f0 = frames[m.Before];
                     // The rotation is computed from the frame before the match line, so the text
                     // reads upright relative to that sheet. If the match direction points more
-                    // than 90 degrees away from the frame's "up" axis, the angle is turned by pi.
-                    // Without that flip the label would print upside down on the sheet.
-                    if (Math.Cos(ang - f0.Rot - Math.PI / 2) < 0) ang += Math.PI;
+                    // than 90 degrees away from the frame's reading (x) axis, or straight down the
+                    // sheet, the angle is turned by pi. Without that flip the label would print
+                    // upside down on the sheet.
+                    if (Math.Cos(ang - f0.Rot - 1e-9) < 0) ang += Math.PI;
                     string sta = Sta(m.Station / _sh.UnitsPerMeter);
                     var mid = (m.A + m.B) * 0.5;
                     AddText(ms, tr, db, "MATCH LINE STA " + sta, mid + across * _sh.Mm(1.5), _sh.Mm(2.5), ang, lMat, text, TextHorizontalMode.TextCenter);

@@ -99,12 +99,13 @@ namespace SelteRio
         {
             // Returns false when there is no help folder or the chosen page is missing, including
             // a missing index.html.
-            if (HelpTarget(topic, out var f, out _) == null || !File.Exists(f)) return false;
+            string url = HelpTarget(topic, out var f, out _);
+            if (url == null || !File.Exists(f)) return false;
             if (MainApp.IsHeadless) return true;      // CI: verify the file, don't pop a browser
             // Explorer is tried first and the shell association is the fallback if starting
-            // explorer throws.
-            try { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + f + "\"") { UseShellExecute = true }); }
-            catch { Process.Start(new ProcessStartInfo(f) { UseShellExecute = true }); }
+            // explorer throws. Both get the URL, which carries the command's anchor.
+            try { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + url + "\"") { UseShellExecute = true }); }
+            catch { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
             return true;
         }
 

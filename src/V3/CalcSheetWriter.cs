@@ -296,7 +296,9 @@ namespace SelteRio.V3
                 if (Math.Abs(g.Factor - 1) > 1e-12) parts.Add(F(g.Factor));
                 if (Thick(it)) { parts.Add(F(it.Thickness)); if (it.Kind == QtyKind.Weight && it.Density > 0) parts.Add(F(it.Density)); }
                 r.Formula = string.Join(" × ", parts) + " = " + T2(g.Qty);
-                double chk = g.Measure * g.Factor * (Thick(it) ? it.Thickness * (it.Kind == QtyKind.Weight && it.Density > 0 ? it.Density : 1) : 1);
+                // The check takes the factor as its cell holds it, so the formula is written only
+                // where it gives back the stored quantity.
+                double chk = g.Measure * double.Parse(r.Factor, CI) * (Thick(it) ? it.Thickness * (it.Kind == QtyKind.Weight && it.Density > 0 ? it.Density : 1) : 1);
                 r.ExcelF = Math.Abs(chk - g.Qty) <= 1e-6 * Math.Max(1, Math.Abs(g.Qty)) ? "D{r}*E{r}" + (Thick(it) ? "*" + it.Thickness.ToString("R", CI)
                     + (it.Kind == QtyKind.Weight && it.Density > 0 ? "*" + it.Density.ToString("R", CI) : "") : "") : "";
                 rows.Add(r);
@@ -739,7 +741,7 @@ namespace SelteRio.V3
             double x0 = pts.Min(p => p.X), x1 = pts.Max(p => p.X), y0 = pts.Min(p => p.Y), y1 = pts.Max(p => p.Y);
             double sc = fixedScale > 0 ? fixedScale : Math.Min((W - 80) / Math.Max(1e-6, x1 - x0), (H - 80) / Math.Max(1e-6, y1 - y0));
             double ox = (W - (x1 - x0) * sc) / 2, oy = (H - (y1 - y0) * sc) / 2;
-            var sb = new StringBuilder("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"" + W + "\" height=\"" + H + "\" style=\"direction:ltr\" font-family=\"David,Arial\">");
+            var sb = new StringBuilder("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"" + W.ToString(CI) + "\" height=\"" + H.ToString(CI) + "\" style=\"direction:ltr\" font-family=\"David,Arial\">");
             int len = 0;
             var dimPlaced = new List<double[]>();
             foreach (var l in it.Lines)

@@ -36,10 +36,10 @@ namespace SelteRio.V3 {
         }
 
         /// <summary>
-        /// Escapes only backslashes and double quotes, then wraps the text in quotes. Null becomes
-        /// an empty string.
+        /// Escapes backslashes, double quotes and control characters (as \uXXXX), then wraps the
+        /// text in quotes. Null becomes an empty string.
         /// </summary>
-        static string Q(string s) => "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        static string Q(string s) => "\"" + string.Concat((s ?? "").Select(c => c == '\\' ? "\\\\" : c == '"' ? "\\\"" : c < ' ' ? "\\u" + ((int)c).ToString("x4") : c.ToString())) + "\"";
 
         /// <summary>
         /// Completion is allowed only when no blocking entries remain. Null counts as none.

@@ -203,7 +203,7 @@ namespace SelteRio.V3
             // boundary.
             if (!Geom.PolyInside(stall, poly)) return false;
             if (!Geom.PolyInside(aisle, poly)) return false;
-            if (endClear > 0 && !Geom.PolyInside(AisleFront(fa, u, into, sp.P, sp.S, 0), poly)) return false;
+            if (endClear > 0 && !Geom.PolyInside(AisleFront(fa, u, into, sp.P, sp.S, endClear), poly)) return false;
             foreach (var obj in obs)
             {
                 if (Geom.PolyOverlap(stall, obj.Poly)) return false;

@@ -143,9 +143,9 @@ namespace SelteRio.V3
             try
             {
                 foreach (var v in LoadUser())
-                { r.RemoveAll(x => x.Code == v.Code); r.Add(v.Finish()); }  // רכב משתמש גובר על רכב מובנה באותו קוד
+                { r.RemoveAll(x => string.Equals(x.Code, v.Code, StringComparison.OrdinalIgnoreCase)); r.Add(v.Finish()); }  // רכב משתמש גובר על רכב מובנה באותו קוד
             }
-            catch { }
+            catch (Exception ex) { Log.Write(ex, UserFile); }
             return r;
         }
 

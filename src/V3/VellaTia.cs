@@ -295,7 +295,7 @@ namespace SelteRio.V3
     /// Blank or malformed marks are numbered on from the highest valid one. For example, S-03, a
     /// blank and S-07 give the blank S-08. Existing valid marks are never renumbered.
     /// </summary>
-    public static void Ensure(IList<CalcLine> lines) { int next=1; foreach(var ln in lines) if(IsValid(ln.Mark)) { var m=Regex.Match(ln.Mark,@"(\d+)$"); if(m.Success) next=Math.Max(next,int.Parse(m.Groups[1].Value,CultureInfo.InvariantCulture)+1); } foreach(var ln in lines) if(!IsValid(ln.Mark)) ln.Mark=Format(next++); }
+    public static void Ensure(IList<CalcLine> lines) { int next=1; foreach(var ln in lines) if(IsValid(ln.Mark)) { var m=Regex.Match(ln.Mark.Trim(),@"(\d+)$"); if(m.Success) next=Math.Max(next,int.Parse(m.Groups[1].Value,CultureInfo.InvariantCulture)+1); } foreach(var ln in lines) if(!IsValid(ln.Mark)) ln.Mark=Format(next++); }
   }
 
   /// <summary>Per SOP Appendix C: no draft/internal wording in deliverable text.</summary>

@@ -96,6 +96,18 @@ public class XTpl
         // just above.
         if (!defined.HasElements) defined.Remove();
         parts["xl/workbook.xml"] = Bytes(wb);
+        // The calculation chain lists the template's formula cells, some of which the edits may
+        // have removed; it is dropped with its relationship and content type, and Excel rebuilds it.
+        if (parts.Remove("xl/calcChain.xml"))
+        {
+            order.Remove("xl/calcChain.xml");
+            foreach (string p in new[] { "xl/_rels/workbook.xml.rels", "[Content_Types].xml" })
+            {
+                var d = XDocument.Load(new MemoryStream(parts[p]));
+                d.Root!.Elements().Where(e => ((string?)e.Attribute("Target") ?? (string?)e.Attribute("PartName") ?? "").EndsWith("calcChain.xml")).Remove();
+                parts[p] = Bytes(d);
+            }
+        }
         // CreateNew also fails if the file appears between the Exists check and this open, so the
         // earlier check only gives a clearer message.
         using var fs = new FileStream(path, FileMode.CreateNew);   // CreateNew = never overwrite
@@ -253,7 +265,10 @@ public class XTpl
         public void Merge(int r1, int c1, int r2, int c2)
         {
             var mc = Doc.Root!.Element(N + "mergeCells");
-            if (mc == null) { mc = new XElement(N + "mergeCells"); Doc.Root.Element(N + "sheetData")!.AddAfterSelf(mc); }
+            // A new mergeCells goes after the last element the schema puts before it (sheetData,
+            // sheetProtection, autoFilter, ...), so the sheet keeps its required order.
+            string[] before = { "sheetData", "sheetCalcPr", "sheetProtection", "protectedRanges", "scenarios", "autoFilter", "sortState", "dataConsolidate", "customSheetViews" };
+            if (mc == null) { mc = new XElement(N + "mergeCells"); Doc.Root.Elements().Last(e => before.Contains(e.Name.LocalName)).AddAfterSelf(mc); }
             mc.Add(new XElement(N + "mergeCell", new XAttribute("ref", Ref(r1, c1) + ":" + Ref(r2, c2))));
             mc.SetAttributeValue("count", mc.Elements().Count());
         }

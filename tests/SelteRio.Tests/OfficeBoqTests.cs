@@ -87,7 +87,7 @@ public sealed class OfficeBoqTests
         Assert.Contains("ההדגשה נוקתה.", o);
         Assert.Contains("נשמרה תבנית (1 כללים): " + Path.Combine(home, ".config", "ELTAVEX", "boq3_templates", "bill.json"), o);
         Assert.Contains("נטענו 1 כללים.", o);
-        Assert.Contains("[HR3-BOQ] התבנית הוחלה: 0 אובייקטים חדשים שויכו.", o);          // both kerbs already carry the item
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(o, "התבנית הוחלה: 0 אובייקטים חדשים שויכו"));   // by Apply alone, not by Load; both kerbs already carry the item
         Assert.Contains("לא נמצא: " + Path.Combine(home, "none.json"), o);
     }
 
@@ -151,7 +151,8 @@ public sealed class OfficeBoqTests
         Run(home, Import(Bill(home)).Concat(Assign).Concat(Out(home)).ToArray());
         string run = RunDir(home);
         Assert.DoesNotContain("DELIV.SKETCH", File.ReadAllText(Path.Combine(run, "SOP_QC_REPORT.txt")));   // checked once the sketches are written
-        string o = Run(home, "HR3_BOQGATE", run, "Prepare", "Dana", "HR3GATE", run, "Check", "Dana", "Avi", "HR3_BOQGATE", run, "Await", "Dana", "Avi", "HR3_BOQGATE", run, "Show");
+        string o = Run(home, "HR3_BOQGATE", run, "Prepare", "Dana", "HR3GATE", run, "Check", "Dana", "Avi", "HR3_BOQGATE", run, "Await", "Dana\tLevi", "Avi", "HR3_BOQGATE", run, "Show");
+        Assert.Contains("\"preparer\": \"Dana\\u0009Levi\"", o);                       // a control character is escaped in the JSON
         Assert.Contains("[HR3_BOQGATE] Status=Checked", o);
         Assert.Contains("\"status\": \"AwaitingMohammed\"", o.Substring(o.LastIndexOf("Command: HR3_BOQGATE")));
         string qc = Run(home, "HR3_SKETCHQC", run);
@@ -238,5 +239,31 @@ public sealed class OfficeBoqTests
         Assert.Equal(12.5, XlsxDoc.Open(dst).Read(0).Cells[SheetData.Key(3, 5)].Num);
         Assert.Equal(100, XlsxDoc.Open(src).Read(0).Cells[SheetData.Key(3, 5)].Num);   // the source is untouched
         Assert.ThrowsAny<Exception>(() => XlsxPatch.Write(src, src, map, new Dictionary<int, double>()));
+    }
+
+    [Fact]
+    public void TemplateSaveKeepsTheSheetOrderAndDropsTheCalculationChain()
+    {
+        const string M = "http://schemas.openxmlformats.org/spreadsheetml/2006/main", R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        var ms = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+            foreach (var (name, xml) in new[] {
+                ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Override PartName=\"/xl/calcChain.xml\" ContentType=\"c\"/></Types>"),
+                ("xl/workbook.xml", $"<workbook xmlns=\"{M}\" xmlns:r=\"{R}\"><sheets><sheet name=\"S\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>"),
+                ("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Target=\"worksheets/sheet1.xml\"/><Relationship Id=\"rId2\" Target=\"calcChain.xml\"/></Relationships>"),
+                ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{M}\"><sheetData><row r=\"1\"><c r=\"A1\"><f>1+1</f><v>2</v></c></row></sheetData><sheetProtection sheet=\"1\"/><pageMargins left=\"1\"/></worksheet>"),
+                ("xl/calcChain.xml", $"<calcChain xmlns=\"{M}\"><c r=\"A1\" i=\"1\"/></calcChain>") })
+                using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(xml);
+        var t = new XTpl(ms.ToArray());
+        t.Sheets[0].CutFrom(1);                                            // the formula cell goes
+        t.Sheets[0].Merge(1, 1, 1, 2);
+        string path = Path.Combine(Host.NewHome(), "out.xlsx");
+        t.Save(path);
+        using var saved = new System.IO.Compression.ZipArchive(File.OpenRead(path));
+        string Read(string name) => new StreamReader(saved.GetEntry(name)!.Open()).ReadToEnd();
+        Assert.Null(saved.GetEntry("xl/calcChain.xml"));
+        Assert.DoesNotContain("calcChain", Read("xl/_rels/workbook.xml.rels") + Read("[Content_Types].xml"));
+        Assert.Equal(new[] { "sheetData", "sheetProtection", "mergeCells", "pageMargins" },
+                     System.Xml.Linq.XDocument.Parse(Read("xl/worksheets/sheet1.xml")).Root!.Elements().Select(e => e.Name.LocalName));
     }
 }
