@@ -255,11 +255,11 @@ namespace SelteRio
             string outp = Path.ChangeExtension(tmp, ".xlsx");
             Type T = Type.GetTypeFromProgID("Excel.Application")
                      ?? throw new InvalidOperationException("Excel לא מותקן - שמור את הקובץ כ-xlsx");
-            File.Copy(xls, tmp);
             object app = Activator.CreateInstance(T), wbs = null, wb = null;
             const System.Reflection.BindingFlags M = System.Reflection.BindingFlags.Default;
             try
             {
+                File.Copy(xls, tmp);
                 app.GetType().InvokeMember("DisplayAlerts", System.Reflection.BindingFlags.SetProperty, null, app, new object[] { false });
                 wbs = app.GetType().InvokeMember("Workbooks", M | System.Reflection.BindingFlags.GetProperty, null, app, null);
                 // The workbook is opened read-only, with 0 for the link-update argument.
