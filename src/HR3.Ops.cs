@@ -228,9 +228,13 @@ namespace SelteRio
                 if (!System.IO.File.Exists(B3.Src)) { ed.WriteMessage("\nאזהרה: כתב המקור לא נמצא (" + B3.Src + ") - לא נוצר כתב מעודכן."); haveSrc = false; }
                 else B3.Work = B3.Src.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) ? XlsToXlsx(B3.Src) : B3.Src;
             }
-            string updatedDst = Path.Combine(work, Path.GetFileNameWithoutExtension(B3.Src) + " - HR3 מעודכן.xlsx");
-            var toCell = items.ToDictionary(i => B3.Find(i.Code).Row, i => Math.Round(i.Sum, 3));
-            if (haveSrc) { upd = SelteRio.V3.XlsxPatch.Write(B3.Work, updatedDst, B3.Map, toCell); extraFiles.Add(updatedDst); }
+            if (haveSrc)
+            {
+                string updatedDst = Path.Combine(work, Path.GetFileNameWithoutExtension(B3.Src) + " - HR3 מעודכן.xlsx");
+                var toCell = items.ToDictionary(i => B3.Find(i.Code).Row, i => Math.Round(i.Sum, 3));
+                upd = SelteRio.V3.XlsxPatch.Write(B3.Work, updatedDst, B3.Map, toCell);
+                extraFiles.Add(updatedDst);
+            }
             ed.WriteMessage("\n[HR3-BOQ] " + items.Count + " סעיפים | PDF " + pdfOk + "/" + htmlPdf.Count + (pdfOk < htmlPdf.Count ? " (" + chromeErr + ")" : "") + " | DWG " + dwgOk + "/" + items.Count + " | כתב מעודכן: " + upd + " שורות");
             ed.WriteMessage("\n[HR3-BOQ] תיקייה: " + work);
             foreach (var it in items) ed.WriteMessage("\n  " + it.Code + "  " + SelteRio.V3.CalcSheetWriter.UnitShort(it) + "  מצטבר " + D(it.Sum, "0.###") + "  קודם " + D(it.PrevQty ?? 0, "0.###") + "  נוכחי " + D(it.Current, "0.###"));

@@ -189,8 +189,9 @@ namespace SelteRio
                 Point2d pPre = pl.GetPoint2dAt(iPre);
                 Point2d pNext = pl.GetPoint2dAt(i + 1);
 
-                // A vertex that repeats its next neighbor is dropped, since no direction can be
-                // taken from a zero-length segment; the copy after it stands for the corner.
+                // A vertex that repeats its next neighbor, or the start point, is dropped, since no
+                // direction can be taken from a zero-length segment; the copy after it stands for
+                // the corner.
                 if (pPre.IsEqualTo(pCurr) || pCurr.IsEqualTo(pNext)) continue;
 
                 Vector2d v1 = (pPre - pCurr).GetNormal();

@@ -125,15 +125,17 @@ namespace SelteRio
                     }
                     if (!ctx.LogoId.IsNull)
                         LogoTopOnly(db, ctx.LogoId);
-                    // The temp file is removed on a best-effort basis. A delete failure must not
-                    // discard a logo that loaded correctly.
-                    try { File.Delete(tmp); } catch (System.Exception) { }
                 }
                 catch (System.Exception)
                 {
                     // Any failure while loading the logo leaves LogoId null, and the sketch is
-                    // still produced; the temp file goes too.
+                    // still produced.
                     ctx.LogoId = ObjectId.Null;
+                }
+                finally
+                {
+                    // The temp file is removed on a best-effort basis, whether the logo loaded or
+                    // not. A delete failure must not discard a logo that loaded correctly.
                     try { File.Delete(tmp); } catch (System.Exception) { }
                 }
 
