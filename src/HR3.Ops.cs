@@ -57,7 +57,7 @@ namespace SelteRio
             // ---- grouping mode ----
             var km = new PromptKeywordOptions("\nקיבוץ שורות החישוב [Layer/Alignment/Ranges]", "Layer Alignment Ranges") { AllowNone = true };
             km.Keywords.Default = "Layer";
-            var modeR = Px.Kw(ed, km);
+            var modeR = Prompts.Kw(ed, km);
             if (modeR.Status == PromptStatus.Cancel) return;
             string mode = modeR.Status == PromptStatus.OK ? modeR.StringResult : "Layer";
             ObjectId align = ObjectId.Null; double interval = 0, start = 0;
@@ -66,7 +66,7 @@ namespace SelteRio
                 var pe = new PromptEntityOptions("\nבחר ציר (פוליליין/קו): ");
                 pe.SetRejectMessage("\nציר חייב להיות Curve."); pe.AddAllowedClass(typeof(Curve), false);
                 pe.Keywords.Add("Handle");
-                var r = Px.Ent(ed, pe);
+                var r = Prompts.Ent(ed, pe);
                 if (r.Status == PromptStatus.Keyword)
                 {
                     // הזנת handle ידנית
@@ -77,9 +77,9 @@ namespace SelteRio
                 }
                 else if (r.Status != PromptStatus.OK) return;
                 else align = r.ObjectId;
-                var ti = Px.Dbl(ed, new PromptDoubleOptions("\nמרווח בין חתכים [מ']: ") { AllowZero = false, AllowNegative = false });
+                var ti = Prompts.Dbl(ed, new PromptDoubleOptions("\nמרווח בין חתכים [מ']: ") { AllowZero = false, AllowNegative = false });
                 if (ti.Status != PromptStatus.OK) return; interval = ti.Value;
-                var ts = Px.Dbl(ed, new PromptDoubleOptions("\nמספר החתך בתחילת הציר <0>: ") { AllowNone = true, DefaultValue = 0, UseDefaultValue = true });
+                var ts = Prompts.Dbl(ed, new PromptDoubleOptions("\nמספר החתך בתחילת הציר <0>: ") { AllowNone = true, DefaultValue = 0, UseDefaultValue = true });
                 if (ts.Status == PromptStatus.Cancel) return; start = ts.Status == PromptStatus.OK ? ts.Value : 0;
             }
             else if (mode == "Ranges")
@@ -114,7 +114,7 @@ namespace SelteRio
             // ---- מצטבר קודם: אוטומטי / ידני ----
             var kp = new PromptKeywordOptions("\nמצטבר קודם [Auto/Manual/Zero]" + (prevXlsx != null ? " (נמצא חשבון " + prevBillNo + ")" : " (לא נמצאה הרצה קודמת)"), "Auto Manual Zero") { AllowNone = true };
             kp.Keywords.Default = "Auto";
-            var pk = Px.Kw(ed, kp);
+            var pk = Prompts.Kw(ed, kp);
             if (pk.Status == PromptStatus.Cancel) return;
             string prevMode = pk.Status == PromptStatus.OK ? pk.StringResult : "Auto";
 
@@ -180,7 +180,7 @@ namespace SelteRio
                     else
                     {
                         double def = prevCum.TryGetValue(item.Code, out var pq) ? pq : 0.0;
-                        var ck = Px.Dbl(ed, new PromptDoubleOptions("\nמצטבר קודם לסעיף " + item.Code + " <" + D(def, "0.##") + ">: ") { AllowNone = true, DefaultValue = def, UseDefaultValue = true, AllowNegative = false });
+                        var ck = Prompts.Dbl(ed, new PromptDoubleOptions("\nמצטבר קודם לסעיף " + item.Code + " <" + D(def, "0.##") + ">: ") { AllowNone = true, DefaultValue = def, UseDefaultValue = true, AllowNegative = false });
                         if (ck.Status == PromptStatus.Cancel) return;
                         item.PrevQty = ck.Status == PromptStatus.OK ? ck.Value : def;
                         item.PrevSource = "הוזן ידנית";
@@ -243,10 +243,10 @@ namespace SelteRio
             // אופציונלי: טבלת ריכוז בשרטוט
             var kw = new PromptKeywordOptions("\nלהוסיף טבלת ריכוז לשרטוט? [Yes/No]", "Yes No") { AllowNone = true };
             kw.Keywords.Default = "No";
-            var ans = Px.Kw(ed, kw);
+            var ans = Prompts.Kw(ed, kw);
             if (ans.Status == PromptStatus.OK && ans.StringResult == "Yes")
             {
-                var pt = Px.Pt(ed, "");
+                var pt = Prompts.Pt(ed, "");
                 if (pt.Status == PromptStatus.OK)
                     using (doc.LockDocument())
                     using (var tr = db.TransactionManager.StartTransaction())

@@ -30,10 +30,10 @@ namespace SelteRio
                 pko.Keywords.Default = "2Way";
                 // Any result other than OK, including cancel, ends the command before a
                 // transaction is opened.
-                var pkr = Px.Kw(ed, pko);
+                var pkr = Prompts.Kw(ed, pko);
                 if (pkr.Status != PromptStatus.OK) return;
 
-                PromptPointResult ppr = Px.Pt(ed, Lang.T("\nבחר נקודה להנחת חתך הרוחב: ", "\nInsertion point for the cross section: "));
+                PromptPointResult ppr = Prompts.Pt(ed, Lang.T("\nבחר נקודה להנחת חתך הרוחב: ", "\nInsertion point for the cross section: "));
                 if (ppr.Status != PromptStatus.OK) return;
 
                 double rampWidth = 5.5; // Standard width

@@ -34,7 +34,7 @@ public partial class MainApp : IExtensionApplication
             vehOpts.Keywords.Add("Heavy");
             // Pressing Enter picks Private, which gives the steeper grades.
             vehOpts.Keywords.Default = "Private";
-            KwRes vehRes = Px.Kw(ed, vehOpts);
+            KwRes vehRes = Prompts.Kw(ed, vehOpts);
             if (vehRes.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
             bool isHeavy = vehRes.StringResult == "Heavy";
             
@@ -45,15 +45,15 @@ public partial class MainApp : IExtensionApplication
 
             PromptDoubleOptions pdo1 = new PromptDoubleOptions(Lang.T("\nהזן מפלס עליון: ", "\nTop level: "));
             pdo1.DefaultValue = 193.0;
-            PromptDoubleResult elTop = Px.Dbl(ed, pdo1);
+            PromptDoubleResult elTop = Prompts.Dbl(ed, pdo1);
             if (elTop.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
 
             PromptDoubleOptions pdo2 = new PromptDoubleOptions(Lang.T("\nהזן מפלס תחתון: ", "\nBottom level: "));
             pdo2.DefaultValue = 189.5;
-            PromptDoubleResult elBot = Px.Dbl(ed, pdo2);
+            PromptDoubleResult elBot = Prompts.Dbl(ed, pdo2);
             if (elBot.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
 
-            PromptPointResult pprInsert = Px.Pt(ed, Lang.T("\nבחר נקודה להנחת חתך האורך: ", "\nInsertion point for the long profile: "));
+            PromptPointResult pprInsert = Prompts.Pt(ed, Lang.T("\nבחר נקודה להנחת חתך האורך: ", "\nInsertion point for the long profile: "));
             if (pprInsert.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
 
             double crossSlope = 5.5;
@@ -316,7 +316,7 @@ public partial class MainApp : IExtensionApplication
             vehOpts.Keywords.Add("Private");
             vehOpts.Keywords.Add("HeavyTruck");
             vehOpts.Keywords.Default = "Private";
-            KwRes vehRes = Px.Kw(ed, vehOpts);
+            KwRes vehRes = Prompts.Kw(ed, vehOpts);
             if (vehRes.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
 
             // Any keyword other than HeavyTruck falls back to the private car, including the
@@ -329,7 +329,7 @@ public partial class MainApp : IExtensionApplication
             // splines all pass this filter.
             peo.AddAllowedClass(typeof(Autodesk.AutoCAD.DatabaseServices.Curve), false);
 
-            PromptEntityResult per = Px.Ent(ed, peo);
+            PromptEntityResult per = Prompts.Ent(ed, peo);
             if (per.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
 
             using (Transaction tr = db.TransactionManager.StartTransaction())

@@ -25,13 +25,13 @@ namespace SelteRio
             {
                 PromptKeywordOptions pOpts = new PromptKeywordOptions(Lang.T("\nבחר זרימת תנועה: ", "\nTraffic flow: "));
                 pOpts.Keywords.Add("1Way"); pOpts.Keywords.Add("2Way"); pOpts.Keywords.Default = "2Way";
-                var res = Px.Kw(ed, pOpts);
+                var res = Prompts.Kw(ed, pOpts);
                 if (res.Status != PromptStatus.OK) return;
                 bool is2Way = res.StringResult == "2Way";
 
                 PromptEntityOptions eOpts = new PromptEntityOptions(Lang.T("\nבחר ציר מסלול מרכזי (אמצע הכביש): ", "\nSelect the road centerline: "));
                 eOpts.SetRejectMessage(Lang.T("\nסוג ישות לא מתאים.", "\nWrong object type.")); eOpts.AddAllowedClass(typeof(Curve), false);
-                var eRes = Px.Ent(ed, eOpts);
+                var eRes = Prompts.Ent(ed, eOpts);
                 if (eRes.Status != PromptStatus.OK) return;
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())
@@ -138,18 +138,18 @@ namespace SelteRio
             try
             {
                 var intOpts = new PromptIntegerOptions(Lang.T("\nהזן כמות יחידות דיור עד 85 מ\"ר: ", "\nDwelling units up to 85 m²: ")) { DefaultValue = 0 }; intOpts.AllowNegative = false;
-                var res85 = Px.Int(ed, intOpts); if (res85.Status != PromptStatus.OK) return;
+                var res85 = Prompts.Int(ed, intOpts); if (res85.Status != PromptStatus.OK) return;
 
                 var intOpts2 = new PromptIntegerOptions(Lang.T("\nהזן כמות יחידות דיור מעל 85 מ\"ר: ", "\nDwelling units over 85 m²: ")) { DefaultValue = 0 }; intOpts2.AllowNegative = false;
-                var resOver85 = Px.Int(ed, intOpts2); if (resOver85.Status != PromptStatus.OK) return;
+                var resOver85 = Prompts.Int(ed, intOpts2); if (resOver85.Status != PromptStatus.OK) return;
 
                 var dblOpts = new PromptDoubleOptions(Lang.T("\nהזן שטח מסחר במ\"ר: ", "\nRetail area in m²: ")) { DefaultValue = 0.0 }; dblOpts.AllowNegative = false;
-                var resRetail = Px.Dbl(ed, dblOpts); if (resRetail.Status != PromptStatus.OK) return;
+                var resRetail = Prompts.Dbl(ed, dblOpts); if (resRetail.Status != PromptStatus.OK) return;
 
                 var dblOpts2 = new PromptDoubleOptions(Lang.T("\nהזן שטח תעסוקה/משרדים במ\"ר: ", "\nOffice/employment area in m²: ")) { DefaultValue = 0.0 }; dblOpts2.AllowNegative = false;
-                var resOffice = Px.Dbl(ed, dblOpts2); if (resOffice.Status != PromptStatus.OK) return;
+                var resOffice = Prompts.Dbl(ed, dblOpts2); if (resOffice.Status != PromptStatus.OK) return;
 
-                var ptRes = Px.Pt(ed, Lang.T("\nבחר נקודה להנחת טבלת מאזן חניה חכמה: ", "\nInsertion point for the parking balance table: ")); if (ptRes.Status != PromptStatus.OK) return;
+                var ptRes = Prompts.Pt(ed, Lang.T("\nבחר נקודה להנחת טבלת מאזן חניה חכמה: ", "\nInsertion point for the parking balance table: ")); if (ptRes.Status != PromptStatus.OK) return;
 
                 int v85 = res85.Value; int vOver85 = resOver85.Value; double retailArea = resRetail.Value; double officeArea = resOffice.Value;
 
@@ -206,7 +206,7 @@ namespace SelteRio
                                 int rowStalls = int.TryParse(xd.Length > 2 ? xd[2].Value as string : null, out int n) ? n : 1;
                                 // Stalls carry "V3" xdata followed by "STALL|..."; regular stalls count as private,
                                 // all other stalls as accessible.
-                                if (type == XV3 && xd.Length > 2)
+                                if (type == V3Category && xd.Length > 2)
                                 {
                                     string v3 = xd[2].Value as string;
                                     if (v3 != null && v3.StartsWith("STALL|"))
@@ -284,7 +284,7 @@ namespace SelteRio
             Database db = doc.Database;
             try
             {
-                PromptPointResult ptRes = Px.Pt(ed, Lang.T("\nבחר נקודה להנחת טבלת תמרורים: ", "\nInsertion point for the sign table: "));
+                PromptPointResult ptRes = Prompts.Pt(ed, Lang.T("\nבחר נקודה להנחת טבלת תמרורים: ", "\nInsertion point for the sign table: "));
                 if (ptRes.Status != PromptStatus.OK) return;
 
                 Dictionary<string, int> signCounts = new Dictionary<string, int>();

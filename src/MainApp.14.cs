@@ -26,16 +26,16 @@ namespace SelteRio
                 peo.SetRejectMessage(Lang.T("\nיש לבחור קו או פוליליין.", "\nLine or polyline only."));
                 peo.AddAllowedClass(typeof(Line), true);
                 peo.AddAllowedClass(typeof(Polyline), true);
-                var per = Px.Ent(ed, peo);
+                var per = Prompts.Ent(ed, peo);
                 if (per.Status != PromptStatus.OK) return;
 
-                var ppr = Px.Pt(ed, Lang.T("\nהצבע על הצד שבו ייבנו החניות: ", "\nPick the side for the stalls: "));
+                var ppr = Prompts.Pt(ed, Lang.T("\nהצבע על הצד שבו ייבנו החניות: ", "\nPick the side for the stalls: "));
                 if (ppr.Status != PromptStatus.OK) return;
 
                 var kwo = new PromptKeywordOptions(Lang.T("\nמצב [Count=מספר/Fill=מילוי האורך] <Fill>: ", "\nMode [Count/Fill] <Fill>: "));
                 kwo.Keywords.Add("Count"); kwo.Keywords.Add("Fill");
                 kwo.Keywords.Default = "Fill"; kwo.AllowNone = true;
-                var kr = Px.Kw(ed, kwo);
+                var kr = Prompts.Kw(ed, kwo);
                 // An empty Enter (None) takes the Fill default. Cancel or any other status yields
                 // null and ends the command.
                 string mode = kr.Status == PromptStatus.OK ? kr.StringResult : (kr.Status == PromptStatus.None ? "Fill" : null);
@@ -47,7 +47,7 @@ namespace SelteRio
                 {
                     var pio = new PromptIntegerOptions(Lang.T("\nמספר חניות: ", "\nNumber of stalls: "))
                     { LowerLimit = 1, DefaultValue = 5 };
-                    var pir = Px.Int(ed, pio);
+                    var pir = Prompts.Int(ed, pio);
                     if (pir.Status != PromptStatus.OK) return;
                     count = pir.Value;
                 }
@@ -146,10 +146,10 @@ namespace SelteRio
             center = Point3d.Origin; ext = null;
             var peo = new PromptEntityOptions(Lang.T(msgHe + " [Point=נקודה]: ", msgEn + " [Point]: "));
             peo.Keywords.Add("Point"); peo.AllowNone = false;
-            var per = Px.Ent(ed, peo);
+            var per = Prompts.Ent(ed, peo);
             if (per.Status == PromptStatus.Keyword)
             {
-                var ppr = Px.Pt(ed, Lang.T("\nנקודת מרכז העמוד: ", "\nColumn center point: "));
+                var ppr = Prompts.Pt(ed, Lang.T("\nנקודת מרכז העמוד: ", "\nColumn center point: "));
                 if (ppr.Status != PromptStatus.OK) return false;
                 center = ppr.Value;
                 return true;
@@ -202,7 +202,7 @@ namespace SelteRio
 
                 var pdo = new PromptDoubleOptions(Lang.T("\nרוחב מעבר תמרון S (מ'): ", "\nManeuver aisle width S (m): "))
                 { AllowNegative = false, AllowZero = false, DefaultValue = AisleWidth };
-                var pdr = Px.Dbl(ed, pdo);
+                var pdr = Prompts.Dbl(ed, pdo);
                 if (pdr.Status != PromptStatus.OK) return;
                 double S = pdr.Value;
 
@@ -245,13 +245,13 @@ namespace SelteRio
                                                               "\nOption [Max/Wide] <Max>: "));
                     kwo.Keywords.Add("Max"); kwo.Keywords.Add("Wide");
                     kwo.Keywords.Default = "Max"; kwo.AllowNone = true;
-                    var kr = Px.Kw(ed, kwo);
+                    var kr = Prompts.Kw(ed, kwo);
                     if (kr.Status == PromptStatus.Cancel) return;
                     if (kr.Status == PromptStatus.OK && kr.StringResult == "Wide") pick = 1;
                 }
                 var opt = opts[pick];
 
-                var ppr = Px.Pt(ed, Lang.T("\nהצבע על צד עומק החניות: ", "\nPick the stall depth side: "));
+                var ppr = Prompts.Pt(ed, Lang.T("\nהצבע על צד עומק החניות: ", "\nPick the stall depth side: "));
                 if (ppr.Status != PromptStatus.OK) return;
 
                 Vector3d normal = new Vector3d(-dir.Y, dir.X, 0);

@@ -166,8 +166,8 @@ namespace SelteRio
         {
             DBDictionary ND = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
             DBDictionary d;
-            if (ND.Contains(NODK)) d = (DBDictionary)tr.GetObject(ND.GetAt(NODK), OpenMode.ForWrite);
-            else { d = new DBDictionary(); ND.SetAt(NODK, d); tr.AddNewlyCreatedDBObject(d, true); }
+            if (ND.Contains(BoqDictKey)) d = (DBDictionary)tr.GetObject(ND.GetAt(BoqDictKey), OpenMode.ForWrite);
+            else { d = new DBDictionary(); ND.SetAt(BoqDictKey, d); tr.AddNewlyCreatedDBObject(d, true); }
             void Put(string k, ResultBuffer rb)
             {
                 Xrecord xr; if (d.Contains(k)) xr = (Xrecord)tr.GetObject(d.GetAt(k), OpenMode.ForWrite);
@@ -208,8 +208,8 @@ namespace SelteRio
             using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
             {
                 DBDictionary ND = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-                if (!ND.Contains(NODK)) return false;
-                DBDictionary d = (DBDictionary)tr.GetObject(ND.GetAt(NODK), OpenMode.ForRead);
+                if (!ND.Contains(BoqDictKey)) return false;
+                DBDictionary d = (DBDictionary)tr.GetObject(ND.GetAt(BoqDictKey), OpenMode.ForRead);
                 var s = new Boq3State { Map = new ColMap() };
                 var v = ((Xrecord)tr.GetObject(d.GetAt("SRC"), OpenMode.ForRead)).Data.AsArray();
                 int I(int k) => Convert.ToInt32(v[k].Value);
@@ -335,10 +335,10 @@ namespace SelteRio
             {
                 var kw = new PromptKeywordOptions("\nלקבל את המיפוי? [Accept/Manual]", "Accept Manual") { AllowNone = true };
                 kw.Keywords.Default = "Accept";
-                var k = Px.Kw(ed, kw);
+                var k = Prompts.Kw(ed, kw);
                 if (k.Status == PromptStatus.OK && k.StringResult == "Manual")
                 {
-                    var hr = Px.Int(ed, new PromptIntegerOptions($"\nשורת כותרת <{map.HeaderRow}>: ") { AllowNone = true, DefaultValue = map.HeaderRow, UseDefaultValue = true });
+                    var hr = Prompts.Int(ed, new PromptIntegerOptions($"\nשורת כותרת <{map.HeaderRow}>: ") { AllowNone = true, DefaultValue = map.HeaderRow, UseDefaultValue = true });
                     if (hr.Status == PromptStatus.OK) map.HeaderRow = hr.Value;
                     map.Code = Ask("סעיף", map.Code);
                     map.Desc = Ask("תיאור", map.Desc);

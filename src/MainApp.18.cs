@@ -28,14 +28,14 @@ public partial class MainApp : IExtensionApplication
         var rat = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
         // XData can only be written under a registered application name, so this must run in the
         // same transaction before any WriteAsg.
-        if (!rat.Has(XB)) { rat.UpgradeOpen(); var r = new RegAppTableRecord { Name = XB }; rat.Add(r); tr.AddNewlyCreatedDBObject(r, true); }
+        if (!rat.Has(BoqApp)) { rat.UpgradeOpen(); var r = new RegAppTableRecord { Name = BoqApp }; rat.Add(r); tr.AddNewlyCreatedDBObject(r, true); }
     }
 
     class Asg { public string Code; public double Factor, Thick, Dens; public string Sec; }
 
     static Asg ReadAsg(Entity e)
     {
-        var xd = e.GetXDataForApplication(XB);
+        var xd = e.GetXDataForApplication(BoqApp);
         if (xd is null) return null;
         var v = xd.AsArray();
         // Fewer than five values means no code, factor, thickness and density set, so the entity
@@ -57,8 +57,8 @@ public partial class MainApp : IExtensionApplication
         // Passing null writes only the application name with no data, which clears this add-in's
         // XData from the entity; ReadAsg then returns null because fewer than five values remain.
         e.XData = a is null
-            ? new ResultBuffer(new TypedValue(1001, XB))
-            : new ResultBuffer(new TypedValue(1001, XB),
+            ? new ResultBuffer(new TypedValue(1001, BoqApp))
+            : new ResultBuffer(new TypedValue(1001, BoqApp),
                                new TypedValue(1000, a.Code),
                                new TypedValue(1040, a.Factor),
                                new TypedValue(1040, a.Thick),
@@ -92,7 +92,7 @@ public partial class MainApp : IExtensionApplication
 
         var kw = new PromptKeywordOptions("\nשיוך לפי [Select/Layer/Block/Hatch/Remove]", "Select Layer Block Hatch Remove")
         { Keywords = { Default = "Select" } };
-        var k = Px.Kw(ed, kw);
+        var k = Prompts.Kw(ed, kw);
         if (k.Status != PromptStatus.OK) { return; }
 
         string mode = k.StringResult, pattern = "";
@@ -107,19 +107,19 @@ public partial class MainApp : IExtensionApplication
         var asg = new Asg { Code = row.Code };
         if (mode != "Remove")
         {
-            var fac = Px.Dbl(ed, new PromptDoubleOptions("\nמקדם (1=ללא, שלילי=הפחתה): ") { AllowNone = true, DefaultValue = 1.0, UseDefaultValue = true });
+            var fac = Prompts.Dbl(ed, new PromptDoubleOptions("\nמקדם (1=ללא, שלילי=הפחתה): ") { AllowNone = true, DefaultValue = 1.0, UseDefaultValue = true });
             if (fac.Status != PromptStatus.OK) { return; }
             asg.Factor = fac.Value;
             // Thickness is asked only for volume and weight items; for other kinds it stays 0.
             if (row.Kind is QtyKind.Volume or QtyKind.Weight)
             {
-                var th = Px.Dbl(ed, new PromptDoubleOptions("\nעובי [מ']: ") { AllowZero = false, AllowNegative = false });
+                var th = Prompts.Dbl(ed, new PromptDoubleOptions("\nעובי [מ']: ") { AllowZero = false, AllowNegative = false });
                 if (th.Status != PromptStatus.OK) { return; }
                 asg.Thick = th.Value;
             }
             if (row.Kind is QtyKind.Weight)
             {   // ברירת-מחדל אסורה — הצפיפות חייבת לבוא מהמשתמש.
-                var de = Px.Dbl(ed, new PromptDoubleOptions("\nצפיפות [טון/מ\"ק] (ערך לאישור המשתמש): ") { AllowZero = false, AllowNegative = false });
+                var de = Prompts.Dbl(ed, new PromptDoubleOptions("\nצפיפות [טון/מ\"ק] (ערך לאישור המשתמש): ") { AllowZero = false, AllowNegative = false });
                 if (de.Status != PromptStatus.OK) { return; }
                 asg.Dens = de.Value;
             }
@@ -285,7 +285,7 @@ public partial class MainApp : IExtensionApplication
         var ed = doc.Editor;
         if (!EnsureB3(ed, doc.Database)) { return; }
         var kw = new PromptKeywordOptions("\nתבנית שיוך [Save/Load/Apply]", "Save Load Apply") { Keywords = { Default = "Save" } };
-        var k = Px.Kw(ed, kw);
+        var k = Prompts.Kw(ed, kw);
         if (k.Status != PromptStatus.OK) { return; }
         string path = TplPath(B3.Src);
 

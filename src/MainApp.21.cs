@@ -116,7 +116,7 @@ namespace SelteRio
                     "\nGate action [Status/Prepare/Check/Await/Show] (Approve is OUTSIDE the plugin — Renrorel written only):",
                     "Status Prepare Check Await Show") { AllowNone = true };
                 kw.Keywords.Default = "Status";
-                var e = Px.Kw(ed, kw);
+                var e = Prompts.Kw(ed, kw);
                 // An empty or cancelled keyword prompt is treated as Status, the read-only action.
                 string act = e.Status == PromptStatus.OK ? e.StringResult : "Status";
                 string gp = DeliveryGate.PathIn(dir);
@@ -366,7 +366,7 @@ namespace SelteRio
                 Add(btr, tr, pl);
                 // Only envelope bands are tagged with data, so later commands can find them by the
                 // tag.
-                MarkData(db, tr, pl, XV3, "SWEPT_ENV|" + tag);
+                MarkData(db, tr, pl, V3Category, "SWEPT_ENV|" + tag);
             }
             foreach (var band in r.ClearanceEnvelope) Add(btr, tr, PL(band, true, cln));
             // Only wheel tracks present in the result are drawn; the list fixes their drawing

@@ -24,7 +24,7 @@ namespace SelteRio
                 var kw = new PromptKeywordOptions(Lang.T("\nספריית רכבים [List=רשימה/Info=פרטים/Edit=עריכת JSON/Reload=טעינה] <List>: ", "\nVehicles [List/Info/Edit/Reload] <List>: "));
                 foreach (var k in new[] { "List", "Info", "Edit", "Reload" }) kw.Keywords.Add(k);
                 kw.Keywords.Default = "List"; kw.AllowNone = true;
-                var r = Px.Kw(ed, kw);
+                var r = Prompts.Kw(ed, kw);
                 if (r.Status == PromptStatus.Cancel) return;
                 // Enter (None) selects the default List action; only Cancel leaves the command.
                 string act = r.Status == PromptStatus.OK ? r.StringResult : "List";
@@ -80,12 +80,12 @@ namespace SelteRio
                 var pe = new PromptEntityOptions(Lang.T("\nבחר מסלול (פוליליין/קו/קשת/ספליין) - מסלול מרכז הסרן הקדמי (קדימה) / האחורי (רוורס): ",
                     "\nSelect path curve: "));
                 pe.SetRejectMessage("\nCurve only."); pe.AddAllowedClass(typeof(Curve), false);
-                var ent = Px.Ent(ed, pe);
+                var ent = Prompts.Ent(ed, pe);
                 if (ent.Status != PromptStatus.OK) return;
 
                 var ko = new PromptKeywordOptions(Lang.T("\nכיוון [Forward=קדימה/Reverse=רוורס] <Forward>: ", "\nDirection [Forward/Reverse] <Forward>: "));
                 ko.Keywords.Add("Forward"); ko.Keywords.Add("Reverse"); ko.Keywords.Default = "Forward"; ko.AllowNone = true;
-                var dir = Px.Kw(ed, ko);
+                var dir = Prompts.Kw(ed, ko);
                 if (dir.Status == PromptStatus.Cancel) return;
                 // Enter (None) keeps the default Forward; only an explicit Reverse keyword
                 // switches direction.
@@ -93,7 +93,7 @@ namespace SelteRio
 
                 var pd = new PromptDoubleOptions(Lang.T("\nמרווח בטיחות (מ', 0=ללא) <" + D(V3Clear, "0.00") + ">: ", "\nClearance (m) <" + D(V3Clear, "0.00") + ">: "));
                 pd.AllowNegative = false; pd.AllowNone = true; pd.DefaultValue = V3Clear; pd.UseDefaultValue = true;
-                var dr = Px.Dbl(ed, pd);
+                var dr = Prompts.Dbl(ed, pd);
                 if (dr.Status == PromptStatus.Cancel) return;
                 // A value the user enters is kept in V3Clear and becomes the default offered by
                 // the next HR3_SWEPT and the clearance HR3_DRIVE uses; Enter keeps the current
@@ -147,10 +147,10 @@ namespace SelteRio
             try
             {
                 var v = PickVehicle(ed); if (v == null) return;
-                var p1 = Px.Pt(ed, Lang.T("\nנקודת התחלה (מרכז הסרן הקדמי): ", "\nStart point (front axle centre): ")); if (p1.Status != PromptStatus.OK) return;
+                var p1 = Prompts.Pt(ed, Lang.T("\nנקודת התחלה (מרכז הסרן הקדמי): ", "\nStart point (front axle centre): ")); if (p1.Status != PromptStatus.OK) return;
                 var po2 = new PromptPointOptions(Lang.T("\nכיוון התחלתי: ", "\nInitial heading: "))
                 { BasePoint = p1.Value, UseBasePoint = true };
-                var p2 = Px.Pt(ed, po2); if (p2.Status != PromptStatus.OK) return;
+                var p2 = Prompts.Pt(ed, po2); if (p2.Status != PromptStatus.OK) return;
 
                 var pts = new List<SelteRio.V3.V2> { new SelteRio.V3.V2(p1.Value.X, p1.Value.Y), new SelteRio.V3.V2(p2.Value.X, p2.Value.Y) };
                 bool rev = false;
@@ -204,7 +204,7 @@ namespace SelteRio
                         AllowNone = true
                     };
                     po3.Keywords.Add("Undo"); po3.Keywords.Add("Reverse"); po3.Keywords.Add("Done");
-                    var pn = Px.Pt(ed, po3);
+                    var pn = Prompts.Pt(ed, po3);
                     if (pn.Status == PromptStatus.OK)
                     {
                         pts.Add(new SelteRio.V3.V2(pn.Value.X, pn.Value.Y));

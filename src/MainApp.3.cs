@@ -26,24 +26,24 @@ namespace SelteRio
                 // The current level is offered as the default. A reply that is not a number leaves
                 // it unchanged.
                 optLos.Keywords.Default = LevelOfService.ToString();
-                KwRes rLos = Px.Kw(ed, optLos);
+                KwRes rLos = Prompts.Kw(ed, optLos);
                 if (rLos.Status == PromptStatus.OK && int.TryParse(rLos.StringResult, out int newLos)) LevelOfService = newLos;
 
                 var optAisle = new PromptDoubleOptions(Lang.T("\nהזן מרווח תמרון - S (מטרים): ", "\nAisle (maneuvering) width S in meters: "))
                     { AllowNegative = false, AllowZero = false, DefaultValue = AisleWidth };
-                var rAisle = Px.Dbl(ed, optAisle);
+                var rAisle = Prompts.Dbl(ed, optAisle);
                 // Each value is only replaced on OK. Cancelling one prompt keeps the old value and
                 // still goes on to the next prompt.
                 if (rAisle.Status == PromptStatus.OK) AisleWidth = rAisle.Value;
 
                 var optScale = new PromptDoubleOptions(Lang.T("\nהזן פקטור קנה מידה להדפסה (למשל 1.0 עבור 1:100): ", "\nPlot scale factor (e.g. 1.0 for 1:100): "))
                     { AllowNegative = false, AllowZero = false, DefaultValue = GlobalScale };
-                var rScale = Px.Dbl(ed, optScale);
+                var rScale = Prompts.Dbl(ed, optScale);
                 if (rScale.Status == PromptStatus.OK) GlobalScale = rScale.Value;
 
                 var optTextH = new PromptDoubleOptions(Lang.T("\nהזן גובה טקסט בסיסי למספור חניות: ", "\nBase text height for stall numbers: "))
                     { AllowNegative = false, AllowZero = false, DefaultValue = LastTextHeight };
-                var rTextH = Px.Dbl(ed, optTextH);
+                var rTextH = Prompts.Dbl(ed, optTextH);
                 if (rTextH.Status == PromptStatus.OK) LastTextHeight = rTextH.Value;
 
                 // Saved even when every prompt was cancelled, which writes back the existing
@@ -86,12 +86,12 @@ namespace SelteRio
 
             try
             {
-                var resStart = Px.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת התחלה של שורת החניות (ציר המדידה): ", "\nStart point of the stall row (dimension axis): ")));
+                var resStart = Prompts.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת התחלה של שורת החניות (ציר המדידה): ", "\nStart point of the stall row (dimension axis): ")));
                 if (resStart.Status != PromptStatus.OK) return;
-                var resEnd = Px.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת סיום של שורת החניות: ", "\nEnd point of the stall row: "))
+                var resEnd = Prompts.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת סיום של שורת החניות: ", "\nEnd point of the stall row: "))
                     { UseBasePoint = true, BasePoint = resStart.Value });
                 if (resEnd.Status != PromptStatus.OK) return;
-                var resDim = Px.Pt(ed, new PromptPointOptions(Lang.T("\nבחר מיקום להנחת קו המידות: ", "\nDimension line location: "))
+                var resDim = Prompts.Pt(ed, new PromptPointOptions(Lang.T("\nבחר מיקום להנחת קו המידות: ", "\nDimension line location: "))
                     { UseBasePoint = true, BasePoint = resStart.Value });
                 if (resDim.Status != PromptStatus.OK) return;
 
@@ -184,7 +184,7 @@ namespace SelteRio
                 optEnv.Keywords.Add("Free"); optEnv.Keywords.Add("1Wall"); optEnv.Keywords.Add("2Walls");
                 optEnv.Keywords.Add("2Cols"); optEnv.Keywords.Add("3Cols");
                 optEnv.Keywords.Default = "Free";
-                KwRes rEnv = Px.Kw(ed, optEnv);
+                KwRes rEnv = Prompts.Kw(ed, optEnv);
                 if (rEnv.Status != PromptStatus.OK) return;
 
                 GetParkingDimensions(LevelOfService, AisleWidth, out double d, out double e);
@@ -221,9 +221,9 @@ namespace SelteRio
                 double wBase = d;
                 double hBase = 5.0;
 
-                var resStart = Px.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת התחלה של שורת החניות: ", "\nStart point of the stall row: ")));
+                var resStart = Prompts.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת התחלה של שורת החניות: ", "\nStart point of the stall row: ")));
                 if (resStart.Status != PromptStatus.OK) return;
-                var resEnd = Px.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת סיום של שורת החניות: ", "\nEnd point of the stall row: "))
+                var resEnd = Prompts.Pt(ed, new PromptPointOptions(Lang.T("\nבחר נקודת סיום של שורת החניות: ", "\nEnd point of the stall row: "))
                     { UseBasePoint = true, BasePoint = resStart.Value });
                 if (resEnd.Status != PromptStatus.OK) return;
 

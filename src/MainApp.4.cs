@@ -39,13 +39,13 @@ namespace SelteRio
                     "\nנא לבחור ישות עקומה (Polyline, Arc, Line, Spline).",
                     "\nPlease select a curve (Polyline, Arc, Line, Spline)."));
                 peOpt.AddAllowedClass(typeof(Curve), false);
-                var pe = Px.Ent(ed, peOpt);
+                var pe = Prompts.Ent(ed, peOpt);
                 if (pe.Status != PromptStatus.OK) return;
 
                 var pp = new PromptPointOptions(
                     Lang.T("\nהקלק לכיוון המגרש (פנימה, כדי לקבוע לאיזה צד לשרטט): ",
                            "\nPick a point on the side where stalls should be drawn: "));
-                var ppRes = Px.Pt(ed, pp);
+                var ppRes = Prompts.Pt(ed, pp);
                 if (ppRes.Status != PromptStatus.OK) return;
 
                 using (var tr = db.TransactionManager.StartTransaction())
@@ -171,7 +171,7 @@ namespace SelteRio
                 pk.Keywords.Add("Articulated");
                 pk.Keywords.Add("Bus");
                 pk.Keywords.Default = "Heavy";
-                var rk = Px.Kw(ed, pk);
+                var rk = Prompts.Kw(ed, pk);
                 if (rk.Status != PromptStatus.OK) return;
 
                 var pe = new PromptKeywordOptions(Lang.T("\nסביבת החניה: ", "\nStall environment: "));
@@ -179,7 +179,7 @@ namespace SelteRio
                 pe.Keywords.Add("Column");
                 pe.Keywords.Add("Walls");
                 pe.Keywords.Default = "Free";
-                var re = Px.Kw(ed, pe);
+                var re = Prompts.Kw(ed, pe);
                 if (re.Status != PromptStatus.OK) return;
 
                 // env maps Free, Column and Walls to 0, 1 and 2, and each step widens the stall by
@@ -212,7 +212,7 @@ namespace SelteRio
             var pnOpt = new PromptIntegerOptions(
                 Lang.T("\nמספר חניה התחלתי: ", "\nStarting stall number: "))
             { DefaultValue = LastNumber };
-            var pn = Px.Int(ed, pnOpt);
+            var pn = Prompts.Int(ed, pnOpt);
             // When the prompt is cancelled or left empty, LastNumber keeps its current value.
             if (pn.Status == PromptStatus.OK) LastNumber = pn.Value;
 
@@ -223,14 +223,14 @@ namespace SelteRio
             {
                 var ppOpt = new PromptPointOptions(Lang.T("\nמקם חניה ב-[OSNAP], [A] לזווית, [G] לרווח (Gap), [U] למחיקת אחרונה, או ESC ליציאה: ", "\nPlace stall (OSNAP), [A]ngle, [G]ap, [U]ndo last, Enter/Esc to finish: "));
                 ppOpt.AppendKeywordsToMessage = false; ppOpt.Keywords.Add("Angle"); ppOpt.Keywords.Add("Gap"); ppOpt.Keywords.Add("Undo"); ppOpt.AllowNone = true;
-                var ppRes = Px.Pt(ed, ppOpt);
+                var ppRes = Prompts.Pt(ed, ppOpt);
 
                 Point3d currentPt;
 
                 if (ppRes.Status == PromptStatus.Keyword && ppRes.StringResult == "Angle")
                 {
                     var paOpt = new PromptAngleOptions(Lang.T("\nבחר זווית: ", "\nAngle: ")) { UseDefaultValue = true, DefaultValue = MainApp.LastAngle };
-                    var paRes = Px.Ang(ed, paOpt);
+                    var paRes = Prompts.Ang(ed, paOpt);
                     if (paRes.Status == PromptStatus.OK) MainApp.LastAngle = paRes.Value;
                     continue;
                 }
@@ -240,7 +240,7 @@ namespace SelteRio
                     // before the first stall.
                     if (currentVertex == null) { ed.WriteMessage(Lang.T("\n[!] שגיאה: לא הונח תא קודם.", "\n[!] No previous stall placed yet.")); continue; }
                     var pdOpt = new PromptDoubleOptions(Lang.T("\nהזן רווח במטרים: ", "\nGap in meters: "));
-                    var pdRes = Px.Dbl(ed, pdOpt);
+                    var pdRes = Prompts.Dbl(ed, pdOpt);
                     if (pdRes.Status != PromptStatus.OK) continue;
                     // The new start lies pdRes.Value along the current angle; a negative gap moves
                     // it backwards and can overlap the previous stall.
@@ -346,7 +346,7 @@ namespace SelteRio
                 peOpt.SetRejectMessage(Lang.T("\nנא לבחור טקסט בלבד.", "\nPlease select text only."));
                 peOpt.AddAllowedClass(typeof(DBText), true);
                 peOpt.AddAllowedClass(typeof(MText), true);
-                var pe = Px.Ent(ed, peOpt);
+                var pe = Prompts.Ent(ed, peOpt);
                 if (pe.Status != PromptStatus.OK) return;
 
                 using (var tr = db.TransactionManager.StartTransaction())

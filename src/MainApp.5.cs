@@ -22,18 +22,18 @@ namespace SelteRio
             try
             {
                 PromptPointOptions pOpt = new PromptPointOptions(Lang.T("\nבחר נקודת התחלה למתקן המכני: ", "\nStart point of the mechanical unit: "));
-                PromptPointResult ppr = Px.Pt(ed, pOpt);
+                PromptPointResult ppr = Prompts.Pt(ed, pOpt);
                 if (ppr.Status != PromptStatus.OK) return;
 
                 PromptAngleOptions pAngOpt = new PromptAngleOptions(Lang.T("\nזווית המתקן: ", "\nUnit angle: ")) { BasePoint = ppr.Value, UseBasePoint = true, DefaultValue = LastAngle, UseDefaultValue = true };
-                PromptDoubleResult pdAng = Px.Ang(ed, pAngOpt);
+                PromptDoubleResult pdAng = Prompts.Ang(ed, pAngOpt);
                 if (pdAng.Status != PromptStatus.OK) return;
                 // The chosen angle is kept in LastAngle and offered as the default next time, and
                 // it drives every direction vector below.
                 LastAngle = pdAng.Value;
 
                 PromptIntegerOptions pIntOpt = new PromptIntegerOptions(Lang.T("\nכמה פלטות/מכפילים צמודים?: ", "\nNumber of adjacent platforms: ")) { AllowNegative = false, AllowZero = false, LowerLimit = 1, UpperLimit = 500, DefaultValue = 1 };
-                PromptIntegerResult pirPlates = Px.Int(ed, pIntOpt);
+                PromptIntegerResult pirPlates = Prompts.Int(ed, pIntOpt);
                 if (pirPlates.Status != PromptStatus.OK) return;
 
                 // Platform size in drawing units, not multiplied by GlobalScale. Only line widths,
@@ -133,15 +133,15 @@ namespace SelteRio
                 double l = isBike ? 2.0 : 2.4;
 
                 PromptIntegerOptions pIntOpt = new PromptIntegerOptions(Lang.T("\nכמה חניות לפרוס ברצף?: ", "\nNumber of stalls in the row: ")) { AllowNegative = false, AllowZero = false, LowerLimit = 1, UpperLimit = 500, DefaultValue = 5 };
-                PromptIntegerResult pirCount = Px.Int(ed, pIntOpt);
+                PromptIntegerResult pirCount = Prompts.Int(ed, pIntOpt);
                 if (pirCount.Status != PromptStatus.OK) return;
                 int chunkCount = pirCount.Value;
 
-                PromptPointResult ppr = Px.Pt(ed, Lang.T("\nבחר נקודת התחלה: ", "\nStart point: "));
+                PromptPointResult ppr = Prompts.Pt(ed, Lang.T("\nבחר נקודת התחלה: ", "\nStart point: "));
                 if (ppr.Status != PromptStatus.OK) return;
 
                 PromptAngleOptions pAngOpt = new PromptAngleOptions(Lang.T("\nבחר זווית: ", "\nAngle: ")) { BasePoint = ppr.Value, UseBasePoint = true };
-                PromptDoubleResult pdAng = Px.Ang(ed, pAngOpt);
+                PromptDoubleResult pdAng = Prompts.Ang(ed, pAngOpt);
                 if (pdAng.Status != PromptStatus.OK) return;
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())

@@ -27,12 +27,12 @@ namespace SelteRio
                 pkoSide.Keywords.Add("Right");
                 pkoSide.Keywords.Add("Left");
                 pkoSide.Keywords.Default = "Right";
-                KwRes resSide = Px.Kw(ed, pkoSide);
+                KwRes resSide = Prompts.Kw(ed, pkoSide);
                 if (resSide.Status != PromptStatus.OK) return;
                 bool isRight = resSide.StringResult == "Right";
 
                 // 2. Get Base Insertion Point
-                PromptPointResult pprBase = Px.Pt(ed, Lang.T("\nבחר נקודת התחלה לחניית נגישות (פינת חזית התא בצד הכביש; אבן השפה בקצה העומק): ", "\nStart point of the accessible stall (front corner on the road side; curb at the far end): "));
+                PromptPointResult pprBase = Prompts.Pt(ed, Lang.T("\nבחר נקודת התחלה לחניית נגישות (פינת חזית התא בצד הכביש; אבן השפה בקצה העומק): ", "\nStart point of the accessible stall (front corner on the road side; curb at the far end): "));
                 if (pprBase.Status != PromptStatus.OK) return;
 
                 // 3. Angle Input (Session Memory)
@@ -41,7 +41,7 @@ namespace SelteRio
                 pao.UseBasePoint = true;
                 pao.DefaultValue = LastAngle;
                 pao.UseDefaultValue = true;
-                PromptDoubleResult pdrAngle = Px.Ang(ed, pao);
+                PromptDoubleResult pdrAngle = Prompts.Ang(ed, pao);
                 if (pdrAngle.Status == PromptStatus.OK) LastAngle = pdrAngle.Value;
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())

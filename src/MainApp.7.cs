@@ -8,13 +8,13 @@ namespace SelteRio {
             Document doc = Application.DocumentManager.MdiActiveDocument; Editor ed = doc.Editor; Database db = doc.Database;
             try {
                 var ptOpts = new PromptPointOptions(Lang.T("\nבחר קצה ימני של מעבר החצייה בכביש: ", "\nRight edge of the crosswalk: "));
-                var ptRes = Px.Pt(ed, ptOpts); if (ptRes.Status != PromptStatus.OK) return;
+                var ptRes = Prompts.Pt(ed, ptOpts); if (ptRes.Status != PromptStatus.OK) return;
                 var ptOpts2 = new PromptPointOptions(Lang.T("\nבחר קצה שמאלי של המעבר (רוחב החצייה): ", "\nLeft edge of the crosswalk (crossing width): ")) { UseBasePoint = true, BasePoint = ptRes.Value };
-                var ptRes2 = Px.Pt(ed, ptOpts2); if (ptRes2.Status != PromptStatus.OK) return;
+                var ptRes2 = Prompts.Pt(ed, ptOpts2); if (ptRes2.Status != PromptStatus.OK) return;
                 var ptOpts3 = new PromptPointOptions(Lang.T("\nבחר כיוון חצייה (לקביעת אורך הזברות): ", "\nCrossing direction (sets stripe length): ")) { UseBasePoint = true, BasePoint = ptRes.Value };
-                var ptRes3 = Px.Pt(ed, ptOpts3); if (ptRes3.Status != PromptStatus.OK) return;
+                var ptRes3 = Prompts.Pt(ed, ptOpts3); if (ptRes3.Status != PromptStatus.OK) return;
                 var dblOpts = new PromptDoubleOptions(Lang.T("\nהזן אורך פסי הזברה (מטרים): ", "\nStripe length in meters: ")) { AllowNegative = false, AllowZero = false, DefaultValue = 3.0 };
-                var dblRes = Px.Dbl(ed, dblOpts); if (dblRes.Status != PromptStatus.OK) return;
+                var dblRes = Prompts.Dbl(ed, dblOpts); if (dblRes.Status != PromptStatus.OK) return;
                 double width = ptRes.Value.DistanceTo(ptRes2.Value); Vector3d dir = (ptRes2.Value - ptRes.Value).GetNormal();
                 Vector3d normal = new Vector3d(-dir.Y, dir.X, 0);
                 // The stripes extend from the picked edge toward the side of the third point: flip
@@ -67,8 +67,8 @@ namespace SelteRio {
             if (!Licensing.Check()) return;
             Document doc = Application.DocumentManager.MdiActiveDocument; Editor ed = doc.Editor; Database db = doc.Database;
             try {
-                var ptOpts = new PromptPointOptions(Lang.T("\nבחר נקודה על המדרכה (מרכז תחנת האוטובוס): ", "\nPoint on the sidewalk (bus stop center): ")); var ptRes = Px.Pt(ed, ptOpts); if (ptRes.Status != PromptStatus.OK) return;
-                var angOpts = new PromptAngleOptions(Lang.T("\nכיוון זרימת התנועה (לאורך המדרכה): ", "\nTraffic direction (along the sidewalk): ")) { BasePoint = ptRes.Value, UseBasePoint = true }; var angRes = Px.Ang(ed, angOpts); if (angRes.Status != PromptStatus.OK) return;
+                var ptOpts = new PromptPointOptions(Lang.T("\nבחר נקודה על המדרכה (מרכז תחנת האוטובוס): ", "\nPoint on the sidewalk (bus stop center): ")); var ptRes = Prompts.Pt(ed, ptOpts); if (ptRes.Status != PromptStatus.OK) return;
+                var angOpts = new PromptAngleOptions(Lang.T("\nכיוון זרימת התנועה (לאורך המדרכה): ", "\nTraffic direction (along the sidewalk): ")) { BasePoint = ptRes.Value, UseBasePoint = true }; var angRes = Prompts.Ang(ed, angOpts); if (angRes.Status != PromptStatus.OK) return;
 
                 using (var tr = db.TransactionManager.StartTransaction())
                 {

@@ -19,17 +19,17 @@ namespace SelteRio
             {
                 var opts = new Autodesk.AutoCAD.EditorInput.PromptKeywordOptions(Lang.T("\nבחר סוג סימון: ", "\nTactile type: "));
                 opts.Keywords.Add("Warning"); opts.Keywords.Add("Guiding"); opts.Keywords.Default = "Warning";
-                var res = Px.Kw(ed, opts); if (res.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
+                var res = Prompts.Kw(ed, opts); if (res.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                 bool isWarning = res.StringResult == "Warning";
                 var peo = new Autodesk.AutoCAD.EditorInput.PromptEntityOptions(Lang.T($"\nבחר {(isWarning ? "קו אבן שפה" : "ציר מסלול")} מנחה (Line, Arc, Polyline): ", $"\nSelect {(isWarning ? "curb line" : "path axis")} (Line, Arc, Polyline): "));
                 peo.SetRejectMessage(Lang.T("\nנא לבחור ישות מסוג עקומה בלבד.", "\nPlease select a curve only."));
                 peo.AddAllowedClass(typeof(Autodesk.AutoCAD.DatabaseServices.Curve), false);
-                var peres = Px.Ent(ed, peo); if (peres.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
+                var peres = Prompts.Ent(ed, peo); if (peres.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                 Autodesk.AutoCAD.Geometry.Point3d depthDir = Autodesk.AutoCAD.Geometry.Point3d.Origin;
                 if (isWarning)
                 {
                     var ppo = new Autodesk.AutoCAD.EditorInput.PromptPointOptions(Lang.T("\nהצבע לכיוון עומק המשטח (פנימה למדרכה): ", "\nPick the depth direction (into the sidewalk): "));
-                    var pres = Px.Pt(ed, ppo); if (pres.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
+                    var pres = Prompts.Pt(ed, ppo); if (pres.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                     depthDir = pres.Value;
                 }
                 double domeD = 0.035;
@@ -185,15 +185,15 @@ namespace SelteRio
                 // The scale must be positive and non-zero because it becomes a uniform Scale3d for
                 // the block reference.
                 var pdo = new Autodesk.AutoCAD.EditorInput.PromptDoubleOptions(Lang.T("\nקנה מידה לתמרור (הגדלה/הקטנה): ", "\nSign scale: ")) { AllowNegative = false, AllowZero = false, DefaultValue = 1.0 };
-                var pdr = Px.Dbl(ed, pdo); if (pdr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
+                var pdr = Prompts.Dbl(ed, pdo); if (pdr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                 double signScale = pdr.Value;
                 var ppo = new Autodesk.AutoCAD.EditorInput.PromptPointOptions(Lang.T($"\nבחר נקודה להצבת עמוד ותמרור '{qSignName}': ", $"\nPole location for sign '{qSignName}': "));
-                var ppr = Px.Pt(ed, ppo); if (ppr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
+                var ppr = Prompts.Pt(ed, ppo); if (ppr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                 var peo = new Autodesk.AutoCAD.EditorInput.PromptEntityOptions(Lang.T("\nבחר אבן שפה ליישור אוטומטי של 90 מעלות לכביש (או אנטר לבחירה ידנית): ", "\nSelect curb to auto-align at 90° (or Enter for manual angle): ")) { AllowNone = true };
                 peo.SetRejectMessage(Lang.T("\nסוג ישות לא מתאים.", "\nWrong object type.")); peo.AddAllowedClass(typeof(Autodesk.AutoCAD.DatabaseServices.Curve), false);
                 // The angle falls back to the previous run's value. It stays that way if no curb
                 // is picked and the angle prompt is also cancelled.
-                var peres = Px.Ent(ed, peo); double angle = LastAngle;
+                var peres = Prompts.Ent(ed, peo); double angle = LastAngle;
                 using (var tr = db.TransactionManager.StartTransaction()) {
                     var space = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(db.CurrentSpaceId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
                     var gDict = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)tr.GetObject(db.GroupDictionaryId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
@@ -209,7 +209,7 @@ namespace SelteRio
                     } else {
                         // Pressing Enter at this prompt offers the last used angle as the default.
                         var pao = new Autodesk.AutoCAD.EditorInput.PromptAngleOptions(Lang.T("\nזווית הסיבוב: ", "\nRotation angle: ")) { BasePoint = ppr.Value, UseBasePoint = true, DefaultValue = LastAngle, UseDefaultValue = true };
-                        var par = Px.Ang(ed, pao); if (par.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK) angle = par.Value;
+                        var par = Prompts.Ang(ed, pao); if (par.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK) angle = par.Value;
                     }
                     // The angle is remembered so the next placement can reuse it.
                     LastAngle = angle;

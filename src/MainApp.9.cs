@@ -21,13 +21,13 @@ namespace SelteRio
             try
             {
                 PromptPointOptions ppo = new PromptPointOptions(Lang.T("\nבחר פינה ראשונה של המעטפת (820): ", "\nFirst corner of the box marking (820): "));
-                PromptPointResult ppr = Px.Pt(ed, ppo);
+                PromptPointResult ppr = Prompts.Pt(ed, ppo);
                 if (ppr.Status != PromptStatus.OK) return;
 
                 PromptPointOptions ppo2 = new PromptPointOptions(Lang.T("\nבחר פינה נגדית: ", "\nOpposite corner: "));
                 ppo2.UseBasePoint = true;
                 ppo2.BasePoint = ppr.Value;
-                PromptPointResult ppr2 = Px.Pt(ed, ppo2);
+                PromptPointResult ppr2 = Prompts.Pt(ed, ppo2);
                 if (ppr2.Status != PromptStatus.OK) return;
 
                 using (Transaction tr = dwg.TransactionManager.StartTransaction())
@@ -95,19 +95,19 @@ namespace SelteRio
             try
             {
                 PromptPointOptions ppo1 = new PromptPointOptions(Lang.T("\nבחר קצה ימני של פס ההאטה: ", "\nRight end of the speed bump: "));
-                PromptPointResult ppr1 = Px.Pt(ed, ppo1);
+                PromptPointResult ppr1 = Prompts.Pt(ed, ppo1);
                 if (ppr1.Status != PromptStatus.OK) return;
 
                 PromptPointOptions ppo2 = new PromptPointOptions(Lang.T("\nבחר קצה שמאלי (מגדיר רוחב הפס): ", "\nLeft end (defines bump width): "));
                 ppo2.UseBasePoint = true;
                 ppo2.BasePoint = ppr1.Value;
-                PromptPointResult ppr2 = Px.Pt(ed, ppo2);
+                PromptPointResult ppr2 = Prompts.Pt(ed, ppo2);
                 if (ppr2.Status != PromptStatus.OK) return;
 
                 PromptPointOptions ppo3 = new PromptPointOptions(Lang.T("\nהצבע לכיוון הנסיעה (להפניית המשולשים הלבנים): ", "\nPick the driving direction (orients the triangles): "));
                 ppo3.UseBasePoint = true;
                 ppo3.BasePoint = ppr1.Value;
-                PromptPointResult ppr3 = Px.Pt(ed, ppo3);
+                PromptPointResult ppr3 = Prompts.Pt(ed, ppo3);
                 if (ppr3.Status != PromptStatus.OK) return;
 
                 PromptIntegerOptions pio = new PromptIntegerOptions(Lang.T("\nכמה משולשים (נתיבים) לשרטט ברוחב זה?: ", "\nNumber of triangles (lanes) across: "));
@@ -117,7 +117,7 @@ namespace SelteRio
                 pio.LowerLimit = 1;
                 // The lane count is limited to 1..500, so stepW is never a division by zero.
                 pio.UpperLimit = 500;
-                PromptIntegerResult pir = Px.Int(ed, pio);
+                PromptIntegerResult pir = Prompts.Int(ed, pio);
                 if (pir.Status != PromptStatus.OK) return;
 
                 // The width is the straight distance between the two end picks. The lane count
@@ -244,7 +244,7 @@ namespace SelteRio
             try
             {
                 PromptPointOptions ppo = new PromptPointOptions(Lang.T("\nבחר מיקום לעמוד התמרורים (מרכז העמוד): ", "\nSign pole location (pole center): "));
-                PromptPointResult ppr = Px.Pt(ed, ppo);
+                PromptPointResult ppr = Prompts.Pt(ed, ppo);
                 if (ppr.Status != PromptStatus.OK) return;
                 
                 PromptAngleOptions pao = new PromptAngleOptions(Lang.T("\nזווית הפניית התמרורים לכביש: ", "\nSign facing angle: "));
@@ -254,7 +254,7 @@ namespace SelteRio
                 // the next pole.
                 pao.DefaultValue = LastAngle;
                 pao.UseDefaultValue = true;
-                PromptDoubleResult pdr = Px.Ang(ed, pao);
+                PromptDoubleResult pdr = Prompts.Ang(ed, pao);
                 if (pdr.Status != PromptStatus.OK) return;
                 LastAngle = pdr.Value;
 
@@ -265,7 +265,7 @@ namespace SelteRio
                 pko.Keywords.Add("1x1");
                 pko.Keywords.Add("2x1");
                 pko.Keywords.Default = "1";
-                KwRes pr = Px.Kw(ed, pko);
+                KwRes pr = Prompts.Kw(ed, pko);
                 if (pr.Status != PromptStatus.OK) return;
 
                 int countRight = 1;

@@ -29,7 +29,7 @@ public partial class MainApp
             // The default falls back to A1 when the remembered key is neither a known paper nor
             // "Custom". That keeps Keywords.Default set to a keyword the prompt actually offers.
             kw.Keywords.Default = PaperSizes.Find(_sh.PaperKey) != null || _sh.PaperKey == "Custom" ? _sh.PaperKey : "A1";
-            var r = Px.Kw(ed, kw);
+            var r = Prompts.Kw(ed, kw);
             if (r.Status == PromptStatus.Cancel || r.Status == PromptStatus.Error) return;
             // An empty reply (Enter) comes back as None and takes the default. Only Cancel and
             // Error above abort the command.
@@ -37,10 +37,10 @@ public partial class MainApp
             double pw, ph;
             if (paperKey == "Custom")
             {
-                var pr = Px.Dbl(ed, new PromptDoubleOptions("\nPaper width mm: ")
+                var pr = Prompts.Dbl(ed, new PromptDoubleOptions("\nPaper width mm: ")
                 { AllowNegative = false, AllowZero = false, DefaultValue = Math.Max(_sh.PaperW, _sh.PaperH), UseDefaultValue = true });
                 if (pr.Status != PromptStatus.OK) return;
-                var ph2 = Px.Dbl(ed, new PromptDoubleOptions("\nPaper height mm: ")
+                var ph2 = Prompts.Dbl(ed, new PromptDoubleOptions("\nPaper height mm: ")
                 { AllowNegative = false, AllowZero = false, DefaultValue = Math.Min(_sh.PaperW, _sh.PaperH), UseDefaultValue = true });
                 if (ph2.Status != PromptStatus.OK) return;
                 // Custom width and height are sorted so pw >= ph whichever order they are typed.
@@ -62,7 +62,7 @@ public partial class MainApp
             // chosen.
             _sh.PaperW = _sh.Portrait ? ph : pw;
             _sh.PaperH = _sh.Portrait ? pw : ph;
-            var sc = Px.Int(ed, new PromptIntegerOptions("\nScale 1:")
+            var sc = Prompts.Int(ed, new PromptIntegerOptions("\nScale 1:")
             { AllowNegative = false, AllowZero = false, DefaultValue = _sh.Scale, UseDefaultValue = true, LowerLimit = 1, UpperLimit = 100000 });
             if (sc.Status != PromptStatus.OK) return;
             _sh.Scale = sc.Value;
@@ -91,9 +91,9 @@ public partial class MainApp
                 List<V2> boundary; List<V2> avoid = null;
                 if (_shMode == "Window")
                 {
-                    var c1 = Px.Pt(ed, "\nFirst corner of the area: ");
+                    var c1 = Prompts.Pt(ed, "\nFirst corner of the area: ");
                     if (c1.Status != PromptStatus.OK) return;
-                    var c2 = Px.Corner(ed, "\nOpposite corner: ", c1.Value);
+                    var c2 = Prompts.Corner(ed, "\nOpposite corner: ", c1.Value);
                     if (c2.Status != PromptStatus.OK) return;
                     var w1 = ToWcs(ed, c1.Value); var w2 = ToWcs(ed, c2.Value);
                     boundary = new List<V2> { new(w1.X, w1.Y), new(w2.X, w2.Y) };
@@ -103,7 +103,7 @@ public partial class MainApp
                     var pe = new PromptEntityOptions("\nSelect closed boundary polyline: ");
                     pe.SetRejectMessage("\nPolyline only.");
                     pe.AddAllowedClass(typeof(Polyline), true);
-                    var er = Px.Ent(ed, pe);
+                    var er = Prompts.Ent(ed, pe);
                     if (er.Status != PromptStatus.OK) return;
                     using (var tr = db.TransactionManager.StartOpenCloseTransaction())
                     { boundary = SampleCurve((Curve)tr.GetObject(er.ObjectId, OpenMode.ForRead),
@@ -112,7 +112,7 @@ public partial class MainApp
                     // just as its two corners, with avoid left null.
                     avoid = boundary;
                 }
-                var ang = Px.Dbl(ed, new PromptDoubleOptions("\nFrame rotation (degrees, 0 = north up): ")
+                var ang = Prompts.Dbl(ed, new PromptDoubleOptions("\nFrame rotation (degrees, 0 = north up): ")
                 { DefaultValue = _shRotDeg, UseDefaultValue = true });
                 if (ang.Status != PromptStatus.OK) return;
                 _shRotDeg = ang.Value;
@@ -123,16 +123,16 @@ public partial class MainApp
                 var pe = new PromptEntityOptions("\nSelect alignment (polyline/line/arc/spline): ");
                 pe.SetRejectMessage("\nCurve only.");
                 pe.AddAllowedClass(typeof(Curve), false);
-                var er = Px.Ent(ed, pe);
+                var er = Prompts.Ent(ed, pe);
                 if (er.Status != PromptStatus.OK) return;
                 string ori2 = Kw(ed, "\nFrame orientation [Along/North]", "Along North", _shOrient);
                 if (ori2 == null) return;
                 _shOrient = ori2;
-                var off = Px.Dbl(ed, new PromptDoubleOptions("\nFirst frame offset before the start (m): ")
+                var off = Prompts.Dbl(ed, new PromptDoubleOptions("\nFirst frame offset before the start (m): ")
                 { AllowNegative = false, DefaultValue = _shStartOff, UseDefaultValue = true });
                 if (off.Status != PromptStatus.OK) return;
                 _shStartOff = off.Value;
-                var snap = Px.Dbl(ed, new PromptDoubleOptions("\nSnap match lines down to station multiple (m, 0 = off): ")
+                var snap = Prompts.Dbl(ed, new PromptDoubleOptions("\nSnap match lines down to station multiple (m, 0 = off): ")
                 { AllowNegative = false, DefaultValue = _shSnap, UseDefaultValue = true });
                 if (snap.Status != PromptStatus.OK) return;
                 _shSnap = snap.Value;
@@ -275,26 +275,26 @@ public partial class MainApp
     }
     private bool AskSheetSettings(Editor ed)
     {
-        var m = Px.Dbl(ed, new PromptDoubleOptions("\nSheet margin mm: ")
+        var m = Prompts.Dbl(ed, new PromptDoubleOptions("\nSheet margin mm: ")
         { AllowNegative = false, DefaultValue = _sh.MarginMm, UseDefaultValue = true });
         if (m.Status != PromptStatus.OK) return false;
         _sh.MarginMm = m.Value;
-        var ts = Px.Dbl(ed, new PromptDoubleOptions("\nTitle-block strip width on the right, mm (0 = none): ")
+        var ts = Prompts.Dbl(ed, new PromptDoubleOptions("\nTitle-block strip width on the right, mm (0 = none): ")
         { AllowNegative = false, DefaultValue = _sh.TitleStripMm, UseDefaultValue = true });
         if (ts.Status != PromptStatus.OK) return false;
         _sh.TitleStripMm = ts.Value;
-        var ov = Px.Dbl(ed, new PromptDoubleOptions("\nOverlap between frames %: ")
+        var ov = Prompts.Dbl(ed, new PromptDoubleOptions("\nOverlap between frames %: ")
         { AllowNegative = false, DefaultValue = _sh.OverlapPct, UseDefaultValue = true });
         if (ov.Status != PromptStatus.OK) return false;
         _sh.OverlapPct = ov.Value;
-        var gi = Px.Dbl(ed, new PromptDoubleOptions("\nGrid interval m (0 = auto by scale): ")
+        var gi = Prompts.Dbl(ed, new PromptDoubleOptions("\nGrid interval m (0 = auto by scale): ")
         { AllowNegative = false, DefaultValue = _sh.GridInterval, UseDefaultValue = true });
         if (gi.Status != PromptStatus.OK) return false;
         _sh.GridInterval = gi.Value;
         string gs = Kw(ed, "\nGrid style [Ticks/Crosses/Lines]", "Ticks Crosses Lines", _sh.GridStyle);
         if (gs == null) return false;
         _sh.GridStyle = gs;
-        var upm = Px.Dbl(ed, new PromptDoubleOptions("\nDrawing units per metre (1 = metres, 1000 = mm): ")
+        var upm = Prompts.Dbl(ed, new PromptDoubleOptions("\nDrawing units per metre (1 = metres, 1000 = mm): ")
         { AllowNegative = false, AllowZero = false, DefaultValue = _sh.UnitsPerMeter, UseDefaultValue = true });
         if (upm.Status != PromptStatus.OK) return false;
         _sh.UnitsPerMeter = upm.Value;
@@ -309,7 +309,7 @@ public partial class MainApp
             string p = Regex.Replace(pre.StringResult.Trim(), "[<>/\\\\\":;?*|,=`]", "_");
             _sh.Prefix = p;
         }
-        var first = Px.Int(ed, new PromptIntegerOptions("\nFirst sheet number: ")
+        var first = Prompts.Int(ed, new PromptIntegerOptions("\nFirst sheet number: ")
         { AllowNegative = false, DefaultValue = _sh.FirstNo, UseDefaultValue = true });
         if (first.Status != PromptStatus.OK) return false;
         _sh.FirstNo = first.Value;
@@ -319,7 +319,7 @@ public partial class MainApp
     {
         var o = new PromptKeywordOptions(msg, kws) { AllowNone = true };
         o.Keywords.Default = def;
-        var r = Px.Kw(ed, o);
+        var r = Prompts.Kw(ed, o);
         // Returns null on Cancel or Error, and callers treat null as an abort. An empty reply
         // returns def.
         if (r.Status == PromptStatus.Cancel || r.Status == PromptStatus.Error) return null!;

@@ -28,7 +28,7 @@ namespace SelteRio
                 peo.AddAllowedClass(typeof(Curve), false);
                 // Only Curve-derived entities are accepted, so GetLightweightPolyline always
                 // receives a curve type.
-                var per = Px.Ent(ed, peo);
+                var per = Prompts.Ent(ed, peo);
                 if (per.Status != PromptStatus.OK) return;
 
                 // 2. Select Type
@@ -36,7 +36,7 @@ namespace SelteRio
                 pko.Keywords.Add("OneWay");
                 pko.Keywords.Add("TwoWay");
                 pko.Keywords.Default = "TwoWay";
-                var pkr = Px.Kw(ed, pko);
+                var pkr = Prompts.Kw(ed, pko);
                 if (pkr.Status != PromptStatus.OK) return;
 
                 using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
@@ -194,17 +194,17 @@ namespace SelteRio
             try
             {
                 var pPt = new PromptPointOptions(Lang.T("\nבחר מרכז מעגל תנועה: ", "\nRoundabout center: "));
-                var rPt = Px.Pt(ed, pPt);
+                var rPt = Prompts.Pt(ed, pPt);
                 if (rPt.Status != PromptStatus.OK) return;
                 // The picked point is in the current UCS; the circles are built in WCS.
                 Point3d centre = ToWcs(ed, rPt.Value);
 
                 var pRadOut = new PromptDoubleOptions(Lang.T("\nרדיוס חיצוני: ", "\nOuter radius: ")) { AllowNegative = false, AllowZero = false, DefaultValue = 15.0 };
-                var rRadOut = Px.Dbl(ed, pRadOut);
+                var rRadOut = Prompts.Dbl(ed, pRadOut);
                 if (rRadOut.Status != PromptStatus.OK) return;
 
                 var pRadIn = new PromptDoubleOptions(Lang.T("\nרדיוס אי תנועה: ", "\nCentral island radius: ")) { AllowNegative = false, AllowZero = false, DefaultValue = 8.0 };
-                var rRadIn = Px.Dbl(ed, pRadIn);
+                var rRadIn = Prompts.Dbl(ed, pRadIn);
                 if (rRadIn.Status != PromptStatus.OK) return;
 
                 // Equal radii are rejected too, since the inner ring and apron need room inside

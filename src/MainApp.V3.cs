@@ -23,7 +23,7 @@ public partial class MainApp {
             var peo = new PromptEntityOptions(Lang.T("\nבחר גבול חניון (פוליליין סגור): ", "\nSelect lot boundary (closed polyline): "));
             peo.SetRejectMessage("\nCurve only.");
             peo.AddAllowedClass(typeof(Curve), false);
-            var r = Px.Ent(ed, peo);
+            var r = Prompts.Ent(ed, peo);
             if (r.Status != PromptStatus.OK) return;
             // Optional: existing columns/cores as polygon obstacles (they will be excluded).
             var obs = new List<SelteRio.V3.Obstacle>();
@@ -51,7 +51,7 @@ public partial class MainApp {
             var kwA = new PromptKeywordOptions(Lang.T("\nזוויות [Perp=90/Deg75/Deg60/Deg45/All=הכל] <Perp>: ", "\nAngles [Perp/Deg75/Deg60/Deg45/All] <Perp>: "));
             foreach (var k in new[] { "Perp", "Deg75", "Deg60", "Deg45", "All" }) kwA.Keywords.Add(k);
             kwA.Keywords.Default = "Perp"; kwA.AllowNone = true;
-            var kaRes = Px.Kw(ed, kwA);
+            var kaRes = Prompts.Kw(ed, kwA);
             if (kaRes.Status == PromptStatus.Cancel) return;
             string ka = kaRes.Status == PromptStatus.OK ? kaRes.StringResult : "Perp";
             int[] angles = ka == "Deg75" ? new[] { 75 }
@@ -62,11 +62,11 @@ public partial class MainApp {
 
             var pdW = new PromptDoubleOptions(Lang.T("\nרוחב תא W (מ') <2.50>: ", "\nStall width W (m) <2.50>: "));
             pdW.AllowNone = true; pdW.DefaultValue = 2.5; pdW.UseDefaultValue = true;
-            var w = Px.Dbl(ed, pdW);
+            var w = Prompts.Dbl(ed, pdW);
             if (w.Status == PromptStatus.Cancel) return;
             double W = w.Status == PromptStatus.OK ? w.Value : 2.5;
 
-            var prEnt = Px.Pt(ed, new PromptPointOptions(Lang.T("\nנקודת כניסה (לקרבת חניות נגישות, Enter = מרכז): ",
+            var prEnt = Prompts.Pt(ed, new PromptPointOptions(Lang.T("\nנקודת כניסה (לקרבת חניות נגישות, Enter = מרכז): ",
                                                               "\nEntry point (Enter = centroid): ")) { AllowNone = true });
             if (prEnt.Status == PromptStatus.Cancel) return;
             // The level of service is clamped to the range 1 to 3 whatever the stored global
@@ -92,7 +92,7 @@ public partial class MainApp {
                     $"\n   {i + 1}) {alts[i].Title} | acc {alts[i].AccCount}/{alts[i].AccRequired} | {(alts[i].Connected ? "connected" : "connectivity to check")}"));
             var pidO = new PromptIntegerOptions(Lang.T($"\nבחר חלופה <1>: ", $"\nPick alternative <1>: "));
             pidO.LowerLimit = 1; pidO.UpperLimit = alts.Count; pidO.AllowNone = true; pidO.DefaultValue = 1; pidO.UseDefaultValue = true;
-            var pid = Px.Int(ed, pidO);
+            var pid = Prompts.Int(ed, pidO);
             if (pid.Status == PromptStatus.Cancel) return;
             // An Enter reply falls back to alternative 1; the prompt limits keep the index inside
             // the list.
@@ -100,7 +100,7 @@ public partial class MainApp {
             var wvO = new PromptKeywordOptions(Lang.T("\nבדיקת יציאה במסלול תנועה + תיקון אוטומטי [Yes=כן/No=לא] <Yes>: ",
                                                        "\nSwept exit check + auto-fix [Yes/No] <Yes>: "));
             wvO.Keywords.Add("Yes"); wvO.Keywords.Add("No"); wvO.Keywords.Default = "Yes"; wvO.AllowNone = true;
-            var wv = Px.Kw(ed, wvO);
+            var wv = Prompts.Kw(ed, wvO);
             if (wv.Status == PromptStatus.Cancel) return;
             // Any reply other than an explicit No, including Enter, runs the exit check.
             bool doSweep = wv.Status != PromptStatus.OK || wv.StringResult != "No";
@@ -176,7 +176,7 @@ public partial class MainApp {
         foreach (var s in L.Stalls.OrderBy(x => x.No)) {
             var pl = PL(s.Poly, true, s.Kind == "REG" ? LS : LSA);
             Add(btr, tr, pl);
-            MarkData(db, tr, pl, XV3, StallX(s));
+            MarkData(db, tr, pl, V3Category, StallX(s));
             SelteRio.V3.V2 c = SelteRio.V3.Geom.Centroid(s.Poly);
             var t = new DBText { TextString = s.No.ToString(), Height = th,
                 Position = new Point3d(c.X, c.Y, 0), HorizontalMode = TextHorizontalMode.TextCenter,
@@ -190,7 +190,7 @@ public partial class MainApp {
         }
         foreach (var sg in L.Aisles) {
             var ln = PL(sg.Poly, true, sg.Cross ? LCO : LAI); Add(btr, tr, ln);
-            MarkData(db, tr, ln, XV3, sg.Cross ? "XAISLE" : "AISLE");
+            MarkData(db, tr, ln, V3Category, sg.Cross ? "XAISLE" : "AISLE");
             if (sg.OneWay && !sg.Cross) {
                 SelteRio.V3.V2 d = sg.B - sg.A;
                 // Arrows are drawn only on one-way, non-cross aisles longer than 6. The arrow
@@ -201,7 +201,7 @@ public partial class MainApp {
                     // the shaft and the two barbs of the head.
                     var ar = PL(new List<SelteRio.V3.V2> { m - u * 2, m + u * 1, m + u * 0.2 + n * 0.6, m + u * 2,
                                          m + u * 0.2 - n * 0.6, m + u * 1 }, false, LAR);
-                    Add(btr, tr, ar); MarkData(db, tr, ar, XV3, "ARROW");
+                    Add(btr, tr, ar); MarkData(db, tr, ar, V3Category, "ARROW");
                 }
             }
         }

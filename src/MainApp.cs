@@ -31,10 +31,10 @@ namespace SelteRio
 
         private static string _signLibAnnounced = null;
 
-        private const string XB = "HR3_BOQ";
-        private const string NODK = "HR3_BOQ3";
+        private const string BoqApp = "HR3_BOQ";
+        private const string BoqDictKey = "HR3_BOQ3";
         public static Boq3State B3;
-        private const string XV3 = "V3";
+        private const string V3Category = "V3";
 
         // Settings (registry, LoadSettings/SaveSettings) and session state shared by the commands.
         public static double AisleWidth = 6.0;
@@ -198,7 +198,7 @@ namespace SelteRio
             }
             catch (System.Exception ex)
             {
-                // v3.0 hardening: load-time failure never breaks AutoCAD/headless; log + degrade
+                // A load-time failure never breaks AutoCAD or the console: log and degrade.
                 Log.Write(ex, "Initialize");
             }
         }
@@ -211,7 +211,7 @@ namespace SelteRio
             try { LayerGuard.Attach(); } catch (System.Exception ex) { Log.Write(ex, "LayerGuard"); }
             try { Licensing.AttachGuard(); } catch (System.Exception ex) { Log.Write(ex, "LicenseGuard"); }
 
-            // v3.0: AutoCAD/Editor hooks — רק כשרץ UI חי, לא בליבת המנוע headless
+            // AutoCAD/Editor hooks — רק כשרץ UI חי, לא בליבת המנוע headless
             if (!IsHeadless)
             {
                 try
@@ -244,12 +244,12 @@ namespace SelteRio
             if (!IsHeadless) { try { InteractiveEditing.StopListening(); } catch (System.Exception ex) { Log.Write(ex, null); } }
         }
 
-        // v3.0: Copyright resource string (Hebrew/English) — single source for branding
+        // Copyright string (Hebrew/English) — single source for branding
         public static string Copyright => Lang.T(
             "© 2026 הרם הנדסה ותחבורה בע״מ, דנה לוי. כל הזכויות שמורות.",
             "© 2026 Elralia Engineering and Transportation Ltd., Dana Levi. All rights reserved.");
 
-        // v3.0: זיהוי ליבת מנוע headless (accoreconsole) vs UI חי
+        // זיהוי ליבת מנוע headless (accoreconsole) vs UI חי
         public static bool IsHeadless
         {
             get
@@ -346,7 +346,7 @@ namespace SelteRio
         // ==========================================
         private void CreateRibbonUI()
         {
-            // V3: UI חדש מבוסס תמונות — אם נכשל, ה-shell המקורי למטה
+            // UI מבוסס תמונות — אם נכשל, ה-shell המקורי למטה
             if (UiV23.BuildRibbon()) return;
 
             RibbonControl ribbon = ComponentManager.Ribbon;
@@ -378,16 +378,16 @@ namespace SelteRio
             panelParking.Items.Add(CreateVectorBtn("טבלת תקן חכמה", "DDP_TABLE_PRO", "📊", System.Windows.Media.Colors.Teal));
 
             // --- 2. נספח נגישות ---
-            RibbonPanelSource panelRefuges = new RibbonPanelSource { Title = Lang.T("תכנון נגישות", "Accessibility") };
-            mainTab.Panels.Add(new RibbonPanel { Source = panelRefuges });
+            RibbonPanelSource panelAccess = new RibbonPanelSource { Title = Lang.T("תכנון נגישות", "Accessibility") };
+            mainTab.Panels.Add(new RibbonPanel { Source = panelAccess });
 
-            panelRefuges.Items.Add(CreateVectorBtn("נכים רכב רגיל", "DDP_ACC_REG", "♿", System.Windows.Media.Colors.RoyalBlue));
-            panelRefuges.Items.Add(CreateVectorBtn("נכים רכב גבוה", "DDP_ACC_VAN", "♿", System.Windows.Media.Colors.RoyalBlue));
-            panelRefuges.Items.Add(CreateVectorBtn("משולבת רגיל", "DDP_ACC_COMB_REG", "♿", System.Windows.Media.Colors.RoyalBlue));
-            panelRefuges.Items.Add(CreateVectorBtn("משולבת גבוה", "DDP_ACC_COMB_VAN", "♿", System.Windows.Media.Colors.RoyalBlue));
-            panelRefuges.Items.Add(CreateVectorBtn("מעברי חצייה", "DDP_CROSSWALK", "🦓", System.Windows.Media.Colors.DarkOliveGreen));
-            panelRefuges.Items.Add(CreateVectorBtn("תחנת אוטובוס", "DDP_BUS_ACC", "🚌", System.Windows.Media.Colors.DeepSkyBlue));
-            panelRefuges.Items.Add(CreateVectorBtn("סימון נגישות ריאליסטי", "DDP_TACTILE_PRO", "🟡", System.Windows.Media.Colors.Goldenrod));
+            panelAccess.Items.Add(CreateVectorBtn("נכים רכב רגיל", "DDP_ACC_REG", "♿", System.Windows.Media.Colors.RoyalBlue));
+            panelAccess.Items.Add(CreateVectorBtn("נכים רכב גבוה", "DDP_ACC_VAN", "♿", System.Windows.Media.Colors.RoyalBlue));
+            panelAccess.Items.Add(CreateVectorBtn("משולבת רגיל", "DDP_ACC_COMB_REG", "♿", System.Windows.Media.Colors.RoyalBlue));
+            panelAccess.Items.Add(CreateVectorBtn("משולבת גבוה", "DDP_ACC_COMB_VAN", "♿", System.Windows.Media.Colors.RoyalBlue));
+            panelAccess.Items.Add(CreateVectorBtn("מעברי חצייה", "DDP_CROSSWALK", "🦓", System.Windows.Media.Colors.DarkOliveGreen));
+            panelAccess.Items.Add(CreateVectorBtn("תחנת אוטובוס", "DDP_BUS_ACC", "🚌", System.Windows.Media.Colors.DeepSkyBlue));
+            panelAccess.Items.Add(CreateVectorBtn("סימון נגישות ריאליסטי", "DDP_TACTILE_PRO", "🟡", System.Windows.Media.Colors.Goldenrod));
 
             // --- 3. תמרורים ---
             RibbonPanelSource panelSigns = new RibbonPanelSource { Title = Lang.T("תמרורים ובטיחות", "Signs & Safety") };
@@ -457,9 +457,9 @@ namespace SelteRio
                 case "HR3_BOQGATE": case "HR3_BOQIMPORT": case "HR3_BOQASSIGN": case "HR3_SKETCHQC":
                 case "HR3_TRLAYERS": case "HR3_DAILY": case "HR3_WASTE": case "HR3_BOQCHK": case "HR3_BOQOUT": return "boq";
                 default:
-                    // Remaining command names starting with DDP_BOQ or the XB prefix use the boq
+                    // Remaining command names starting with DDP_BOQ or the BoqApp prefix use the boq
                     // icons; anything else not listed falls back to parking.
-                    if (cmd.StartsWith("DDP_BOQ") || cmd.StartsWith(XB)) return "boq";
+                    if (cmd.StartsWith("DDP_BOQ") || cmd.StartsWith(BoqApp)) return "boq";
                     return "parking";
             }
         }

@@ -27,7 +27,7 @@ namespace SelteRio
             try{
                 var pre=new PromptEntityOptions(Lang.T("\nבחר גבול חניון: ","\nSelect lot boundary: "));
                 pre.SetRejectMessage("\nCurve only.");pre.AddAllowedClass(typeof(Curve),false);
-                var res=Px.Ent(ed,pre);if(res.Status!=PromptStatus.OK)return;
+                var res=Prompts.Ent(ed,pre);if(res.Status!=PromptStatus.OK)return;
                 var psr=ed.GetSelection(new PromptSelectionOptions{MessageForAdding=Lang.T("\nבחר תאי חניה לבדיקה (שכבת HR3_STALL*): ","\nSelect stalls to check: ")});
                 if(psr.Status!=PromptStatus.OK)return;
                 var pso=ed.GetSelection(new PromptSelectionOptions{MessageForAdding=Lang.T("\nבחר עמודים/מכשולים (Enter = ללא): ","\nSelect columns/obstacles (Enter = none): ")});
@@ -57,9 +57,9 @@ namespace SelteRio
                     foreach(ObjectId id in ms){
                         var o=tr.GetObject(id,OpenMode.ForRead);var pl=o as Polyline;
                         if(pl==null||pl.XData==null)continue;
-                        // Only polylines whose first two XData values are AppName and XV3 are v3
+                        // Only polylines whose first two XData values are AppName and V3Category are v3
                         // objects; anything shorter or tagged otherwise is skipped.
-                        var x=pl.XData.AsArray();if(x.Length<3||(string)x[0].Value!=AppName||(string)x[1].Value!=XV3)continue;
+                        var x=pl.XData.AsArray();if(x.Length<3||(string)x[0].Value!=AppName||(string)x[1].Value!=V3Category)continue;
                         // A stall record needs at least five '|' fields: tag, kind, number, near
                         // point and the point used to fix winding.
                         var t=((string)x[2].Value).Split('|');if(t.Length<5||t[0]!="STALL")continue;
@@ -155,7 +155,7 @@ namespace SelteRio
                     foreach(ObjectId id in cands){
                         var o=tr.GetObject(id,OpenMode.ForRead);
                         var pl=o as Polyline;if(pl==null||pl.XData==null)continue;
-                        var x=pl.XData.AsArray();if(x.Length<3||(string)x[0].Value!=AppName||(string)x[1].Value!=XV3)continue;
+                        var x=pl.XData.AsArray();if(x.Length<3||(string)x[0].Value!=AppName||(string)x[1].Value!=V3Category)continue;
                         var t=((string)x[2].Value).Split('|');
                         var pts=Enumerable.Range(0,pl.NumberOfVertices).Select(i=>{var q=pl.GetPoint2dAt(i);return new V2(q.X,q.Y);}).ToList();
                         V2 cc=Geom.Centroid(pts);
@@ -195,7 +195,7 @@ namespace SelteRio
                 // Missing items report 0 in the summary line.
                 double TQ(string c)=>items.TryGetValue(c,out var r)?r.Total:0;
                 if(items2.Count==0){ed.WriteMessage(Lang.T("\n[!] לא נמצאו אובייקטי HR3 (צור פריסה ב-HR3_PARKOPT).","\n[!] No HR3 objects."));Geo(ed,"cmd=BOQPARK n=0 ok=0");return;}
-                string outDir=System.IO.Path.Combine(DwgInfo.BaseDir(db),XB);
+                string outDir=System.IO.Path.Combine(DwgInfo.BaseDir(db),BoqApp);
                 string stamp=DwgInfo.Name(db)+"_"+System.DateTime.Now.ToString("yyyyMMdd_HHmmss",IC);
                 var envDir=Environment.GetEnvironmentVariable("HR3_BOQ_DIR");
                 // HR3_BOQ_DIR, when set and non-empty, replaces the folder next to the drawing.

@@ -14,7 +14,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace SelteRio
 {
     // =============================================================
-    // UiV23 — V2.3 — one place for the ribbon, the help pages and the CUI file
+    // UiV23 — one place for the ribbon, the help pages and the CUI file
     //
     // Every command = one button in the ELTAVEX tab; every module = one ribbon panel
     // and one CUIX toolbar. Hover = tooltip (name + description + alias + steps) and
@@ -162,7 +162,7 @@ namespace SelteRio
                 ttp.HelpSource = new Uri(HelpTarget(c[0], out _, out _));
                 ttp.HelpTopic = c[0];
             }
-            var b = new RibbonButton
+            return new RibbonButton
             {
                 Id = "ELTAVEX_" + c[0],
                 Text = Lang.T(c[2], c[3]),
@@ -178,7 +178,6 @@ namespace SelteRio
                 CommandHandler = _run,
                 ToolTip = ttp,
             };
-            return b;
         }
 
         /// <summary>One ribbon tab with every command of every module. Loaded panels stay
@@ -285,13 +284,11 @@ namespace SelteRio
             // added.
             foreach (var f in new[] { s16, s32 })
                 if (!File.Exists(Path.Combine(imgDir, f)) && log != null) log.Append("\n  missing image " + f);
-            // relative image names
-            var small = s16;
-            var large = s32;
             var mm = new MenuMacro(macros, label, macro, "ID_ELTAVEX_" + (tag ?? id));
             mm.macro.HelpString = help;
-            mm.macro.SmallImage = small;
-            mm.macro.LargeImage = large;
+            // relative image names
+            mm.macro.SmallImage = s16;
+            mm.macro.LargeImage = s32;
             // -1 appends the button at the end, keeping catalog order.
             new ToolbarButton(mm.ElementID, label, tb, -1);
         }

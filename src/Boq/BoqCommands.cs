@@ -63,7 +63,7 @@ public class BoqCommands
         var kw = new PromptKeywordOptions(Lang.T("\nפעולה [Load/Export/Item/Done]: ", "\nAction [Load/Export/Item/Done]: "), "Load Export Item Done")
         { AllowNone = true };
         kw.Keywords.Default = "Done";
-        var res = Px.Kw(ed, kw);
+        var res = Prompts.Kw(ed, kw);
         if (res.Status != PromptStatus.OK) return;
 
         try
@@ -219,7 +219,7 @@ public class BoqCommands
             double total = 0;
             while (true)
             {
-                var per = Px.Ent(ed, peo);
+                var per = Prompts.Ent(ed, peo);
                 if (per.Status != PromptStatus.OK) break;
                 // Each picked curve gets its own lock and transaction. Picks already committed
                 // stay tagged and recorded if a later pick fails, and Enter or cancel simply ends
@@ -256,7 +256,7 @@ public class BoqCommands
             var it = AskItem(ed);
             if (it == null) return;
 
-            var ppo = Px.Pt(ed, Lang.T("\nלחץ בתוך שטח סגור: ", "\nPick a point inside a closed area: "));
+            var ppo = Prompts.Pt(ed, Lang.T("\nלחץ בתוך שטח סגור: ", "\nPick a point inside a closed area: "));
             if (ppo.Status != PromptStatus.OK) return;
 
             // A null or empty trace means no closed area surrounds the point. Nothing is written
@@ -313,7 +313,7 @@ public class BoqCommands
             var it = AskItem(ed);
             if (it == null) return;
 
-            var per = Px.Ent(ed, Lang.T("\nבחר אלמנט כלשהו בשכבה למדידה: ", "\nSelect any element on the layer to measure: "));
+            var per = Prompts.Ent(ed, Lang.T("\nבחר אלמנט כלשהו בשכבה למדידה: ", "\nSelect any element on the layer to measure: "));
             if (per.Status != PromptStatus.OK) return;
 
             using (doc.LockDocument())
@@ -365,7 +365,7 @@ public class BoqCommands
         }
         try
         {
-            var ppo = Px.Pt(ed, Lang.T("\nנקודת הכנסה לטבלה: ", "\nTable insertion point: "));
+            var ppo = Prompts.Pt(ed, Lang.T("\nנקודת הכנסה לטבלה: ", "\nTable insertion point: "));
             if (ppo.Status != PromptStatus.OK) return;
 
             double h = TagHeight;

@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace SelteRio
 {
-static class Px
+static class Prompts
 {
     public static KwRes Kw(Editor ed, PromptKeywordOptions o)
     {

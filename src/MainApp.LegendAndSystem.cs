@@ -21,7 +21,7 @@ namespace SelteRio
             Editor ed = doc.Editor; Database db = doc.Database;
             try
             {
-                PromptPointResult ppr = Px.Pt(ed, Lang.T("\nבחר נקודה להנחת המקרא (No-Plot): ", "\nInsertion point for the legend (no-plot): "));
+                PromptPointResult ppr = Prompts.Pt(ed, Lang.T("\nבחר נקודה להנחת המקרא (No-Plot): ", "\nInsertion point for the legend (no-plot): "));
                 if (ppr.Status != PromptStatus.OK) return;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
@@ -145,10 +145,10 @@ namespace SelteRio
             // across sessions.
             Lang.Current = (Lang.IsEn ? "he" : "en");
             SaveSettings();
-            Document doc0 = Application.DocumentManager.MdiActiveDocument;
+            Document doc = Application.DocumentManager.MdiActiveDocument;
             // The message is already chosen with the new language, so the user reads it in the
             // language just selected.
-            doc0.Editor.WriteMessage(Lang.T("\nהשפה הוחלפה לעברית. הרצועה תתעדכן בהפעלה הבאה של AutoCAD.",
+            doc.Editor.WriteMessage(Lang.T("\nהשפה הוחלפה לעברית. הרצועה תתעדכן בהפעלה הבאה של AutoCAD.",
                                             "\nLanguage set to English. The ribbon updates on next AutoCAD start."));
         }
 
@@ -176,14 +176,14 @@ namespace SelteRio
             // command list as console output instead.
             if (IsHeadless)
             {
-                Autodesk.AutoCAD.EditorInput.Editor hed = Application.DocumentManager.MdiActiveDocument.Editor;
-                hed.WriteMessage("\nElralia Parking Suite - " + Lang.T("פקודות", "Commands") + ":");
+                Autodesk.AutoCAD.EditorInput.Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
+                ed.WriteMessage("\nElralia Parking Suite - " + Lang.T("פקודות", "Commands") + ":");
                 foreach (string[] c in HelpCommands)
-                    hed.WriteMessage("\n  " + c[0] + "  -  " + Lang.T(c[1], c[2]));
-                hed.WriteMessage("\n" + Copyright + "\n");
+                    ed.WriteMessage("\n  " + c[0] + "  -  " + Lang.T(c[1], c[2]));
+                ed.WriteMessage("\n" + Copyright + "\n");
                 // A null HelpDir is treated as an empty string, so the reported path becomes just
                 // index.html relative to the current directory. exists prints 1 or 0.
-                hed.WriteMessage($"\n[ELTAVEX-HELP] topic=index file={System.IO.Path.Combine(UiV23.HelpDir ?? "", "index.html")} exists={(System.IO.File.Exists(System.IO.Path.Combine(UiV23.HelpDir ?? "", "index.html")) ? 1 : 0)}");
+                ed.WriteMessage($"\n[ELTAVEX-HELP] topic=index file={System.IO.Path.Combine(UiV23.HelpDir ?? "", "index.html")} exists={(System.IO.File.Exists(System.IO.Path.Combine(UiV23.HelpDir ?? "", "index.html")) ? 1 : 0)}");
                 return;
             }
             // A true result means external help was opened, and the built-in window is skipped.

@@ -160,13 +160,13 @@ public partial class MainApp : IExtensionApplication
         Autodesk.AutoCAD.DatabaseServices.ObjectId txt, Autodesk.AutoCAD.DatabaseServices.ObjectId layer)
     {
         var pts = frames.SelectMany(fr => fr.Corners()).ToList();
-        double minX = pts.Max(p => p.X), minY = pts.Max(p => p.Y);
+        double maxX = pts.Max(p => p.X), maxY = pts.Max(p => p.Y);
         double th = _sh.Mm(2.5);
         string[] hdr = { "SHEET", "CENTER E", "CENTER N", "ROT DEG", "STA FROM", "STA TO", "LAYOUT" };
         var t = new Autodesk.AutoCAD.DatabaseServices.Table
         {
             TableStyle = db.Tablestyle,
-            Position = new Point3d(minX + _sh.Mm(30), minY, 0)
+            Position = new Point3d(maxX + _sh.Mm(30), maxY, 0)
         };
         t.LayerId = layer;
         // Row 0 is the title and row 1 holds the column headers. Frame rows start at 2, so 3
