@@ -9,7 +9,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace SelteRio
 {
-    // ➒ חניה מאונכת (שלב 1): מלבנים מפרידים לאורך קו בסיס נבחר.
+    // חניה מאונכת: מלבנים מפרידים לאורך קו בסיס נבחר.
     public partial class MainApp : IExtensionApplication
     {
         [CommandMethod("DDP_PARK_PERP")]
@@ -185,7 +185,7 @@ namespace SelteRio
             return Math.Abs(dir.X) * hw + Math.Abs(dir.Y) * hh;
         }
 
-        // ➓ חניה בין עמודים — טבלאות 3-6/9-11 וטבלה 8, רוחב תא משתנה.
+        // חניה בין עמודים — טבלאות 3-6/9-11 וטבלה 8, רוחב תא משתנה.
         [CommandMethod("DDP_PARK_COLS")]
         public void DrawParkBetweenColumns()
         {

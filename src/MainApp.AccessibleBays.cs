@@ -62,19 +62,19 @@ namespace SelteRio
                     // aisle between two stalls. A single stall puts the aisle second when it is on
                     // the right and first when it is on the left, so the aisle always sits on the
                     // aisle side.
-                    double[] takenotW = isComb ? new double[] { cw, zw, cw } : (isRight ? new double[] { cw, zw } : new double[] { zw, cw });
-                    // Flags which entries of takenotW get zebra striping. They must stay
-                    // index-aligned with takenotW; here only the access aisle is true.
+                    double[] widths = isComb ? new double[] { cw, zw, cw } : (isRight ? new double[] { cw, zw } : new double[] { zw, cw });
+                    // Flags which entries of widths get zebra striping. They must stay
+                    // index-aligned with widths; here only the access aisle is true.
                     bool[] zebraAt = isComb ? new bool[] { false, true, false } : (isRight ? new bool[] { false, true } : new bool[] { true, false });
                     // Deeper stalls get a longer open strip. With cl = 6.0, openEnd is 2.0 and
                     // marking stops at 4.0; with cl = 5.0 it is 1.5 and marking stops at 3.5.
                     double openEnd = (cl >= 6.0) ? 2.0 : 1.5; // open strip at the far end
-                    AccMarking markNotes = AccMark.Build(
+                    AccMarking marking = AccMark.Build(
                         new V2(basePt.X, basePt.Y), new V2(dirWTa.X, dirWTa.Y), new V2(dirL.X, dirL.Y),
-                        takenotW, zebraAt, cl, cl >= 5.999999, cl - openEnd, false, 0.5);
-                    List<ObjectId> markIds = DrawAccMarking(db, tr, btr, markNotes, true);
+                        widths, zebraAt, cl, cl >= 5.999999, cl - openEnd, false, 0.5);
+                    List<ObjectId> markIds = DrawAccMarking(db, tr, btr, marking, true);
                     // The bays follow the outline in the marking; each counts as an accessible stall in DDP_TABLE_PRO.
-                    for (int i = 1; i <= markNotes.Bays.Count; i++) MarkData(db, tr, (Entity)tr.GetObject(markIds[i], OpenMode.ForWrite), "Accessible");
+                    for (int i = 1; i <= marking.Bays.Count; i++) MarkData(db, tr, (Entity)tr.GetObject(markIds[i], OpenMode.ForWrite), "Accessible");
                     // zebra run anchor = start of the access aisle
                     Point3d zebraRun = (isComb || isRight) ? basePt + dirWTa * cw : basePt;
 
@@ -165,7 +165,7 @@ namespace SelteRio
                         }
 
                         List<double> parts = new List<double>();
-                        // This order must stay identical to takenotW so the part dimensions line
+                        // This order must stay identical to widths so the part dimensions line
                         // up with the drawn marking.
                         if (isComb) { parts.Add(cw); parts.Add(zw); parts.Add(cw); }
                         else if (isRight) { parts.Add(cw); parts.Add(zw); }

@@ -13,7 +13,7 @@ namespace SelteRio
 {
     public partial class MainApp : IExtensionApplication
     {
-        // 1. SETUP
+        // SETUP
         [CommandMethod("DDP_SETUP")]
         public void SetupParams()
         {
@@ -75,7 +75,7 @@ namespace SelteRio
             eClearance = ParkRegs.ColumnExtraE(wBase, 90.0);
         }
 
-        // 2. DIMS
+        // DIMS
         [CommandMethod("DDP_DIM_AUTO")]
         public void DrawContinuousDims()
         {
@@ -171,7 +171,7 @@ namespace SelteRio
             catch (System.Exception ex) { Log.Write(ex); ed.WriteMessage(Lang.T("\n[!] שגיאה בשרטוט המידות.", "\n[!] Error creating dimensions.")); }
         }
 
-        // 3. PARK REG
+        // PARK REG
         [CommandMethod("DDP_PARK")]
         public void DrawParkReg()
         {
@@ -204,7 +204,7 @@ namespace SelteRio
             catch (System.Exception ex) { Log.Write(ex); }
         }
 
-        // 4. PARK LINE
+        // PARK LINE
         [CommandMethod("DDP_PARK_LINE")]
         public void DrawContinuousParkingPro()
         {
