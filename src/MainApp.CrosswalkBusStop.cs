@@ -90,16 +90,16 @@ namespace SelteRio {
                     DrawWarning(cm, tr, pad1 - d * 0.55 + p * 0.4, angRes.Value, ly); DrawWarning(cm, tr, pad2 - d * 0.55 + p * 0.4, angRes.Value, ly);
 
                     // Road Markings
-                    var stop_ly = GetLayer(db, tr, "Elralia_RoadMarks", 2, LineWeight.ByLineWeightDefault, true, "Continuous");
+                    var marksLayer = GetLayer(db, tr, "Elralia_RoadMarks", 2, LineWeight.ByLineWeightDefault, true, "Continuous");
                     // The stop box is 15.0 along d and 2.5 across, with its base corner 7.5 back
                     // and 2.5 toward -p, so it runs 7.5 either side of the centre and lies on the
                     // other side of the picked line from the pads.
-                    var auth_r = CreateRect(15.0, 2.5, angRes.Value, loc - d * 7.5 - p * 2.5, 0);
-                    auth_r.LayerId = stop_ly; auth_r.ColorIndex = 2; auth_r.ConstantWidth = 0.1; cm.AppendEntity(auth_r); tr.AddNewlyCreatedDBObject(auth_r, true); grp.Append(auth_r.ObjectId);
+                    var stopBox = CreateRect(15.0, 2.5, angRes.Value, loc - d * 7.5 - p * 2.5, 0);
+                    stopBox.LayerId = marksLayer; stopBox.ColorIndex = 2; stopBox.ConstantWidth = 0.1; cm.AppendEntity(stopBox); tr.AddNewlyCreatedDBObject(stopBox, true); grp.Append(stopBox.ObjectId);
                     // Two user-defined line hatches at plus and minus 45 degrees from the traffic
                     // direction, each spaced 1.0, overlay to form the cross-hatch inside the box.
-                    var h1 = new Hatch(); h1.SetDatabaseDefaults(); h1.ColorIndex = 2; h1.LayerId = auth_r.LayerId; cm.AppendEntity(h1); tr.AddNewlyCreatedDBObject(h1, true); h1.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h1.PatternAngle = angRes.Value + Math.PI / 4; h1.PatternSpace = 1.0; var hoid1 = new ObjectIdCollection(); hoid1.Add(auth_r.ObjectId); h1.AppendLoop(HatchLoopTypes.Outermost, hoid1); h1.EvaluateHatch(true); grp.Append(h1.ObjectId);
-                    var h2 = new Hatch(); h2.SetDatabaseDefaults(); h2.ColorIndex = 2; h2.LayerId = auth_r.LayerId; cm.AppendEntity(h2); tr.AddNewlyCreatedDBObject(h2, true); h2.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h2.PatternAngle = angRes.Value - Math.PI / 4; h2.PatternSpace = 1.0; var hoid2 = new ObjectIdCollection(); hoid2.Add(auth_r.ObjectId); h2.AppendLoop(HatchLoopTypes.Outermost, hoid2); h2.EvaluateHatch(true); grp.Append(h2.ObjectId);
+                    var h1 = new Hatch(); h1.SetDatabaseDefaults(); h1.ColorIndex = 2; h1.LayerId = stopBox.LayerId; cm.AppendEntity(h1); tr.AddNewlyCreatedDBObject(h1, true); h1.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h1.PatternAngle = angRes.Value + Math.PI / 4; h1.PatternSpace = 1.0; var hoid1 = new ObjectIdCollection(); hoid1.Add(stopBox.ObjectId); h1.AppendLoop(HatchLoopTypes.Outermost, hoid1); h1.EvaluateHatch(true); grp.Append(h1.ObjectId);
+                    var h2 = new Hatch(); h2.SetDatabaseDefaults(); h2.ColorIndex = 2; h2.LayerId = stopBox.LayerId; cm.AppendEntity(h2); tr.AddNewlyCreatedDBObject(h2, true); h2.SetHatchPattern(HatchPatternType.UserDefined, "_USER"); h2.PatternAngle = angRes.Value - Math.PI / 4; h2.PatternSpace = 1.0; var hoid2 = new ObjectIdCollection(); hoid2.Add(stopBox.ObjectId); h2.AppendLoop(HatchLoopTypes.Outermost, hoid2); h2.EvaluateHatch(true); grp.Append(h2.ObjectId);
 
                     tr.Commit(); ed.WriteMessage(Lang.T("\n[OK] תחנת אוטובוס נגישה (20ג) שורטטה בהצלחה.", "\n[OK] Accessible bus stop created."));
                 }

@@ -180,14 +180,14 @@ namespace SelteRio
                 var pso = new Autodesk.AutoCAD.EditorInput.PromptStringOptions(Lang.T("\nהזן את מספר התמרור (למשל 301): ", "\nSign number (e.g. 301): "));
                 var psr = ed.GetString(pso); if (psr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                 // A cancelled or blank entry becomes an empty string and is rejected below.
-                string qSignName = (psr.StringResult ?? "").Trim();
-                if (qSignName.Length == 0) { ed.WriteMessage(Lang.T("\n[!] לא הוזן מספר תמרור - הפעולה בוטלה.", "\n[!] No sign number - cancelled.")); return; }
+                string signName = (psr.StringResult ?? "").Trim();
+                if (signName.Length == 0) { ed.WriteMessage(Lang.T("\n[!] לא הוזן מספר תמרור - הפעולה בוטלה.", "\n[!] No sign number - cancelled.")); return; }
                 // The scale must be positive and non-zero because it becomes a uniform Scale3d for
                 // the block reference.
                 var pdo = new Autodesk.AutoCAD.EditorInput.PromptDoubleOptions(Lang.T("\nקנה מידה לתמרור (הגדלה/הקטנה): ", "\nSign scale: ")) { AllowNegative = false, AllowZero = false, DefaultValue = 1.0 };
                 var pdr = Prompts.Dbl(ed, pdo); if (pdr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                 double signScale = pdr.Value;
-                var ppo = new Autodesk.AutoCAD.EditorInput.PromptPointOptions(Lang.T($"\nבחר נקודה להצבת עמוד ותמרור '{qSignName}': ", $"\nPole location for sign '{qSignName}': "));
+                var ppo = new Autodesk.AutoCAD.EditorInput.PromptPointOptions(Lang.T($"\nבחר נקודה להצבת עמוד ותמרור '{signName}': ", $"\nPole location for sign '{signName}': "));
                 var ppr = Prompts.Pt(ed, ppo); if (ppr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                 var peo = new Autodesk.AutoCAD.EditorInput.PromptEntityOptions(Lang.T("\nבחר אבן שפה ליישור אוטומטי של 90 מעלות לכביש (או אנטר לבחירה ידנית): ", "\nSelect curb to auto-align at 90° (or Enter for manual angle): ")) { AllowNone = true };
                 peo.SetRejectMessage(Lang.T("\nסוג ישות לא מתאים.", "\nWrong object type.")); peo.AddAllowedClass(typeof(Autodesk.AutoCAD.DatabaseServices.Curve), false);
@@ -218,29 +218,29 @@ namespace SelteRio
                     // views.
                     var poleCircle = new Autodesk.AutoCAD.DatabaseServices.Circle { Center = ppr.Value, Radius = poleRadius, ColorIndex = 7, LayerId = poleLayer, Thickness = 0.05 * GlobalScale };
                     space.AppendEntity(poleCircle); tr.AddNewlyCreatedDBObject(poleCircle, true); group.Append(poleCircle.ObjectId);
-                    Autodesk.AutoCAD.DatabaseServices.ObjectId blockId = GetOrImportBlock(db, qSignName);
+                    Autodesk.AutoCAD.DatabaseServices.ObjectId blockId = GetOrImportBlock(db, signName);
                     // The pole and group are still committed when the block is missing, so the
                     // pole stays in the drawing without a sign.
-                    if (blockId == Autodesk.AutoCAD.DatabaseServices.ObjectId.Null) { ed.WriteMessage(Lang.T($"\n[!] התמרור '{qSignName}' לא נמצא בקובץ הבלוקים.", $"\n[!] Sign '{qSignName}' was not found in the blocks drawing.")); tr.Commit(); return; }
+                    if (blockId == Autodesk.AutoCAD.DatabaseServices.ObjectId.Null) { ed.WriteMessage(Lang.T($"\n[!] התמרור '{signName}' לא נמצא בקובץ הבלוקים.", $"\n[!] Sign '{signName}' was not found in the blocks drawing.")); tr.Commit(); return; }
                     var br = new Autodesk.AutoCAD.DatabaseServices.BlockReference(ppr.Value, blockId) { Rotation = angle, LayerId = drawingLayer, ScaleFactors = new Autodesk.AutoCAD.Geometry.Scale3d(signScale) };
                     space.AppendEntity(br); tr.AddNewlyCreatedDBObject(br, true); group.Append(br.ObjectId);
-                    MarkData(db, tr, br, "TrafficSignBlock", qSignName);
+                    MarkData(db, tr, br, "TrafficSignBlock", signName);
                     // Extents are read after the reference is appended and scaled, so the width
                     // reflects the chosen scale.
                     var e = br.GeometricExtents; double bmW = e.MaxPoint.X - e.MinPoint.X;
                     // The label height is set so the text roughly matches the block's width,
                     // assuming about 0.8 height units per character. For example, "301" gives 2.4,
                     // and a block 1.2 wide then gets text 0.5 high.
-                    double estTW = qSignName.Length * 0.8; if (estTW == 0) estTW = 1; double adjH = bmW / estTW;
+                    double estTW = signName.Length * 0.8; if (estTW == 0) estTW = 1; double adjH = bmW / estTW;
                     // This is the unit vector at the sign angle minus 90°. For a curb-aligned sign
                     // that angle is the curb's own tangent direction.
                     Autodesk.AutoCAD.Geometry.Vector3d norm = new Autodesk.AutoCAD.Geometry.Vector3d(Math.Cos(angle - (Math.PI / 2)), Math.Sin(angle - (Math.PI / 2)), 0);
                     // Top-centre justification uses AlignmentPoint rather than Position, which
                     // AdjustAlignment sets from it once the text is appended. The label sits 0.8
                     // block widths from the pole along that vector.
-                    var dt = new Autodesk.AutoCAD.DatabaseServices.DBText { TextString = qSignName, Height = adjH, Justify = Autodesk.AutoCAD.DatabaseServices.AttachmentPoint.TopCenter, AlignmentPoint = ppr.Value + norm * (bmW * 0.8), ColorIndex = 3, LayerId = drawingLayer, Rotation = angle };
+                    var dt = new Autodesk.AutoCAD.DatabaseServices.DBText { TextString = signName, Height = adjH, Justify = Autodesk.AutoCAD.DatabaseServices.AttachmentPoint.TopCenter, AlignmentPoint = ppr.Value + norm * (bmW * 0.8), ColorIndex = 3, LayerId = drawingLayer, Rotation = angle };
                     space.AppendEntity(dt); tr.AddNewlyCreatedDBObject(dt, true); dt.AdjustAlignment(db); group.Append(dt.ObjectId);
-                    tr.Commit(); ed.WriteMessage(Lang.T($"\n[OK] עמוד ותמרור '{qSignName}' הוצבו בהצלחה דינמית.", $"\n[OK] Pole and sign '{qSignName}' placed."));
+                    tr.Commit(); ed.WriteMessage(Lang.T($"\n[OK] עמוד ותמרור '{signName}' הוצבו בהצלחה דינמית.", $"\n[OK] Pole and sign '{signName}' placed."));
                 }
             } catch(System.Exception ex) { Log.Write(ex); ed.WriteMessage(Lang.T("\n[!] שגיאה בהצבת עמוד ותמרור.", "\n[!] Error placing pole and sign.")); }
         }
