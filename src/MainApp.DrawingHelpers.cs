@@ -324,10 +324,10 @@ namespace SelteRio
 
             // The inner border is inset by 0.02 on each side and stays centered on the origin like
             // the outer one.
-            Polyline improvedBorder = CreateRect(side - 0.04, side - 0.04, 0, new Point3d(-(side - 0.04) / 2, -(side - 0.04) / 2, 0), 0.0);
-            improvedBorder.ColorIndex = 7;
-            btr.AppendEntity(improvedBorder);
-            tr.AddNewlyCreatedDBObject(improvedBorder, true);
+            Polyline innerBorder = CreateRect(side - 0.04, side - 0.04, 0, new Point3d(-(side - 0.04) / 2, -(side - 0.04) / 2, 0), 0.0);
+            innerBorder.ColorIndex = 7;
+            btr.AppendEntity(innerBorder);
+            tr.AddNewlyCreatedDBObject(innerBorder, true);
 
             return blockId;
         }
@@ -336,8 +336,8 @@ namespace SelteRio
         {
             // The prefixed name is tried before the bare name, so a prefixed definition wins when
             // both exist.
-            string jobName = "tr-sign-" + baseInputName;
-            string[] names = new string[] { jobName, baseInputName };
+            string prefixedName = "tr-sign-" + baseInputName;
+            string[] names = new string[] { prefixedName, baseInputName };
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {

@@ -15,7 +15,7 @@ public partial class MainApp : IExtensionApplication
     /// Draws a parking lot ramp profile.
     /// </summary>
     // ==========================================
-    // 1. RAMP PROFILE COMMAND
+    // RAMP PROFILE COMMAND
     // ==========================================
     [CommandMethod("DDP_RAMP_PROF")]
     public void DrawRampProfile()
@@ -299,7 +299,7 @@ public partial class MainApp : IExtensionApplication
     }
 
     // ==========================================
-    // 2. SWEPT PATH COMMAND (Kinematics)
+    // SWEPT PATH COMMAND (Kinematics)
     // ==========================================
     [CommandMethod("DDP_SWEPT")]
     public void DrawSweptPath()
