@@ -36,7 +36,7 @@ public static class BoqExport
     private static readonly CultureInfo CI = CultureInfo.InvariantCulture;
     private const string Pending = "לאישור";
 
-    internal static string km(double v, string f = "#,##0.00")
+    internal static string Fmt(double v, string f = "#,##0.00")
         => v.ToString(f, CI);
 
     #region XLSX
@@ -184,16 +184,16 @@ table.t tr.tot td{background:#e8f2ec;font-weight:700;border-top:.4mm solid #1F7A
         foreach (var r in res)
         {
             sb.Append($"<tr><td>{E(r.Item.Code)}</td><td>{E(r.Item.Description)}</td>" +
-                      $"<td>{E(r.Item.Unit)}</td><td class=\"n\">{km(r.Total, "#,##0.00")}</td>");
+                      $"<td>{E(r.Item.Unit)}</td><td class=\"n\">{Fmt(r.Total, "#,##0.00")}</td>");
             if (r.Item.NetPrice is null)
                 sb.Append($"<td class=\"pend\">{Pending}</td><td class=\"pend\">{Pending}</td>");
             else
-                sb.Append($"<td class=\"n\">{km(r.Item.NetPrice.Value, "#,##0.00")}</td>" +
-                          $"<td class=\"n\">{E(info.Currency)} {km(r.Amount!.Value, "#,##0.00")}</td>");
+                sb.Append($"<td class=\"n\">{Fmt(r.Item.NetPrice.Value, "#,##0.00")}</td>" +
+                          $"<td class=\"n\">{E(info.Currency)} {Fmt(r.Amount!.Value, "#,##0.00")}</td>");
             sb.Append("</tr>");
         }
         sb.Append($"<tr class=\"tot\"><td colspan=\"5\">סה\"כ סעיפים מתומחרים (לפני מע\"מ)</td>" +
-                  $"<td class=\"n\">{E(info.Currency)} {km(totalPriced)}</td></tr></table>");
+                  $"<td class=\"n\">{E(info.Currency)} {Fmt(totalPriced)}</td></tr></table>");
         if (pending > 0)
             sb.Append($"<div class=\"note\"><b>{pending} סעיפים ללא מחיר מאושר מסומנים \"{Pending}\"</b> ואינם נכללים בסה\"כ.</div>");
         if (!string.IsNullOrEmpty(info.Note))
@@ -203,7 +203,7 @@ table.t tr.tot td{background:#e8f2ec;font-weight:700;border-top:.4mm solid #1F7A
         sb.Append(@"<h2 style=""page-break-before:always"">חישובים מפורטים - מדידה שקופה</h2><div class=""meta"">כל אלמנט ממוספר ומתויג בשרטוט בשכבה ELTAVEX_BOQ_TAGS; הידית (Handle) מאפשרת לאתר אותו בשרטוט.</div>");
         foreach (var r in res)
         {
-            sb.Append($@"<div class=""item""><h3>{E(r.Item.Code)} - {E(r.Item.Description)}</h3><div class=""meta"">שכבה: {E(r.Item.Layer)} · שיטה: {E(r.Item.CalcU)}{(string.IsNullOrEmpty(r.Item.Rule) ? "" : " · כלל: " + E(r.Item.Rule))}{(r.Item.Depth > 0 ? " · עובי: " + km(r.Item.Depth, "0.00") + " מ'" : "")}</div>");
+            sb.Append($@"<div class=""item""><h3>{E(r.Item.Code)} - {E(r.Item.Description)}</h3><div class=""meta"">שכבה: {E(r.Item.Layer)} · שיטה: {E(r.Item.CalcU)}{(string.IsNullOrEmpty(r.Item.Rule) ? "" : " · כלל: " + E(r.Item.Rule))}{(r.Item.Depth > 0 ? " · עובי: " + Fmt(r.Item.Depth, "0.00") + " מ'" : "")}</div>");
             if (r.Measurements.Count == 0)
             {
                 sb.Append("<div class=\"note\">לא נמצאו אלמנטים לסעיף זה בשרטוט.</div></div>");
@@ -213,10 +213,10 @@ table.t tr.tot td{background:#e8f2ec;font-weight:700;border-top:.4mm solid #1F7A
             foreach (var m in r.Measurements)
             {
                 sb.Append($"<tr><td>{m.Index}</td><td>{E(m.Handle)}</td><td>{E(m.EntityType)}{(m.Manual ? " (ידני)" : "")}</td>" +
-                          $"<td class=\"n\">{E(m.Formula)}</td><td class=\"n\">{km(m.Final, "#,##0.00")}</td>" +
-                          $"<td class=\"n\">{km(m.X, "#,##0.00")}</td><td class=\"n\">{km(m.Y, "#,##0.00")}</td></tr>");
+                          $"<td class=\"n\">{E(m.Formula)}</td><td class=\"n\">{Fmt(m.Final, "#,##0.00")}</td>" +
+                          $"<td class=\"n\">{Fmt(m.X, "#,##0.00")}</td><td class=\"n\">{Fmt(m.Y, "#,##0.00")}</td></tr>");
             }
-            sb.Append($"<tr class=\"tot\"><td colspan=\"4\">סה\"כ {E(r.Item.Unit)}</td><td class=\"n\">{km(r.Total)}</td><td colspan=\"2\"></td></tr></table></div>");
+            sb.Append($"<tr class=\"tot\"><td colspan=\"4\">סה\"כ {E(r.Item.Unit)}</td><td class=\"n\">{Fmt(r.Total)}</td><td colspan=\"2\"></td></tr></table></div>");
         }
 
         sb.Append($@"<div class=""foot"">{E(info.Company)} | {E(info.Project)} | {E(info.DrawingName)} | הופק {info.Date.ToString("dd/MM/yyyy HH:mm", CI)} ע""י ELTAVEX Pro Suite</div>");
