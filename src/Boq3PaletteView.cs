@@ -48,7 +48,7 @@ namespace SelteRio
             Content = root;
             // The store can change from a command running outside the UI thread's call, so the
             // refresh is marshalled through the dispatcher rather than touching the tree directly.
-            MainApp.B3Changed += () => Dispatcher.BeginInvoke(new System.Action(Fill));
+            MainApp.BillChanged += () => Dispatcher.BeginInvoke(new System.Action(Fill));
             Fill();
         }
 
@@ -76,7 +76,7 @@ namespace SelteRio
         void Run(string mode)
         {
             string code = Sel(); if (code == null) { _status.Text = "בחר סעיף בעץ"; return; }
-            var row = MainApp.B3?.Find(code); if (row == null) return;
+            var row = MainApp.Bill?.Find(code); if (row == null) return;
             string a = $"HR3_BOQSET {code} {mode} ";
             if (mode == "Layer" || mode == "Block" || mode == "Hatch")
             {
@@ -98,7 +98,7 @@ namespace SelteRio
         public void Fill()
         {
             _tree.Items.Clear();
-            var st = MainApp.B3; if (st == null) { _status.Text = "אין כתב טעון - ייבוא כתב"; return; }
+            var st = MainApp.Bill; if (st == null) { _status.Text = "אין כתב טעון - ייבוא כתב"; return; }
             System.Collections.Generic.Dictionary<string, double> asg;
             // With no active document or a failed read, every item shows as unassigned instead of
             // the panel failing.

@@ -33,7 +33,7 @@ namespace SelteRio
 
         private const string BoqApp = "HR3_BOQ";
         private const string BoqDictKey = "HR3_BOQ3";
-        public static Boq3State B3;
+        public static Boq3State Bill;
         private const string V3Category = "V3";
 
         // Settings (registry, LoadSettings/SaveSettings) and session state shared by the commands.

@@ -135,10 +135,10 @@ namespace SelteRio
         public void SelfTestEntry() => UiSelfTestCmd();
 
         // --------------------------------------------------------------------
-        //  tab 3: source BOQ workbook, template-based assignment
+        //  source BOQ workbook, template-based assignment
         // --------------------------------------------------------------------
 
-        public static event Action B3Changed;
+        public static event Action BillChanged;
 
         /// <summary>
         /// The session counts as headless when FILEDIA is 0 or cannot be read, so a failure to read
@@ -174,29 +174,29 @@ namespace SelteRio
                 else { xr = new Xrecord(); d.SetAt(k, xr); tr.AddNewlyCreatedDBObject(xr, true); }
                 xr.Data = rb;
             }
-            var cm = B3.Map;
+            var cm = Bill.Map;
             // The order of values in SRC is what LoadState reads back by index (0 = source path, 1
             // = sheet name, 2 to 10 = integers). Reordering it here without changing LoadState
             // breaks drawings that are already saved.
-            Put("SRC", new ResultBuffer(new TypedValue(1, B3.Src), new TypedValue(1, cm.Sheet ?? ""), new TypedValue(90, cm.SheetIndex),
+            Put("SRC", new ResultBuffer(new TypedValue(1, Bill.Src), new TypedValue(1, cm.Sheet ?? ""), new TypedValue(90, cm.SheetIndex),
                 new TypedValue(90, cm.HeaderRow), new TypedValue(90, cm.Code), new TypedValue(90, cm.Desc), new TypedValue(90, cm.Unit),
                 new TypedValue(90, cm.Price), new TypedValue(90, cm.ContractQty), new TypedValue(90, cm.Qty), new TypedValue(90, cm.Total)));
             // Each row is stored as one tab-separated string, so a tab inside a description is
             // replaced by a space to keep the fields from shifting.
-            const char S9 = '\t';
+            const char Tab = '\t';
             ResultBuffer rr = new ResultBuffer();
-            foreach (var w in B3.Rows)
+            foreach (var w in Bill.Rows)
             {
                 // Descriptions are cut to 180 characters, probably to keep each stored string
                 // short; a reloaded row therefore only has the shortened text.
                 string dsc = w.Desc.Length > 180 ? w.Desc.Substring(0, 180) : w.Desc;
-                rr.Add(new TypedValue(1, string.Join(S9.ToString(), w.Row, w.Code, dsc.Replace("\t", " "), w.Unit, w.IsChapter ? 1 : 0, w.Level,
+                rr.Add(new TypedValue(1, string.Join(Tab.ToString(), w.Row, w.Code, dsc.Replace("\t", " "), w.Unit, w.IsChapter ? 1 : 0, w.Level,
                     D(w.Price ?? double.NaN, "R"), D(w.ContractQty ?? double.NaN, "R"), w.Parent)));
             }
             Put("ROWS", rr);
             // Newlines are flattened to spaces so the JSON fits in one Xrecord string; FromJson
             // receives it in that single-line form.
-            Put("RULES", new ResultBuffer(new TypedValue(1, BoqTemplates.ToJson(B3.Rules).Replace("\n", " "))));
+            Put("RULES", new ResultBuffer(new TypedValue(1, BoqTemplates.ToJson(Bill.Rules).Replace("\n", " "))));
         }
 
         /// <summary>
@@ -234,14 +234,14 @@ namespace SelteRio
                     }
                 if (d.Contains("RULES"))
                     s.Rules = BoqTemplates.FromJson((string)((Xrecord)tr.GetObject(d.GetAt("RULES"), OpenMode.ForRead)).Data.AsArray()[0].Value);
-                B3 = s; tr.Commit(); return true;
+                Bill = s; tr.Commit(); return true;
             }
         }
 
-        static bool EnsureB3(Editor ed, Autodesk.AutoCAD.DatabaseServices.Database db)
+        static bool EnsureBill(Editor ed, Autodesk.AutoCAD.DatabaseServices.Database db)
         {
             // State already in memory is used first, then state saved in the drawing.
-            if (B3 != null) return true;
+            if (Bill != null) return true;
             if (LoadState(db)) return true;
             ed.WriteMessage("\nאין כתב כמויות טעון - הרץ HR3_BOQIMPORT קודם.");
             return false;
@@ -253,27 +253,26 @@ namespace SelteRio
             // user's .xls is never opened by Excel; the .xlsx is written next to that copy.
             string tmp = Path.Combine(Path.GetTempPath(), "hr3_" + Guid.NewGuid().ToString("N") + ".xls");
             string outp = Path.ChangeExtension(tmp, ".xlsx");
-            Type T = Type.GetTypeFromProgID("Excel.Application")
+            Type excelType = Type.GetTypeFromProgID("Excel.Application")
                      ?? throw new InvalidOperationException("Excel לא מותקן - שמור את הקובץ כ-xlsx");
-            object app = Activator.CreateInstance(T), wbs = null, wb = null;
-            const System.Reflection.BindingFlags M = System.Reflection.BindingFlags.Default;
+            object app = Activator.CreateInstance(excelType), wbs = null, wb = null;
             try
             {
                 File.Copy(xls, tmp);
                 app.GetType().InvokeMember("DisplayAlerts", System.Reflection.BindingFlags.SetProperty, null, app, new object[] { false });
-                wbs = app.GetType().InvokeMember("Workbooks", M | System.Reflection.BindingFlags.GetProperty, null, app, null);
+                wbs = app.GetType().InvokeMember("Workbooks", System.Reflection.BindingFlags.GetProperty, null, app, null);
                 // The workbook is opened read-only, with 0 for the link-update argument.
-                wb = wbs.GetType().InvokeMember("Open", M | System.Reflection.BindingFlags.InvokeMethod, null, wbs, new object[] { tmp, 0, true });
+                wb = wbs.GetType().InvokeMember("Open", System.Reflection.BindingFlags.InvokeMethod, null, wbs, new object[] { tmp, 0, true });
                 // File format 51 is Excel's xlOpenXMLWorkbook (.xlsx).
-                wb.GetType().InvokeMember("SaveAs", M | System.Reflection.BindingFlags.InvokeMethod, null, wb, new object[] { outp, 51 });
-                wb.GetType().InvokeMember("Close", M | System.Reflection.BindingFlags.InvokeMethod, null, wb, new object[] { false });
+                wb.GetType().InvokeMember("SaveAs", System.Reflection.BindingFlags.InvokeMethod, null, wb, new object[] { outp, 51 });
+                wb.GetType().InvokeMember("Close", System.Reflection.BindingFlags.InvokeMethod, null, wb, new object[] { false });
             }
             finally
             {
                 // Quit runs even if open or save throws, so a failed conversion does not leave a
                 // hidden Excel process running; every COM reference is released, and the temp copy
                 // is removed.
-                app.GetType().InvokeMember("Quit", M | System.Reflection.BindingFlags.InvokeMethod, null, app, Array.Empty<object>());
+                app.GetType().InvokeMember("Quit", System.Reflection.BindingFlags.InvokeMethod, null, app, Array.Empty<object>());
                 if (wb != null) Marshal.ReleaseComObject(wb);
                 if (wbs != null) Marshal.ReleaseComObject(wbs);
                 Marshal.ReleaseComObject(app);
@@ -308,8 +307,8 @@ namespace SelteRio
                 ed.WriteMessage("\n.xls הומר להעתק זמני: " + work);
             }
 
-            var doc3 = XlsxDoc.Open(work);
-            var map = BoqParser.Detect(doc3, -1);
+            var billDoc = XlsxDoc.Open(work);
+            var map = BoqParser.Detect(billDoc, -1);
             if (map == null)
             {
                 ed.WriteMessage("\nלא זוהתה שורת כותרות - יש למפות ידנית.");
@@ -317,7 +316,7 @@ namespace SelteRio
                 // column indexes left at 0, for the user to fill in.
                 map = new ColMap { SheetIndex = 0, HeaderRow = 1 };
             }
-            var sheet = doc3.Read(map.SheetIndex);
+            var sheet = billDoc.Read(map.SheetIndex);
             map.Sheet = sheet.Name;
             ed.WriteMessage("\n[HR3-BOQ] מיפוי אוטומטי: " + (map?.ToString()));
 
@@ -328,7 +327,7 @@ namespace SelteRio
                 map = m2;
                 // The sheet is read again because the mapping window can switch to a different
                 // sheet.
-                sheet = doc3.Read(map.SheetIndex);
+                sheet = billDoc.Read(map.SheetIndex);
                 map.Sheet = sheet.Name;
             }
             else
@@ -353,12 +352,12 @@ namespace SelteRio
             var rows = BoqParser.Parse(sheet, map);
             // Src keeps the path the user chose, not the converted copy, so the template lookup
             // and the stored state refer to the original file.
-            B3 = new Boq3State { Src = path, Work = work, Map = map, Rows = rows };
+            Bill = new Boq3State { Src = path, Work = work, Map = map, Rows = rows };
             string tpl = TplPath(path);
             if (File.Exists(tpl))
             {
-                B3.Rules = BoqTemplates.FromJson(File.ReadAllText(tpl));
-                ed.WriteMessage($"\nנטענה תבנית שיוך ({B3.Rules.Count} כללים): {tpl}");
+                Bill.Rules = BoqTemplates.FromJson(File.ReadAllText(tpl));
+                ed.WriteMessage($"\nנטענה תבנית שיוך ({Bill.Rules.Count} כללים): {tpl}");
             }
 
             // Writing to the named objects dictionary needs a document lock, because the command
@@ -383,7 +382,7 @@ namespace SelteRio
                 return c;
             }
             // Listeners are notified only after the state has been saved in the drawing.
-            B3Changed?.Invoke();
+            BillChanged?.Invoke();
             if (!Headless()) GuiPalette();
         }
 
@@ -409,12 +408,12 @@ namespace SelteRio
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static void GuiPalette() => Boq3Palette.Show();
 
-        // --- tab 3: assignment by template -------------------------------
+        // --- assignment by template -------------------------------
         [CommandMethod("HR3_BOQASSIGN")]
         public void Hr3BoqAssign()
         {
             Document doc = App.DocumentManager.MdiActiveDocument;
-            if (!EnsureB3(doc.Editor, doc.Database)) return;
+            if (!EnsureBill(doc.Editor, doc.Database)) return;
             if (Headless()) { Hr3BoqSet(); return; }
             GuiPalette();
         }

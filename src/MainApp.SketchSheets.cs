@@ -84,7 +84,7 @@ namespace SelteRio
             SkText(ctx.Sheet, value ?? "", (left + right) / 2, (top + bottom) / 2 - 1, 2.5, AttachmentPoint.MiddleCenter, right - left - 3, ctx);
         }
 
-        private static void SketchDwg0(Database src, List<ObjectId> ids, CalcHeader h, CalcItem it, string path)
+        private static void SketchDwgCore(Database src, List<ObjectId> ids, CalcHeader h, CalcItem it, string path)
         {
             var ctx = new SketchCtx();
             // An existing sketch is never overwritten. The check runs before any database work, so

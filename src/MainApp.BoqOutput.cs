@@ -16,7 +16,7 @@ namespace SelteRio
         {
             var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             var ed = doc.Editor; var db = doc.Database;
-            if (!EnsureB3(ed, db)) return;
+            if (!EnsureBill(ed, db)) return;
 
             // ---- folder / billing / header ----
             string dwgName = DwgInfo.Name(db);
@@ -55,9 +55,9 @@ namespace SelteRio
             hdr.BillNo = (bn.Status == PromptStatus.OK && bn.StringResult.Trim() != "") ? bn.StringResult.Trim() : auto;
 
             // ---- grouping mode ----
-            var km = new PromptKeywordOptions("\nקיבוץ שורות החישוב [Layer/Alignment/Ranges]", "Layer Alignment Ranges") { AllowNone = true };
-            km.Keywords.Default = "Layer";
-            var modeR = Prompts.Kw(ed, km);
+            var modeOpts = new PromptKeywordOptions("\nקיבוץ שורות החישוב [Layer/Alignment/Ranges]", "Layer Alignment Ranges") { AllowNone = true };
+            modeOpts.Keywords.Default = "Layer";
+            var modeR = Prompts.Kw(ed, modeOpts);
             if (modeR.Status == PromptStatus.Cancel) return;
             string mode = modeR.Status == PromptStatus.OK ? modeR.StringResult : "Layer";
             ObjectId align = ObjectId.Null; double interval = 0, start = 0;
@@ -137,13 +137,13 @@ namespace SelteRio
                 foreach (var g in Collect(db, tr).GroupBy(m => m.A.Code).OrderBy(g => g.Key))
                 {
                     // File-first: rows always come from the loaded BOQ, whatever the drawing holds.
-                    var row = B3.Find(g.Key);
+                    var row = Bill.Find(g.Key);
                     if (row == null) { ed.WriteMessage("\nאזהרה: סעיף " + g.Key + " לא בכתב - דולג."); continue; }
                     var item = new SelteRio.V3.CalcItem
                     {
                         Code = row.Code, Desc = row.Desc, Unit = row.Unit, Kind = row.Kind,
                         Price = row.Price, ContractQty = row.ContractQty,
-                        BasedOn = "שרטוט " + DwgInfo.FileName(db) + " | כתב: " + Path.GetFileName(B3.Src)
+                        BasedOn = "שרטוט " + DwgInfo.FileName(db) + " | כתב: " + Path.GetFileName(Bill.Src)
                     };
                     int n = 0;
                     foreach (var m in g)
@@ -223,16 +223,16 @@ namespace SelteRio
             // Updated source Excel: patched onto a copy in the output folder. Without the source
             // bill only the patch is skipped; the summary below is still reported.
             bool haveSrc = true; int upd = 0;
-            if (string.IsNullOrEmpty(B3.Work) || !System.IO.File.Exists(B3.Work) || B3.Work.EndsWith(".xls", StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(Bill.Work) || !System.IO.File.Exists(Bill.Work) || Bill.Work.EndsWith(".xls", StringComparison.OrdinalIgnoreCase))
             {
-                if (!System.IO.File.Exists(B3.Src)) { ed.WriteMessage("\nאזהרה: כתב המקור לא נמצא (" + B3.Src + ") - לא נוצר כתב מעודכן."); haveSrc = false; }
-                else B3.Work = B3.Src.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) ? XlsToXlsx(B3.Src) : B3.Src;
+                if (!System.IO.File.Exists(Bill.Src)) { ed.WriteMessage("\nאזהרה: כתב המקור לא נמצא (" + Bill.Src + ") - לא נוצר כתב מעודכן."); haveSrc = false; }
+                else Bill.Work = Bill.Src.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) ? XlsToXlsx(Bill.Src) : Bill.Src;
             }
             if (haveSrc)
             {
-                string updatedDst = Path.Combine(work, Path.GetFileNameWithoutExtension(B3.Src) + " - HR3 מעודכן.xlsx");
-                var toCell = items.ToDictionary(i => B3.Find(i.Code).Row, i => Math.Round(i.Sum, 3));
-                upd = SelteRio.V3.XlsxPatch.Write(B3.Work, updatedDst, B3.Map, toCell);
+                string updatedDst = Path.Combine(work, Path.GetFileNameWithoutExtension(Bill.Src) + " - HR3 מעודכן.xlsx");
+                var toCell = items.ToDictionary(i => Bill.Find(i.Code).Row, i => Math.Round(i.Sum, 3));
+                upd = SelteRio.V3.XlsxPatch.Write(Bill.Work, updatedDst, Bill.Map, toCell);
                 extraFiles.Add(updatedDst);
             }
             ed.WriteMessage("\n[HR3-BOQ] " + items.Count + " סעיפים | PDF " + pdfOk + "/" + htmlPdf.Count + (pdfOk < htmlPdf.Count ? " (" + chromeErr + ")" : "") + " | DWG " + dwgOk + "/" + items.Count + " | כתב מעודכן: " + upd + " שורות");

@@ -83,11 +83,11 @@ public partial class MainApp : IExtensionApplication
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         var ed = doc.Editor; var db = doc.Database;
-        if (!EnsureB3(ed, db)) { return; }
+        if (!EnsureBill(ed, db)) { return; }
 
         var pr = ed.GetString(new PromptStringOptions("\nמספר סעיף: ") { AllowSpaces = false });
         if (pr.Status != PromptStatus.OK) { return; }
-        var row = B3.Find(pr.StringResult.Trim());
+        var row = Bill.Find(pr.StringResult.Trim());
         if (row is null) { ed.WriteMessage("\nסעיף לא קיים בכתב: " + pr.StringResult); return; }
 
         var kw = new PromptKeywordOptions("\nשיוך לפי [Select/Layer/Block/Hatch/Remove]", "Select Layer Block Hatch Remove")
@@ -153,8 +153,8 @@ public partial class MainApp : IExtensionApplication
                         ids.Add(id);
                 }
                 // שמור גם את הכלל בתבנית (מצב "ידע") — להחלה אוטומטית בעתיד
-                B3.Rules.RemoveAll(r => r.Kind == rule.Kind && r.Pattern == rule.Pattern);
-                B3.Rules.Add(rule);
+                Bill.Rules.RemoveAll(r => r.Kind == rule.Kind && r.Pattern == rule.Pattern);
+                Bill.Rules.Add(rule);
             }
             int cnt = 0;
             foreach (ObjectId id in ids)
@@ -169,7 +169,7 @@ public partial class MainApp : IExtensionApplication
             tr.Commit();
             ed.WriteMessage($"\n[HR3-BOQ] {(mode == "Remove" ? "הוסר שיוך מ" : "שויכו ")}{cnt} אובייקטים לסעיף {row.Code} ({row.Kind})");
         }
-        B3Changed?.Invoke();
+        BillChanged?.Invoke();
     }
 
     // ---------------------------------------------------------------- מדידה
@@ -222,7 +222,7 @@ public partial class MainApp : IExtensionApplication
         using var tr = db.TransactionManager.StartOpenCloseTransaction();
         foreach (var m in Collect(db, tr))
         {
-            var row = B3?.Find(m.A.Code);
+            var row = Bill?.Find(m.A.Code);
             // Assignments whose code is no longer in the bill, or with no bill loaded, are left
             // out of the totals without notice.
             if (row is null) { continue; }
@@ -283,19 +283,19 @@ public partial class MainApp : IExtensionApplication
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
         var ed = doc.Editor;
-        if (!EnsureB3(ed, doc.Database)) { return; }
+        if (!EnsureBill(ed, doc.Database)) { return; }
         var kw = new PromptKeywordOptions("\nתבנית שיוך [Save/Load/Apply]", "Save Load Apply") { Keywords = { Default = "Save" } };
         var k = Prompts.Kw(ed, kw);
         if (k.Status != PromptStatus.OK) { return; }
-        string path = TplPath(B3.Src);
+        string path = TplPath(Bill.Src);
 
         if (k.StringResult == "Save")
         {
             // An existing template is first copied to a timestamped .bak file, so each save keeps
             // the previous rules.
             if (File.Exists(path)) { File.Copy(path, path + "." + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bak"); }
-            File.WriteAllText(path, BoqTemplates.ToJson(B3.Rules), new UTF8Encoding(false));
-            ed.WriteMessage($"\nנשמרה תבנית ({B3.Rules.Count} כללים): {path}");
+            File.WriteAllText(path, BoqTemplates.ToJson(Bill.Rules), new UTF8Encoding(false));
+            ed.WriteMessage($"\nנשמרה תבנית ({Bill.Rules.Count} כללים): {path}");
             return;
         }
         if (k.StringResult == "Load")
@@ -305,8 +305,8 @@ public partial class MainApp : IExtensionApplication
             // default template path.
             string p2 = pr.Status == PromptStatus.OK && pr.StringResult.Trim() != "" ? pr.StringResult.Trim('"') : path;
             if (!File.Exists(p2)) { ed.WriteMessage("\nלא נמצא: " + p2); return; }
-            B3.Rules = BoqTemplates.FromJson(File.ReadAllText(p2));
-            ed.WriteMessage($"\nנטענו {B3.Rules.Count} כללים.");
+            Bill.Rules = BoqTemplates.FromJson(File.ReadAllText(p2));
+            ed.WriteMessage($"\nנטענו {Bill.Rules.Count} כללים.");
             return;
         }
         // Apply: שיוך אוטומטי של ישויות *שטרם שויכו* לפי הכללים
@@ -325,7 +325,7 @@ public partial class MainApp : IExtensionApplication
                 if (ReadAsg(ent) != null) continue;
                 // The first rule in list order that matches wins, and rules whose code is no
                 // longer in the bill are skipped, so rule order decides conflicts.
-                var rule = B3.Rules.FirstOrDefault(x => B3.Find(x.Code) != null && BoqTemplates.Match(x, ent.Layer, BlockName(ent, tr), HatchName(ent)));
+                var rule = Bill.Rules.FirstOrDefault(x => Bill.Find(x.Code) != null && BoqTemplates.Match(x, ent.Layer, BlockName(ent, tr), HatchName(ent)));
                 if (rule is null) continue;
                 ent.UpgradeOpen();
                 WriteAsg(ent, new Asg { Code = rule.Code, Factor = rule.Factor, Thick = rule.Thickness, Dens = rule.Density });
@@ -335,7 +335,7 @@ public partial class MainApp : IExtensionApplication
             tr.Commit();
         }
         ed.WriteMessage($"\n[HR3-BOQ] התבנית הוחלה: {add} אובייקטים חדשים שויכו.");
-        B3Changed?.Invoke();
+        BillChanged?.Invoke();
     }
 
     // ------------------------------------------------------------ HR3_BOQOUT

@@ -25,7 +25,7 @@ namespace SelteRio
             var db = doc.Database;
             try
             {
-                if (!EnsureB3(ed, db)) return;
+                if (!EnsureBill(ed, db)) return;
                 var findings = new List<QcFinding>();
                 string report;
                 using (OpenCloseTransaction tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -37,7 +37,7 @@ namespace SelteRio
                     var calcs = new List<CalcItem>();
                     foreach (var g in groups)
                     {
-                        var br = B3.Find(g.Key);
+                        var br = Bill.Find(g.Key);
                         // Codes absent from the BOQ are skipped here and get no findings of their
                         // own.
                         if (br == null) continue;
@@ -48,8 +48,8 @@ namespace SelteRio
                             Unit = br.Unit,
                             Kind = br.Kind,
                             ContractQty = br.ContractQty,
-                            Source = B3.Src,
-                            BasedOn = B3.Src,
+                            Source = Bill.Src,
+                            BasedOn = Bill.Src,
                         };
                         // Line numbers restart at 1 inside each code group.
                         int no = 0;
@@ -289,10 +289,9 @@ namespace SelteRio
         { var id = btr.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); return id; }
         static Autodesk.AutoCAD.DatabaseServices.MText MT(string s, SelteRio.V3.V2 at, double h, Autodesk.AutoCAD.DatabaseServices.ObjectId lay)
         {
-            var m = new Autodesk.AutoCAD.DatabaseServices.MText
+            return new Autodesk.AutoCAD.DatabaseServices.MText
             { Contents = s, Location = new Autodesk.AutoCAD.Geometry.Point3d(at.X, at.Y, 0), TextHeight = h, LayerId = lay,
               Attachment = Autodesk.AutoCAD.DatabaseServices.AttachmentPoint.TopRight, Width = 0 };
-            return m;
         }
         static void Geo(Autodesk.AutoCAD.EditorInput.Editor ed, string s) { ed.WriteMessage("\n[ELTAVEX-GEO] " + s); }
 

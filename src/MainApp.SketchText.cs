@@ -118,9 +118,9 @@ namespace SelteRio {
   static string skStage;
   static void SketchDwg(Autodesk.AutoCAD.DatabaseServices.Database src,System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> ids,SelteRio.V3.CalcHeader h,SelteRio.V3.CalcItem it,string path){
    skStage="start";
-   // SketchDwg0 is expected to update skStage as it goes, so the rethrown message names the last
+   // SketchDwgCore is expected to update skStage as it goes, so the rethrown message names the last
    // stage reached; the original exception is kept as the inner exception.
-   try{ SketchDwg0(src,ids,h,it,path); }
+   try{ SketchDwgCore(src,ids,h,it,path); }
    catch(System.Exception ex){ throw new System.Exception("["+skStage+"] "+ex.Message, ex); }
   }
  }
