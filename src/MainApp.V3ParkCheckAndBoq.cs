@@ -63,7 +63,7 @@ namespace SelteRio
                         // A stall record needs at least five '|' fields: tag, kind, number, near
                         // point and the point used to fix winding.
                         var t=((string)x[2].Value).Split('|');if(t.Length<5||t[0]!="STALL")continue;
-                        // ORIENTATION REBUILD (v3.0.3): even if XData roles are wrong, rebuild poly as
+                        // ORIENTATION REBUILD: even if XData roles are wrong, rebuild poly as
                         // [0]=front-left,[1]=front-right,[2]=back-right,[3]=back-left with near side = aisle.
                         var raw=Enumerable.Range(0,pl.NumberOfVertices).Select(i=>{var q=pl.GetPoint2dAt(i);return new V2(q.X,q.Y);}).ToList();
                         var ntrue=P(t[3]);var atrue=P(t[4]);
