@@ -43,7 +43,7 @@ namespace SelteRio
             // the header row.
             for (int c = 1; c <= Math.Min(sd.MaxCol, 40); c++) opts.Add(XRef.Col(c) + ": " + BoqParser.N(sd.T(m.HeaderRow, c)));
             int row = 0;
-            void row2(string label, System.Windows.UIElement el)
+            void AddRow(string label, System.Windows.UIElement el)
             {
                 g.RowDefinitions.Add(new System.Windows.Controls.RowDefinition());
                 var t = new System.Windows.Controls.TextBlock { Text = label, VerticalAlignment = System.Windows.VerticalAlignment.Center };
@@ -51,9 +51,9 @@ namespace SelteRio
                 System.Windows.Controls.Grid.SetColumn(el, 1);
                 g.Children.Add(t); g.Children.Add(el); row++;
             }
-            row2("גיליון", new System.Windows.Controls.TextBlock { Text = sd.Name, FontWeight = System.Windows.FontWeights.Bold, Margin = new System.Windows.Thickness(2) });
+            AddRow("גיליון", new System.Windows.Controls.TextBlock { Text = sd.Name, FontWeight = System.Windows.FontWeights.Bold, Margin = new System.Windows.Thickness(2) });
             var hdr = new System.Windows.Controls.TextBox { Text = m.HeaderRow.ToString(), Margin = new System.Windows.Thickness(2) };
-            row2("שורת כותרת", hdr);
+            AddRow("שורת כותרת", hdr);
             var fields = new[] { ("Code", "מס' סעיף", m.Code), ("Desc", "תיאור", m.Desc), ("Unit", "יחידה", m.Unit),
                 ("Price", "מחיר ליחידה", m.Price), ("ContractQty", "כמות חוזה", m.ContractQty),
                 ("Qty", "כמות לעדכון", m.Qty), ("Total", "סה\"כ", m.Total) };
@@ -61,12 +61,12 @@ namespace SelteRio
             {
                 // A stored column beyond the offered list is clamped to the last option.
                 var cb = new System.Windows.Controls.ComboBox { ItemsSource = opts, SelectedIndex = Math.Min(def, opts.Count - 1), Margin = new System.Windows.Thickness(2) };
-                _cb[k] = cb; row2(d, cb);
+                _cb[k] = cb; AddRow(d, cb);
             }
             var ok = new System.Windows.Controls.Button { Content = "אישור", Width = 90, Margin = new System.Windows.Thickness(4), IsDefault = true };
             var no = new System.Windows.Controls.Button { Content = "ביטול", Width = 90, Margin = new System.Windows.Thickness(4), IsCancel = true };
             var sp = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-            sp.Children.Add(ok); sp.Children.Add(no); row2("", sp);
+            sp.Children.Add(ok); sp.Children.Add(no); AddRow("", sp);
             ok.Click += (s, e) =>
             {
                 // A header row that fails to parse or is not positive falls back to the original

@@ -658,7 +658,7 @@ namespace SelteRio.V3
 
         public static string SketchHtml(CalcHeader h, CalcItem it)
         {
-            return Ltr(SketchHtml0(h, it));
+            return Ltr(SketchHtmlCore(h, it));
         }
         static string LogoUri()
         {
@@ -697,7 +697,7 @@ namespace SelteRio.V3
             A("Contractor", string.IsNullOrWhiteSpace(h.Contractor) ? "קבלן לדוגמה" : h.Contractor);
             return f;
         }
-        static string SketchHtml0(CalcHeader h, CalcItem it)
+        static string SketchHtmlCore(CalcHeader h, CalcItem it)
         {
             int sc = SketchScale(it, DRW_W, 140);
             string STYLE =
