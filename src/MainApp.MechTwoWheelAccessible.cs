@@ -198,30 +198,29 @@ namespace SelteRio
         public void DrawAccReg()
         {
             if (!Licensing.Check()) return;
-            DrawAccBase(2.5, 5.0, 1.0, 5.0, false);
+            DrawAccBase(ParkRegs.AccW, ParkRegs.AccLenCar, ParkRegs.AccSingleCar - ParkRegs.AccW, ParkRegs.AccLenCar, false);
         }
 
         [CommandMethod("DDP_ACC_VAN")]
         public void DrawAccVan()
         {
             if (!Licensing.Check()) return;
-            // The third argument for the van stall is written as 2.0999999999999996 rather than
-            // 2.1, and the two differ only in the last binary digit.
-            DrawAccBase(2.5, 6.0, 2.0999999999999996, 6.0, false);
+            // A single bay's aisle is the single width less the stall: 4.60 - 2.50.
+            DrawAccBase(ParkRegs.AccW, ParkRegs.AccLenVan, ParkRegs.AccSingleVan - ParkRegs.AccW, ParkRegs.AccLenVan, false);
         }
 
         [CommandMethod("DDP_ACC_COMB_REG")]
         public void DrawAccCombReg()
         {
             if (!Licensing.Check()) return;
-            DrawAccBase(2.5, 5.0, 1.3, 5.0, true);
+            DrawAccBase(ParkRegs.AccW, ParkRegs.AccLenCar, ParkRegs.AccAisleCar, ParkRegs.AccLenCar, true);
         }
 
         [CommandMethod("DDP_ACC_COMB_VAN")]
         public void DrawAccCombVan()
         {
             if (!Licensing.Check()) return;
-            DrawAccBase(2.5, 6.0, 2.4, 6.0, true);
+            DrawAccBase(ParkRegs.AccW, ParkRegs.AccLenVan, ParkRegs.AccAisleVan, ParkRegs.AccLenVan, true);
         }
     }
 }
