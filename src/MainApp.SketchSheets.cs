@@ -166,14 +166,14 @@ namespace SelteRio
                         tr.AddNewlyCreatedDBObject(ltr, true);
                         return layerId;
                     }
-                    markLayer = Lay("HR3_SOP_MARK", 1);
-                    dimLayer = Lay("HR3_SOP_DIM", 2);
-                    ctx.TitleLayer = Lay("HR3_SOP_TITLE", 7);
-                    ctx.FrameLayer = Lay("HR3_SOP_LEGEND", 7);
-                    Lay("HR3_SOP_AXIS", 7);
-                    Lay("HR3_SOP_DESIGN", 8);
-                    Lay("HR3_SOP_SURVEY", 9);
-                    Lay("HR3_SOP_ELEMENT", 1);
+                    markLayer = Lay(SopSketchLayers.Mark, SopSketchLayers.MarkColor);
+                    dimLayer = Lay(SopSketchLayers.Dim, SopSketchLayers.DimColor);
+                    ctx.TitleLayer = Lay(SopSketchLayers.Title, 7);
+                    ctx.FrameLayer = Lay(SopSketchLayers.Legend, SopSketchLayers.LegendColor);
+                    Lay(SopSketchLayers.Axis, SopSketchLayers.AxisColor);
+                    Lay(SopSketchLayers.Design, SopSketchLayers.DesignColor);
+                    Lay(SopSketchLayers.Survey, SopSketchLayers.SurveyColor);
+                    Lay(SopSketchLayers.Element, SopSketchLayers.ElementColor);
                     tr.GetObject(db.TextStyleTableId, OpenMode.ForWrite);
                     ctx.TextStyle = db.Textstyle;
                     skStage = "model-dim";
