@@ -16,19 +16,19 @@ namespace SelteRio.V3 {
         public static List<QcFinding> CheckItemFolders(string itemDir, string code) {
             var f = new List<QcFinding>();
             // Each of these subfolders must exist. Every missing one adds its own ERROR.
-            string[] needed = new[] { "01_calc", "02_summary", "03_sketch", "04_sources", "00_assumptions" };
+            string[] needed = new[] { SopFolders.Calc, SopFolders.Summary, SopFolders.Sketch, SopFolders.Sources, SopFolders.Assumptions };
             foreach (var n in needed) {
                 if (!Directory.Exists(Path.Combine(itemDir, n)))
                     f.Add(new QcFinding { Code = "FOLDER.MISSING", Severity = "ERROR", Message = "Missing subfolder " + n + " for " + code });
             }
             // Passes if the named calc sheet exists, or else if any .xlsx file is present in
             // 01_calc.
-            if (!File.Exists(SopFolders.CalcXlsx(itemDir, code)) && !(Directory.Exists(Path.Combine(itemDir,"01_calc")) && Directory.EnumerateFiles(Path.Combine(itemDir,"01_calc"),"*.xlsx").Any()))
+            if (!File.Exists(SopFolders.CalcXlsx(itemDir, code)) && !(Directory.Exists(Path.Combine(itemDir,SopFolders.Calc)) && Directory.EnumerateFiles(Path.Combine(itemDir,SopFolders.Calc),"*.xlsx").Any()))
                 f.Add(new QcFinding { Code = "DELIV.CALC", Severity = "ERROR", Message = "Calc sheet missing for " + code });
-            if (!File.Exists(SopFolders.SumXlsx(itemDir, code)) && !(Directory.Exists(Path.Combine(itemDir,"02_summary")) && Directory.EnumerateFiles(Path.Combine(itemDir,"02_summary"),"*.xlsx").Any()))
+            if (!File.Exists(SopFolders.SumXlsx(itemDir, code)) && !(Directory.Exists(Path.Combine(itemDir,SopFolders.Summary)) && Directory.EnumerateFiles(Path.Combine(itemDir,SopFolders.Summary),"*.xlsx").Any()))
                 f.Add(new QcFinding { Code = "DELIV.SUMMARY", Severity = "ERROR", Message = "Summary sheet missing for " + code });
             // Any file at all in 03_sketch satisfies the check. The file type is not inspected.
-            if (!Directory.Exists(Path.Combine(itemDir,"03_sketch")) || !Directory.EnumerateFiles(Path.Combine(itemDir,"03_sketch")).Any())
+            if (!Directory.Exists(Path.Combine(itemDir,SopFolders.Sketch)) || !Directory.EnumerateFiles(Path.Combine(itemDir,SopFolders.Sketch)).Any())
                 f.Add(new QcFinding { Code = "DELIV.SKETCH", Severity = "ERROR", Message = "Sketch deliverable missing for " + code });
             return f;
         }
