@@ -101,9 +101,9 @@ namespace SelteRio.V3
             }
             foreach (var L in ranked)
             {
-                // 0.0523598... is 3 degrees in radians. A layout with the same stall angle and an
-                // orientation within 3 degrees of one already kept is skipped.
-                if (res.Any(r => r.Spec.Angle == L.Spec.Angle && Math.Abs(Geom.NormAng((r.OrientDeg - L.OrientDeg) * Math.PI / 180)) < 0.05235987755982988)) continue;
+                // A layout with the same stall angle and an orientation within 3 degrees of one
+                // already kept is skipped.
+                if (res.Any(r => r.Spec.Angle == L.Spec.Angle && Math.Abs(Geom.NormAng((r.OrientDeg - L.OrientDeg) * Math.PI / 180)) < 3 * Math.PI / 180)) continue;
                 res.Add(L); if (res.Count >= keep) break;
             }
             // Numbering, accessible spaces and regulation checks are produced only for the layouts
