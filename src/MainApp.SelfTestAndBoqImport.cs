@@ -190,7 +190,7 @@ namespace SelteRio
                 // Descriptions are cut to 180 characters, probably to keep each stored string
                 // short; a reloaded row therefore only has the shortened text.
                 string dsc = w.Desc.Length > 180 ? w.Desc.Substring(0, 180) : w.Desc;
-                rr.Add(new TypedValue(1, string.Join(Tab.ToString(), w.Row, w.Code, dsc.Replace("\t", " "), w.Unit, w.IsChapter ? 1 : 0, w.Level,
+                rr.Add(new TypedValue(1, string.Join(Tab.ToString(), w.Row, w.Code, dsc.Replace(Tab, ' '), w.Unit, w.IsChapter ? 1 : 0, w.Level,
                     D(w.Price ?? double.NaN, "R"), D(w.ContractQty ?? double.NaN, "R"), w.Parent)));
             }
             Put("ROWS", rr);
