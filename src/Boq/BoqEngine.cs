@@ -37,10 +37,12 @@ public static class BoqEngine
     /// <summary>The base quantity of an element for a method; false when the element has none.</summary>
     public static bool Raw(Entity e, string calcU, out double raw)
     {
-        // an element's fill is neither measured again nor counted: its outline is
-        if (e is Hatch) { raw = 0; return false; }
+        // an element's fill is neither measured again nor counted: its outline is. A hatch with no
+        // outline of its own is measured by its area.
+        QtyKind kind = Kind(calcU);
+        if (e is Hatch h && (kind == QtyKind.Length || kind == QtyKind.Count || FillsOutline(h))) { raw = 0; return false; }
         MainApp.Measure(e, out double len, out double area);
-        switch (Kind(calcU))
+        switch (kind)
         {
             case QtyKind.Length: raw = len; return e is Curve && len > 0;
             case QtyKind.Area:
@@ -48,6 +50,16 @@ public static class BoqEngine
             // annotation is not an element to count (as HR3 assignment skips it)
             default: raw = 1; return !(e is DBText || e is MText || e is Dimension);
         }
+    }
+
+    /// <summary>True when a closed curve in the hatch's space, on its layer, has its extents.</summary>
+    static bool FillsOutline(Hatch h)
+    {
+        var x = h.GeometricExtents;
+        return ((BlockTableRecord)h.OwnerId.GetObject(OpenMode.ForRead)).Cast<ObjectId>()
+            .Select(id => id.GetObject(OpenMode.ForRead)).OfType<Curve>()
+            .Any(c => c.Closed && c.Layer.Equals(h.Layer, StringComparison.OrdinalIgnoreCase)
+                      && c.GeometricExtents.MinPoint.IsEqualTo(x.MinPoint) && c.GeometricExtents.MaxPoint.IsEqualTo(x.MaxPoint));
     }
 
     public static BoqMeasurement Make(Entity e, BoqItem it, int idx, double raw, bool manual)

@@ -48,6 +48,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => new Handle(Database == null ? 0 : HandleValue);
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
         public ObjectId Id => ObjectId;
+        public ObjectId OwnerId => OwnerObj?.ObjectId ?? ObjectId.Null;
         public bool IsErased { get; private set; }
         /// <summary>The mode GetObject last opened the object in (a new object is open for write); UpgradeOpen sets it.</summary>
         public bool IsWriteEnabled { get; internal set; } = true;

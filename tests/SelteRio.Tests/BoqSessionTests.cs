@@ -19,6 +19,7 @@ public sealed class BoqSessionTests
         "Circle h=102 o=13 layer=\"Elralia_Signs\" center=40,0 radius=0.5",
         "DBText h=103 o=13 layer=\"Elralia_Signs\" text=\"301\" position=40,2 height=0.5",
         "Polyline h=104 o=13 layer=\"Elralia_Tactile_Yellow\" closed=1 vertices=[50,0 54,0 54,2 50,2]",
+        "Hatch h=106 o=13 layer=\"Elralia_Tactile_Yellow\" loops=[\"1|56,0;59,0;59,2;56,2\"]",
         "Polyline h=105 o=13 layer=\"0\" closed=1 vertices=[60,0 70,0 70,10 60,10]",
     };
     static string Run(string home, params string[] lines) =>
@@ -49,9 +50,9 @@ public sealed class BoqSessionTests
         Assert.Contains("  01.04                  3.20 m2   x1", o);     // the two-wheeler row, not its fill
         Assert.Contains("  02.02                 44.00 m    x2", o);     // 30 + 14 of kerb
         Assert.Contains("  03.01                  1.00 pcs  x1", o);     // the sign, not its label
-        Assert.Contains("  04.01                  8.00 m2   x1", o);
+        Assert.Contains("  04.01                 14.00 m2   x2", o);     // 8 of outline + 6 of hatch with no outline
         Assert.Contains("pending items: 9", o);
-        Assert.Equal(2 + 4 + 1, Drawing.Objects(o, "DBText", BoqEngine.TagLayer).Count);
+        Assert.Equal(2 + 4 + 1 + 1, Drawing.Objects(o, "DBText", BoqEngine.TagLayer).Count);
         Assert.Contains("text=\"02.02#2\"", string.Join("\n", Drawing.Objects(o, "DBText", BoqEngine.TagLayer)));
     }
 
@@ -115,7 +116,7 @@ public sealed class BoqSessionTests
     public void ClearErasesTagsAndResults()
     {
         string o = Run(Host.NewHome(), "HRQR", "", "HRQL", "05.01", "0,-5", "", "HRQC", "HRQT", "0,0");
-        Assert.Contains("[OK] Results cleared, 5 tags erased.", o);
+        Assert.Contains("[OK] Results cleared, 6 tags erased.", o);
         Assert.Empty(Drawing.Objects(o, "DBText", BoqEngine.TagLayer));
         Assert.Contains("[!] No results. Run DDP_BOQ_RUN first.", o.Substring(o.LastIndexOf("Command: HRQT")));
     }
