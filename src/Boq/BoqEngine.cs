@@ -58,8 +58,8 @@ public static class BoqEngine
         var x = h.GeometricExtents;
         return ((BlockTableRecord)h.OwnerId.GetObject(OpenMode.ForRead)).Cast<ObjectId>()
             .Select(id => id.GetObject(OpenMode.ForRead)).OfType<Curve>()
-            .Any(c => c.Closed && c.Layer.Equals(h.Layer, StringComparison.OrdinalIgnoreCase)
-                      && c.GeometricExtents.MinPoint.IsEqualTo(x.MinPoint) && c.GeometricExtents.MaxPoint.IsEqualTo(x.MaxPoint));
+            .Where(c => c.Closed && c.Layer.Equals(h.Layer, StringComparison.OrdinalIgnoreCase)).Select(c => c.GeometricExtents)
+            .Any(cx => cx.MinPoint.IsEqualTo(x.MinPoint) && cx.MaxPoint.IsEqualTo(x.MaxPoint));
     }
 
     public static BoqMeasurement Make(Entity e, BoqItem it, int idx, double raw, bool manual)
